@@ -10,6 +10,8 @@ using Autodesk.Revit.UI;
 using ZensaRen.Ui;
 using Color = System.Windows.Media.Color;
 using Grid = System.Windows.Controls.Grid;
+using TextBox = System.Windows.Controls.TextBox;
+using WindowBranding = Licensing.WindowBranding;
 
 namespace Helpers
 {

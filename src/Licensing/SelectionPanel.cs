@@ -98,7 +98,7 @@ namespace Licensing
       enabledBox = checkBox;
       // The overall switch is saved as soon as it toggles. Row choices are only written by
       // SavePrefs.
-      this.EnabledCheckBox.Checked += new RoutedEventHandler((object s, RoutedEventArgs e) => Prefs.Set(str, Localization.Strings.Km(), Localization.Strings.Ei()));
+      this.EnabledCheckBox.Checked += new RoutedEventHandler((object s, RoutedEventArgs e) => Prefs.Set(str, Localization.Strings.Km(), Localization.UiStrings.Ei()));
       this.EnabledCheckBox.Unchecked += new RoutedEventHandler((object s, RoutedEventArgs e) => Prefs.Set(str, Localization.Strings.Km(), Localization.Strings.es()));
       this.ContentPanel.Children.Add((UIElement) this.EnabledCheckBox);
       searchBox.TextChanged += new TextChangedEventHandler((object s, TextChangedEventArgs e) => this.ApplyFilter());
@@ -179,7 +179,7 @@ namespace Licensing
       string str4 = b.ToString((IFormatProvider) System.Globalization.CultureInfo.InvariantCulture);
       // Saved choices replace the parsed defaults only when the stored value splits into exactly
       // four fields. Any other stored value is ignored and the parsed values stand.
-      string[] strArray = Prefs.Get(this.prefSection, SelectionPanel.PrefKey(str), (string) null)?.Split('\t', StringSplitOptions.None);
+      string[] strArray = Prefs.Get(this.prefSection, SelectionPanel.PrefKey(str), (string) null)?.Split(Localization.Strings.fz(), StringSplitOptions.None);
       if (strArray != null && strArray.Length == 4)
       {
         isChecked = strArray[0] == Localization.Strings.Ei();

@@ -55,8 +55,8 @@ public class AiChat
             if (string.IsNullOrWhiteSpace(Title))
             {
                 // FirstOrDefault on a KeyValuePair gives a default pair whose Value is null, so a
-                // chat with only 'ai' turns is titled "Chat".
-                string first = Turns.FirstOrDefault(t => t.Key == "user").Value ?? "Chat";
+                // chat with only assistant turns is titled "Chat".
+                string first = Turns.FirstOrDefault(t => t.Key == Localization.UiStrings.AiYouTurn).Value ?? "Chat";
                 first = first.Replace('\n', ' ').Replace('\r', ' ').Trim();
                 // A 200-character first message becomes its first 60 characters plus an ellipsis,
                 // 61 in all.
@@ -129,9 +129,9 @@ public class AiChat
                 if (!(t is Dictionary<string, object> turn))
                     continue;
                 string who = MiniJson.Str(turn, "who");
-                // Any speaker other than "user" is read as "ai", so Turns only ever holds those
-                // two keys.
-                c.Turns.Add(new KeyValuePair<string, string>(who == "user" ? "user" : "ai",
+                // Any speaker other than the user is read as the assistant, so Turns only ever
+                // holds those two keys.
+                c.Turns.Add(new KeyValuePair<string, string>(who == Localization.UiStrings.AiYouTurn ? Localization.UiStrings.AiYouTurn : Localization.UiStrings.AiAssistantTurn,
                     MiniJson.Str(turn, "text") ?? ""));
             }
             return c;

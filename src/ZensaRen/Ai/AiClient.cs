@@ -51,7 +51,7 @@ namespace ZensaRen.Ai
         const int HttpTimeoutSeconds = 90;
 
         // write tools get a long window, every other tool the idle limit
-        static TimeSpan ToolWait(string name)
+        internal static TimeSpan ToolWait(string name)
         {
             return System.Linq.Enumerable.Contains(AiTools.WriteTools, name) || name == Localization.UiStrings.Lc()
                 ? TimeSpan.FromMinutes(15)
@@ -98,7 +98,7 @@ namespace ZensaRen.Ai
             string last = null;
             foreach (var t in turns)
             {
-                string role = t.Key == Localization.UiStrings.ch() ? Localization.UiStrings.ch() : Localization.UiStrings.LC();
+                string role = t.Key == Localization.UiStrings.AiYouTurn ? Localization.UiStrings.ch() : Localization.UiStrings.LC();
                 // Blank turns are skipped before the role check, so they neither start nor split a
                 // run.
                 if (string.IsNullOrWhiteSpace(t.Value)) continue;
@@ -230,7 +230,7 @@ namespace ZensaRen.Ai
                     body[Localization.UiStrings.LM()] = true;
                     // A new accumulator per round. Finish yields a dictionary read the same way as
                     // a non-streamed reply.
-                    var acc = new Helpers.StreamAccumulator();
+                    var acc = new Licensing.StreamAccumulator();
                     resp = DoStream(c, body, headers, ct,
                         delegate(Dictionary<string, object> ev) { acc.AddChunk(ev, onText); },
                         () => acc.Finish());
@@ -337,7 +337,7 @@ namespace ZensaRen.Ai
                 if (c.Stream)
                 {
                     body[Localization.UiStrings.LM()] = true;
-                    var merger = new Helpers.DeltaMerger();
+                    var merger = new Licensing.DeltaMerger();
                     resp = DoStream(c, body, headers, ct,
                         delegate(Dictionary<string, object> ev) { merger.Merge(ev, onText); },
                         () => merger.ToResponse());

@@ -4,6 +4,9 @@ using System.Linq;
 
 namespace ZensaRen.Ai
 {
+/// <summary>The request format a provider speaks: OpenAI-style chat completions, or the messages format with tool-use blocks.</summary>
+public enum AiFormat { Anthropic, OpenAiCompatible }
+
 public class AiProvider
 {
     /// <summary>

@@ -20,7 +20,7 @@ namespace ZensaRen.Ai
         /// Run refuses these names when allowChanges is false, and does so before any handler runs.
         /// </summary>
         public static readonly string[] WriteTools =
-            { "create_sheet", "create_view", "create_schedule", "filter_graphics", "move_elements", "change_element_type", "delete_elements", "set_parameters", "assign_parameters", "create_level", "create_grid", "create_view_schedule", "write_file" };
+            { UiStrings.OP(), UiStrings.ON(), UiStrings.OR(), "filter_graphics", UiStrings.Oi(), UiStrings.OM(), UiStrings.OL(), UiStrings.nF(), "assign_parameters", UiStrings.OE(), UiStrings.Of(), "create_view_schedule", UiStrings.ng() };
 
         /// <summary>
         /// Read by Confirm. When this is off, only deletes ask, unless ForceConfirm is set on the
@@ -45,11 +45,16 @@ namespace ZensaRen.Ai
         private const double SquareMetersPerSquareFoot = 0.09290304;
 
         /// <summary>Feature names that may be run inside a batch.</summary>
-        private static readonly string[] BatchTools;
+        private static readonly string[] BatchTools =
+            { UiStrings.nF(), UiStrings.OE(), UiStrings.Of(), UiStrings.Oi(), UiStrings.OL(), UiStrings.OM(), UiStrings.ON(), UiStrings.OP(), UiStrings.OR() };
         /// <summary>Set while a batch the user already approved runs, so its steps don't ask again.</summary>
         private static bool batchApproved;
         /// <summary>Categories counted by the quantity takeoff when none are given.</summary>
-        private static readonly BuiltInCategory[] TakeoffCategories;
+        private static readonly BuiltInCategory[] TakeoffCategories =
+        {
+            BuiltInCategory.OST_StructuralFoundation, BuiltInCategory.OST_StructuralColumns, BuiltInCategory.OST_StructuralFraming,
+            BuiltInCategory.OST_Walls, BuiltInCategory.OST_Floors, BuiltInCategory.OST_Stairs,
+        };
 
         /// <summary>Select every element of a category, in the active view unless asked for the whole model.</summary>
         private static object SelectCategory(UIDocument uidoc, Dictionary<string, object> args)
@@ -1231,6 +1236,10 @@ namespace ZensaRen.Ai
             return 0;
         }
 
+        /// <summary>The element's level name (schedule level, base level, else its own level), with no tab in it.</summary>
+        private static string LevelNameOf(Document doc, Element e)
+            => ((doc.GetElement(Existing.LevelOf(e)) as Level)?.Name ?? UiStrings.Cb()).Replace('\t', ' ');
+
         /// <summary>Count, volume (m³), area (m²) and length (m) per category, level and type; optionally written to a workbook.</summary>
         private static object QuantityTakeoff(Document doc, Dictionary<string, object> args)
         {
@@ -1410,5 +1419,15 @@ namespace ZensaRen.Ai
             if (image == null) return Error(UiStrings.Pp());
             return new Dictionary<string, object> { [UiStrings.Lf()] = image, [UiStrings.gH()] = doc.ActiveView.Name };
         }
+    }
+
+    /// <summary>A key with its value: a batch step's tool name and its arguments.</summary>
+    public sealed class NamedEntry<TKey, TValue>
+    {
+        private readonly TKey key;
+        private readonly TValue value;
+        public NamedEntry(TKey key, TValue value) { this.key = key; this.value = value; }
+        public TKey akd() => key;
+        public TValue a() => value;
     }
 }

@@ -77,12 +77,12 @@ namespace ZensaRen.Ai
             // Tools whose name starts with "calnofen_" are never listed, and write tools are
             // hidden in read-only mode. Every definition must have a string "name".
             return AiTools.Definitions().OfType<Dictionary<string, object>>()
-                .Where(t => !((string)t["name"]).StartsWith("calnofen_"))
-                .Where(t => !ConnectionSettings.ReadOnly || !AiTools.WriteTools.Contains((string)t["name"]))
+                .Where(t => !((string)t[Localization.UiStrings.Ik()]).StartsWith("calnofen_"))
+                .Where(t => !ConnectionSettings.ReadOnly || !AiTools.WriteTools.Contains((string)t[Localization.UiStrings.Ik()]))
                 .Select(t => (object)new Dictionary<string, object>
                 {
-                    ["name"] = t["name"],
-                    ["description"] = t["description"],
+                    ["name"] = t[Localization.UiStrings.Ik()],
+                    ["description"] = t[Localization.UiStrings.Nn()],
                     ["inputSchema"] = t.TryGetValue(Localization.UiStrings.NQ(), out var schema) ? schema : new Dictionary<string, object> { ["type"] = Localization.UiStrings.Nq() }
                 })
                 .ToList();

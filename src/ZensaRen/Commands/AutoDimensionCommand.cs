@@ -638,6 +638,9 @@ namespace ZensaRen.Commands
             });
         }
 
+        /// <summary>The annotation bands taken in the current view, started empty when first asked for.</summary>
+        private List<XYZ[]> a() => _occupiedBands ??= new List<XYZ[]>();
+
         private bool IsBandFree(XYZ along, XYZ across, double minAlong, double maxAlong, double minAcross, double maxAcross)
         {
             double tol = MmFeet;

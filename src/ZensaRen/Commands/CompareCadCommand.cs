@@ -141,7 +141,7 @@ public partial class CompareCadCommand : LicensedCommand
     /// A point member (column) sets only Anchor; a linear member sets only Start and End. HasAnchor
     /// tells the two apart.
     /// </summary>
-    private class CompareItem
+    internal class CompareItem
     {
         public XYZ Anchor;
         public XYZ Start;
@@ -161,7 +161,7 @@ public partial class CompareCadCommand : LicensedCommand
     private static string FormatPoint(XYZ point) =>
         R.Format_CoordOpen() + (point.X * 0.3048).ToString(R.Format_CoordNumber()) + R.Format_CoordSeparator() + (point.Y * 0.3048).ToString(R.Format_CoordNumber()) + R.Format_CoordClose();
 
-    private static List<CompareItem> Cad(string target, List<Curve> curves, List<List<Curve>> holes)
+    internal static List<CompareItem> Cad(string target, List<Curve> curves, List<List<Curve>> holes)
     {
         var items = new List<CompareItem>();
         if (target == R.Compare_OPT_Columns())
@@ -289,10 +289,40 @@ public partial class CompareCadCommand : LicensedCommand
     private static GraphicsStyle Graphic(Document doc)
     {
         var model = Category.GetCategory(doc, BuiltInCategory.OST_Lines);
-        Category sub = null;
-        foreach (Category candidate in model.SubCategories) if (candidate.Name == R.Compare_MarkStyle()) { sub = candidate; break; }
+        Category sub = MarkStyle(doc);
         if (sub is null) { sub = doc.Settings.Categories.NewSubcategory(model, R.Compare_MarkStyle()); sub.LineColor = MarkColor; sub.SetLineWeight(6, GraphicsStyleType.Projection); }
         return sub.GetGraphicsStyle(GraphicsStyleType.Projection);
+    }
+
+    /// <summary>The Lines subcategory named by Compare_MarkStyle, or null when none was made yet.</summary>
+    private static Category MarkStyle(Document doc)
+    {
+        foreach (Category candidate in Category.GetCategory(doc, BuiltInCategory.OST_Lines).SubCategories)
+            if (candidate.Name == R.Compare_MarkStyle()) return candidate;
+        return null;
+    }
+
+    /// <summary>
+    /// Deletes the mark lines drawn in this view and resets the highlight overrides set there.
+    /// Runs in the caller's transaction and creates no style. Returns how many marks were deleted.
+    /// </summary>
+    private static int ClearMarks(Document doc, View view)
+    {
+        int cleared = 0;
+        var style = MarkStyle(doc)?.GetGraphicsStyle(GraphicsStyleType.Projection);
+        if (style is not null)
+        {
+            var marks = new FilteredElementCollector(doc, view.Id).OfClass(typeof(CurveElement)).Cast<CurveElement>()
+                .Where(c => c.LineStyle?.Id == style.Id).Select(c => c.Id).ToList();
+            if (marks.Count > 0) { doc.Delete(marks); cleared = marks.Count; }
+        }
+        foreach (var e in new FilteredElementCollector(doc, view.Id).WhereElementIsNotElementType().ToList())
+        {
+            var line = view.GetElementOverrides(e.Id).ProjectionLineColor;
+            if (line.IsValid && line.Red == HighlightColor.Red && line.Green == HighlightColor.Green && line.Blue == HighlightColor.Blue)
+                view.SetElementOverrides(e.Id, new OverrideGraphicSettings());
+        }
+        return cleared;
     }
 
     private static void Notes(Document doc, View sourceView, List<CompareItem> missing, ImportInstance cad, List<string> notes)

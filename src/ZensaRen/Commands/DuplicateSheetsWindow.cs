@@ -754,7 +754,7 @@ public class DuplicateSheetsWindow : Window
     /// <summary>
     /// With TestHooks active, the overrides are applied and sheets created without showing the
     /// dialog. While Ai.AiCommands.isExecuting, only the form description is returned. A pending
-    /// form in dpi is cleared, applied, and its unmatched keys handed back before the dialog opens.
+    /// form in ParamQueue is cleared, applied, and its unmatched keys handed back before the dialog opens.
     /// </summary>
     public void ShowModal()
     {
@@ -771,10 +771,10 @@ public class DuplicateSheetsWindow : Window
             return;
         }
 
-        Dictionary<string, string> form = Ai.AiCommands.dpi;
+        Dictionary<string, string> form = Ai.AiCommands.ParamQueue;
         if (form != null)
         {
-            Ai.AiCommands.dpi = null;
+            Ai.AiCommands.ParamQueue = null;
             Ai.AiCommands.extraOutput = ApplyForm(form);
         }
 

@@ -102,7 +102,7 @@ namespace ZensaRen.Commands
             dialog.AddRow(viewField);
             string storedLevels = Prefs.Get(Localization.UiStrings.BT(), Localization.UiStrings.G(), null);
             // Stored names are pipe-separated. With no stored value, every level starts checked.
-            HashSet<string> storedSelection = storedLevels == null ? null : new HashSet<string>(storedLevels.Split('|'));
+            HashSet<string> storedSelection = storedLevels == null ? null : new HashSet<string>(storedLevels.Split(Localization.UiStrings.EI()));
             ChecklistField levelList = dialog.Checklist(Localization.UiStrings.Vp(), 170);
             // Listed top-down. Elevation is held in feet and shown in metres: 10 ft shows as 3.05.
             foreach (Level l in levels.AsEnumerable().Reverse()) levelList.Add(l.Name, l,

@@ -2,6 +2,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ZensaRen.Ui;
+using Helpers;
 using Licensing;
 using System.Linq;
 
@@ -20,7 +21,7 @@ public class ManageViewsOnSheetCommand : LicensedCommand
         var doc = uiDoc?.Document;
         if (doc is null || doc.IsFamilyDocument)
         {
-            TaskDialog.Show(ZensaRen.Ui.BetaDialog.Title, "Quản lý view trên sheet chỉ dùng ở project, không dùng ở family.");
+            TaskDialog.Show(Localization.UiStrings.E(), "Quản lý view trên sheet chỉ dùng ở project, không dùng ở family.");
             return Result.Cancelled;
         }
 
@@ -31,7 +32,7 @@ public class ManageViewsOnSheetCommand : LicensedCommand
             .ToList();
         if (sheets.Count == 0)
         {
-            BetaToast.Show(uiApp.MainWindowHandle, ZensaRen.Ui.BetaDialog.Title, "Không có sheet nào có viewport để quản lý.", BetaToast.Kind.Warning);
+            BetaToast.Show(uiApp.MainWindowHandle, Localization.UiStrings.E(), "Không có sheet nào có viewport để quản lý.", BetaToast.Kind.Warning);
             return Result.Cancelled;
         }
 
@@ -44,7 +45,7 @@ public class ManageViewsOnSheetCommand : LicensedCommand
         // Nothing applied and nothing failed counts as cancelled, so no report is shown.
         if (window.Changed == 0 && window.Problems.Count == 0) return Result.Cancelled;
 
-        BetaToast.Report(uiApp.MainWindowHandle, ZensaRen.Ui.BetaDialog.Title,
+        BetaToast.Report(uiApp.MainWindowHandle, Localization.UiStrings.E(),
             "Đã đổi " + window.Changed + " view.", window.Problems, "Quản lý view trên sheet");
         // Failed only when every attempted row failed.
         return window.Changed > 0 ? Result.Succeeded : Result.Failed;

@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
 using ZensaRen.Ai;
 using ZensaRen.Ui;
+using Helpers;
 using Licensing;
 using System;
 using System.Collections.Generic;
@@ -34,7 +35,7 @@ public class ManageViewsOnSheetWindow : Window
     public ManageViewsOnSheetWindow(Document doc, List<ViewSheet> sheets, ViewSheet start, IntPtr owner)
     {
         this.doc = doc;
-        var root = SheetHelpers.BuildDialogFrame(this, ZensaRen.Ui.BetaDialog.Title, "Sửa tên view hoặc chú thích trên từng sheet.", owner);
+        var root = SheetHelpers.BuildDialogFrame(this, Localization.UiStrings.E(), "Sửa tên view hoặc chú thích trên từng sheet.", owner);
         Width = 760; Height = 640; MinWidth = 560; MinHeight = 400;
         var dock = new DockPanel { Margin = new Thickness(12) };
         root.Children.Add(dock);
@@ -69,9 +70,9 @@ public class ManageViewsOnSheetWindow : Window
 
         grid = SheetHelpers.CreateDataGrid(new (string, string, bool)[]
         {
-            ("Tên view", "Cũ là tên ban đầu · Sửa tên ở đây · Không để trống", false),
-            ("Title trên sheet", "Cũ là Title trên sheet ban đầu · Sửa nếu muốn đổi", false),
-            ("Chú thích viewport", "Cũ là chú thích ban đầu · Sửa nếu muốn đổi · Phải là chú thích duy nhất", false),
+            ("Tên view", nameof(ViewportRow.ViewName), false),
+            ("Title trên sheet", nameof(ViewportRow.Title), false),
+            ("Chú thích viewport", nameof(ViewportRow.Detail), false),
         });
         grid.Columns[2].Width = new DataGridLength(120);
         grid.ItemsSource = rows;
@@ -166,7 +167,7 @@ public class ManageViewsOnSheetWindow : Window
         if (todo.Count == 0) { foot.Text = "Không có thay đổi."; return; }
 
         int done = 0;
-        using (BetaBusy.While(new WindowInteropHelper(this).Handle, ZensaRen.Ui.BetaDialog.Title))
+        using (BetaBusy.While(new WindowInteropHelper(this).Handle, Localization.UiStrings.E()))
         using (var tr = new Transaction(doc, "RenriVia: Sửa view trên sheet"))
         {
             tr.Start();

@@ -138,6 +138,31 @@ public partial class OffsetPileCommand : LicensedCommand
         return okCount + skipped > 0 ? Result.Succeeded : Result.Failed;
     }
 
+    /// <summary>
+    /// Sets the pile's offset so that it reaches the bottom of the foundation slab over it.
+    /// Returns 0 when the offset parameter is missing or not numeric, 1 when no slab lies over the
+    /// pile, and 2 when the pile was adjusted.
+    /// </summary>
+    private static int OffsetOne(Document doc, FamilyInstance pile, List<KeyValuePair<Floor, BoundingBoxXYZ>> floors)
+    {
+        Parameter offset = pile.get_Parameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM);
+        if (offset is null || offset.StorageType != StorageType.Double) return 0;
+        XYZ point = ((LocationPoint)pile.Location).Point;
+        double? bottom = null;
+        foreach (var floor in floors)
+        {
+            BoundingBoxXYZ box = floor.Value;
+            if (point.X < box.Min.X || point.X > box.Max.X || point.Y < box.Min.Y || point.Y > box.Max.Y) continue;
+            double? z = GetFloorBottomZ(floor.Key, point, box);
+            // The slab bottom nearest to the pile's head wins.
+            if (z != null && (bottom == null || Math.Abs(z.Value - point.Z) < Math.Abs(bottom.Value - point.Z))) bottom = z;
+        }
+        if (bottom == null) return 1;
+        double levelZ = (doc.GetElement(pile.LevelId) as Level)?.Elevation ?? 0;
+        offset.Set(bottom.Value - levelZ);
+        return 2;
+    }
+
     /// Casts a vertical line through the point across the floor's bounding box and returns
     /// the lowest Z where it meets the floor's solids, or null when it misses them.
     private static double? GetFloorBottomZ(Autodesk.Revit.DB.Element floor, XYZ point, BoundingBoxXYZ bounds)

@@ -12,6 +12,9 @@ using Autodesk.Revit.DB;
 using ZensaRen.Ai;
 using ZensaRen.Infrastructure;
 using ZensaRen.Ui;
+using Binding = System.Windows.Data.Binding;
+using Color = System.Windows.Media.Color;
+using Grid = System.Windows.Controls.Grid;
 
 namespace ZensaRen.Commands;
 
@@ -52,7 +55,7 @@ public class RenameSheetsWindow : Window
         _selected = selected;
 
         Title = Localization.UiStrings.Jz();
-        Helpers.WindowBranding.ApplyIcon(this);
+        Licensing.WindowBranding.ApplyIcon(this);
         Width = 1100; Height = 720; MinWidth = 900; MinHeight = 560;
         // CenterOwner relies on the owner handle assigned below.
         WindowStartupLocation = owner == IntPtr.Zero ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner;
@@ -68,7 +71,7 @@ public class RenameSheetsWindow : Window
         var hs = new StackPanel();
         hs.Children.Add(new TextBlock { Text = Localization.UiStrings.ba(), Foreground = Brushes.White, FontSize = 15, FontWeight = FontWeights.SemiBold });
         hs.Children.Add(new TextBlock { Text = Localization.UiStrings.jA(), Foreground = new SolidColorBrush(Color.FromArgb(0xD9, 0xFF, 0xFF, 0xFF)), FontSize = 12 });
-        header.Child = Helpers.WindowBranding.WrapWithIcon(hs);
+        header.Child = Licensing.WindowBranding.WrapWithIcon(hs);
         DockPanel.SetDock(header, Dock.Top);
         outer.Children.Add(header);
 
@@ -469,11 +472,11 @@ public class RenameSheetsWindow : Window
             AiCommands.lastOutput = state;
             return;
         }
-        var criteria = AiCommands.dpi;
+        var criteria = AiCommands.ParamQueue;
         if (criteria != null)
         {
             // Cleared first so the criteria apply to this opening only.
-            AiCommands.dpi = null;
+            AiCommands.ParamQueue = null;
             // The copy makes key lookup ignore case.
             var ci = new Dictionary<string, string>(criteria, StringComparer.OrdinalIgnoreCase);
             Fill(ci);

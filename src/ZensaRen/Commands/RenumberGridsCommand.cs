@@ -175,12 +175,12 @@ public class RenumberGridsCommand : LicensedCommand
         if (moved.Count > 0) moved.Insert(0, UiStrings.zE());
         BetaToast.Show(uiApp.MainWindowHandle, UiStrings.Q(),
             renamed == 0 ? UiStrings.zF() : UiStrings.jY() + renamed + UiStrings.ze() + Summarize(plan),
-            moved.Count > 0 ? BetaToast.Kind.Warn : BetaToast.Kind.Ok,
+            moved.Count > 0 ? BetaToast.Kind.Warning : BetaToast.Kind.Success,
             moved.Count > 0 ? moved : null);
         return Result.Succeeded;
     }
 
-    static RenumberPlan Compute(List<Grid> pool, bool primaryLetters, bool NegateY, bool secondaryLetters,
+    internal static RenumberPlan Compute(List<Grid> pool, bool primaryLetters, bool NegateY, bool secondaryLetters,
         bool NegateX, bool altAlphabet, bool ownSeries = true)
     {
         var p = new RenumberPlan();
@@ -317,7 +317,7 @@ public class RenumberGridsCommand : LicensedCommand
         UiStrings.tm(), UiStrings.zl(), UiStrings.zM(), UiStrings.tM()
     };
 
-    class RenumberPlan
+    internal class RenumberPlan
     {
         public int SkippedCount;
 

@@ -129,7 +129,7 @@ public class RibsCommand : LicensedCommand
         {
             if (cad == null) return;
             var visibility = fromModel() ? Visibility.Collapsed : Visibility.Visible;
-            foreach (Field f in new Field[] { cad.CadCombo, cad.Layer })
+            foreach (Field f in new Field[] { cad.Cad, cad.Layer })
                 if (f.Root.Parent is FrameworkElement e) e.Visibility = visibility;
         };
         // A CAD layer whose name hints at beams switches to two-way ribs;
@@ -703,7 +703,7 @@ public class RibsCommand : LicensedCommand
     }
 
     // Loops moved to zero, outer loop counter-clockwise, extruded one foot up.
-    private static Solid Extrude(List<CurveLoop> loops)
+    internal static Solid Extrude(List<CurveLoop> loops)
     {
         try
         {
@@ -722,7 +722,7 @@ public class RibsCommand : LicensedCommand
         catch { return null; }
     }
 
-    private static double Area(CurveLoop loop)
+    internal static double Area(CurveLoop loop)
     {
         var points = new List<XYZ>();
         foreach (Curve curve in loop)

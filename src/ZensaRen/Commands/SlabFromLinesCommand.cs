@@ -101,7 +101,7 @@ namespace ZensaRen.Commands
             if (cadLayerPicker != null && !Foundation)
             {
                 layerMappingPanel = new SelectionPanel(settingsKey, types.Select(item => item.Item.Name));
-                dialog.AddElement(layerMappingPanel.ContentPanel());
+                dialog.AddElement(layerMappingPanel.ContentPanel);
             }
 
             dialog.AddSection(Foundation ? UiStrings.ac() : UiStrings.yX());
@@ -141,7 +141,7 @@ namespace ZensaRen.Commands
                 bool useMapping = useLayerMapping();
                 if (cadLayerPicker != null)
                 {
-                    cadLayerPicker.CadCombo.Box.IsEnabled = useCad || useMapping;
+                    cadLayerPicker.Cad.Box.IsEnabled = useCad || useMapping;
                     cadLayerPicker.Layer.Box.IsEnabled = useCad;
                 }
                 // Source lines are deleted only in the picked-lines mode. CAD geometry is never
@@ -149,7 +149,7 @@ namespace ZensaRen.Commands
                 deleteSourceCheck.IsEnabled = !useCad && !useMapping;
                 if (layerMappingPanel != null)
                 {
-                    layerMappingPanel.ContentPanel().Visibility = useMapping ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                    layerMappingPanel.ContentPanel.Visibility = useMapping ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
                     dialog.Width = useMapping ? 620 : 480;
                     thicknessField.Box.IsEnabled = !useMapping;
                 }
@@ -384,7 +384,7 @@ namespace ZensaRen.Commands
             // Preferences are saved before the rows are read, so the table state is kept even if
             // no row is enabled and the method returns early.
             table.SavePrefs();
-            var rows = table.Rows().Where(row => row.enabledBox.IsChecked == true).ToList();
+            var rows = table.Rows.Where(row => row.enabledBox.IsChecked == true).ToList();
             if (rows.Count == 0)
             {
                 BetaToast.Show(uiApp.MainWindowHandle, Title, UiStrings.Zi(), BetaToast.Kind.Warning, null);
@@ -441,7 +441,7 @@ namespace ZensaRen.Commands
                 var raisedCutters = new List<Tuple<double, Solid>>();
                 // Cutters for every row are built up front, tagged with that row's drop value.
                 // They are built only when the panel's cut option is ticked.
-                if (table.EnabledCheckBox().IsChecked == true)
+                if (table.EnabledCheckBox.IsChecked == true)
                 {
                     foreach (var entry in groupsByRow)
                     {
@@ -716,6 +716,57 @@ namespace ZensaRen.Commands
             {
                 return Item.Name;
             }
+        }
+    }
+
+    /// <summary>
+    /// Cuts slab outlines with the solids of other outlines, in plan: every prism stands at zero,
+    /// one foot high (RibsCommand.Extrude), so only the footprints meet.
+    /// </summary>
+    internal static class SlabCut
+    {
+        // 0.1 m² in square feet: smaller pieces are dropped.
+        private const double MinArea = 1.0763910416709723;
+
+        /// <summary>The group's prism, its outer loop grown outwards by <paramref name="grow"/> feet.</summary>
+        public static List<Solid> Cutters(List<List<Curve>> group, double elevation, double grow)
+        {
+            var loops = Resolve(group, elevation)[0];
+            if (grow > 0)
+            {
+                if (!loops[0].IsCounterclockwise(XYZ.BasisZ)) loops[0].Flip();
+                loops[0] = CurveLoop.CreateViaOffset(loops[0], grow, XYZ.BasisZ);
+            }
+            Solid prism = RibsCommand.Extrude(loops);
+            return prism == null ? new List<Solid>() : new List<Solid> { prism };
+        }
+
+        /// <summary>The group's loops (outer loop, then its holes) at the level's elevation.</summary>
+        public static List<List<CurveLoop>> Resolve(List<List<Curve>> group, double elevation)
+            => new List<List<CurveLoop>> { group.Select(loop => Loops.ToCurveLoop(loop, elevation)).ToList() };
+
+        /// <summary>
+        /// The pieces of the outline that the cutters leave, each as outer loop then holes, at the
+        /// outline's elevation; <paramref name="dropped"/> counts the pieces too small to keep.
+        /// </summary>
+        public static List<List<CurveLoop>> Subtract(List<CurveLoop> loops, List<Solid> cutters, out int dropped)
+        {
+            dropped = 0;
+            double z = loops[0].First().GetEndPoint(0).Z;
+            Solid cut = RibsCommand.Extrude(loops);
+            // An outline that can not be extruded is kept as drawn.
+            if (cut == null) return new List<List<CurveLoop>> { loops };
+            foreach (Solid cutter in cutters)
+                cut = BooleanOperationsUtils.ExecuteBooleanOperation(cut, cutter, BooleanOperationsType.Difference);
+            var pieces = new List<List<CurveLoop>>();
+            foreach (PlanarFace top in cut.Faces.OfType<PlanarFace>().Where(f => f.FaceNormal.Z > 0.999))
+            {
+                var piece = top.GetEdgesAsCurveLoops().OrderByDescending(RibsCommand.Area).ToList();
+                if (piece.Count == 0 || RibsCommand.Area(piece[0]) - piece.Skip(1).Sum(RibsCommand.Area) < MinArea) { dropped++; continue; }
+                var back = Transform.CreateTranslation(new XYZ(0, 0, z - top.Origin.Z));
+                pieces.Add(piece.Select(loop => CurveLoop.CreateViaTransform(loop, back)).ToList());
+            }
+            return pieces;
         }
     }
 }

@@ -10,6 +10,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ZensaRen.Infrastructure;
 using ZensaRen.Ui;
+using Helpers;
 using Licensing;
 using Localization;
 

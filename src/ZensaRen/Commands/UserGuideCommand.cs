@@ -86,7 +86,7 @@ namespace ZensaRen.Commands
             // changed.
             if (!File.Exists(pdfPath))
             {
-                BetaToast.Show(revitHwnd, ToolLabel, Str.S("pdfNotFound"), BetaToast.Kind.Error, pdfPath);
+                BetaToast.Show(revitHwnd, ToolLabel, Str.S("pdfNotFound"), BetaToast.Kind.Error, new[] { pdfPath });
                 return Result.Failed;
             }
 
@@ -99,7 +99,7 @@ namespace ZensaRen.Commands
             }
             catch (Exception ex)
             {
-                BetaToast.Show(revitHwnd, ToolLabel, Str.S("cantOpen"), BetaToast.Kind.Error, ex.Message);
+                BetaToast.Show(revitHwnd, ToolLabel, Str.S("cantOpen"), BetaToast.Kind.Error, new[] { ex.Message });
                 return Result.Failed;
             }
         }

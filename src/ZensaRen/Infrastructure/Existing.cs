@@ -39,6 +39,20 @@ public static partial class Existing
 
     private static XYZ Flatten(XYZ point) => new XYZ(point.X, point.Y, 0);
 
+    /// <summary>The element's level: its schedule level, else its family base level, else LevelId.</summary>
+    internal static ElementId LevelOf(Element e)
+    {
+        foreach (var bip in new[] { BuiltInParameter.SCHEDULE_LEVEL_PARAM, BuiltInParameter.FAMILY_BASE_LEVEL_PARAM })
+        {
+            var id = e.get_Parameter(bip)?.AsElementId();
+            if (id != null && id != ElementId.InvalidElementId) return id;
+        }
+        return e.LevelId;
+    }
+
+    /// <summary>Whether the element stands on that level.</summary>
+    internal static bool A(Element e, Level lvl) => LevelOf(e) == lvl.Id;
+
     // An existing line may be generated in the opposite direction
     private static bool SameAxis(Curve first, Curve second)
     {
@@ -103,8 +117,8 @@ public static partial class Existing
                     if (lid == null || lid != lvl.Id) continue;
                     if (!(a.Location is LocationCurve loc) || loc.Curve == null) continue;
                     m.Add(Tuple.Create(Existing.Flatten(loc.Curve),
-                        Existing.GetLength(a, Localization.UiStrings.FT(), Localization.UiStrings.Ft(), Localization.UiStrings.FU(), Localization.UiStrings.Fu()),
-                        Existing.GetLength(a, Localization.UiStrings.Fv(), Localization.UiStrings.FW(), Localization.UiStrings.FX(), Localization.UiStrings.Fx()),
+                        Existing.GetLength(a, Localization.UiStrings.FT(), Localization.UiStrings.Ft(), Localization.UiStrings.FU(), Localization.UiStrings.Fu(), Localization.UiStrings.FV()),
+                        Existing.GetLength(a, Localization.UiStrings.Fv(), Localization.UiStrings.FW(), Localization.UiStrings.Fw(), Localization.UiStrings.FX(), Localization.UiStrings.Fx()),
                         (loc.Curve.GetEndPoint(0).Z + loc.Curve.GetEndPoint(1).Z) / 2));
                 }
                 catch { }

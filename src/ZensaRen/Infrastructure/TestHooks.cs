@@ -14,6 +14,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using ZensaRen.Ui;
 using Helpers;
+using Licensing;
 
 namespace ZensaRen.Infrastructure;
 
@@ -651,4 +652,17 @@ public static class TestHooks
    }
 
    internal static string Escape(string s) => (s ?? "").Replace("\t", "    ").Replace("\n", " / ");
+}
+
+/// <summary>Markers of the values.txt format that TestHooks reads and writes.</summary>
+internal static class Beta
+{
+   public const string Check = "☑";
+   public const string Uncheck = "☐";
+   /// <summary>Key prefix of a demo note: "note: label" or "note: label 2".</summary>
+   public const string Notes = "note: ";
+   /// <summary>Picks the first item of a list, or every row of a checklist.</summary>
+   public const string Blank = "*";
+   /// <summary>Prefix of a listed text entry.</summary>
+   public const string Item = "- ";
 }

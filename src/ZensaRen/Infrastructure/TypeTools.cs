@@ -45,6 +45,22 @@ public static class TypeTools
         type.SetCompoundStructure(cs);
     }
 
+    /// <summary>
+    /// The type itself when its thickness already reads the same in whole millimetres; otherwise
+    /// the type of that thickness named from <paramref name="baseName"/>, found among the types of
+    /// its class or duplicated from it with the thickness set. Runs inside the caller's transaction.
+    /// </summary>
+    public static T WithThickness<T>(T type, double feet, string baseName) where T : HostObjAttributes
+    {
+        if (Mm(Thickness(type)) == Mm(feet)) return type;
+        string name = baseName + Localization.UiStrings.hi() + Mm(feet) + Localization.UiStrings.hJ();
+        T found = new FilteredElementCollector(type.Document).OfClass(typeof(T)).Cast<T>().FirstOrDefault(t => t.Name == name);
+        if (found is not null) return found;
+        T made = (T)type.Duplicate(name);
+        SetSlabThickness(made, feet);
+        return made;
+    }
+
     /// <summary>The total thickness (in feet).</summary>
     public static double Thickness(HostObjAttributes type)
     {

@@ -9,7 +9,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using ZensaRen.Ai;
 using UiStrings = Localization.UiStrings;
-using WindowBranding = Helpers.WindowBranding;
+using WindowBranding = Licensing.WindowBranding;
 
 namespace ZensaRen.Ui;
 
@@ -43,7 +43,7 @@ public class AiChatWindow : Window
     {
         settings = AiSettings.Load();
         chat = AiChat.New();
-        client = new AiClient(bridge);
+        client = new AiClient((name, args, allowChanges) => bridge.Run(name, args, allowChanges, AiClient.ToolWait(name)));
 
         Title = UiStrings.AiWinTitle;
         WindowBranding.ApplyIcon(this);
@@ -256,7 +256,7 @@ public class AiChatWindow : Window
             var arabic = IsArabic(saved.Title);      // a menu isn't the composer – it follows the title's own script
             var item = new MenuItem
             {
-                Header = saved.Title + UiStrings.AiHistorySpacer + saved.Updated.ToString(UiStrings.AiHistoryDate) + (string.IsNullOrEmpty(saved.Provider) ? UiStrings.Blank : UiStrings.AiHistoryJoin + saved.Provider.Split(' ')[0]),
+                Header = saved.Title + UiStrings.AiHistorySpacer + saved.Updated.ToString(UiStrings.AiHistoryDate) + (string.IsNullOrEmpty(saved.Provider) ? UiStrings.Blank() : UiStrings.AiHistoryJoin + saved.Provider.Split(' ')[0]),
                 FontWeight = saved.Id == chat.Id ? FontWeights.SemiBold : FontWeights.Normal,
                 FlowDirection = arabic ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
             };
@@ -396,7 +396,7 @@ public class AiChatWindow : Window
         // The constructor triggers the first selection before the footnote is created, so it is
         // still null on that call.
         if (footnote is not null)
-            footnote.Text = p.Name + (p.NeedsKey ? UiStrings.Blank : UiStrings.AiKeyOptional) + UiStrings.AiSelectClicks;
+            footnote.Text = p.Name + (p.NeedsKey ? UiStrings.Blank() : UiStrings.AiKeyOptional) + UiStrings.AiSelectClicks;
     }
 
     private void OpenKeyPage(object? sender, RoutedEventArgs e)
@@ -515,7 +515,7 @@ public class AiChatWindow : Window
         {
             if (liveReply is null)
             {
-                liveReply = AddBubble(UiStrings.Blank, false);
+                liveReply = AddBubble(UiStrings.Blank(), false);
                 // Remember where the reply bubble sits. The tool line is later inserted at this
                 // index, which pushes the bubble down one slot so the tool line lands above it.
                 // This only holds because nothing removes transcript children while busy: New chat
@@ -548,7 +548,7 @@ public class AiChatWindow : Window
                 var msg = t.Exception?.GetBaseException().Message ?? UiStrings.AiNoMessage;
                 if (IsNetworkError(msg)) AddNetworkHelp(p, conn.Model, msg);
                 else AddBubble(UiStrings.AiErrPrefix + msg, false, false, true);
-                SetBusy(false, UiStrings.AiFootnoteNone + (conn.Stream ? UiStrings.AiNoAnswer : UiStrings.Blank));
+                SetBusy(false, UiStrings.AiFootnoteNone + (conn.Stream ? UiStrings.AiNoAnswer : UiStrings.Blank()));
                 return;
             }
             var ans = t.Result;
@@ -623,7 +623,7 @@ public class AiChatWindow : Window
     private void AddNetworkHelp(AiProvider p, string model, string msg)
     {
         var suggested = SuggestModel(p, model);
-        var tb = AddBubble(UiStrings.AiReplyMissing + model + UiStrings.AiReplyMissingProvider + p.Name.Replace(UiStrings.AiProviderSuffix, UiStrings.Blank) + UiStrings.AiReplyCheck
+        var tb = AddBubble(UiStrings.AiReplyMissing + model + UiStrings.AiReplyMissingProvider + p.Name.Replace(UiStrings.AiProviderSuffix, UiStrings.Blank()) + UiStrings.AiReplyCheck
             + (suggested != null ? UiStrings.AiTryOtherModel : UiStrings.AiCheckServer), false, false, true);
         // The full error goes into the tooltip, capped at 1500 characters plus dots.
         tb.ToolTip = msg.Length > 1500 ? msg.Substring(0, 1500) + UiStrings.Dots : msg;
@@ -665,7 +665,7 @@ public class AiChatWindow : Window
         };
         var tag = new TextBlock
         {
-            Text = fromUser ? UiStrings.AiYou : muted ? UiStrings.Blank : UiStrings.AiIcon + (lastProvider ?? UiStrings.AiAssistant),
+            Text = fromUser ? UiStrings.AiYou : muted ? UiStrings.Blank() : UiStrings.AiIcon + (lastProvider ?? UiStrings.AiAssistant),
             FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = fromUser ? BetaDialog.Action : aiIcon, Margin = new Thickness(2, 0, 0, 2),
         };
 

@@ -319,7 +319,7 @@ namespace ZensaRen.Ui
 
             BetaToast.Show(new System.Windows.Interop.WindowInteropHelper(this).Handle, UiStrings.bj(),
                   alreadyDone ? app.Name + UiStrings.@do() : app.Name + UiStrings.dO(),
-                  alreadyDone && written.Count == 0 ? BetaToast.Kind.Ok : BetaToast.Kind.Warning,
+                  alreadyDone && written.Count == 0 ? BetaToast.Kind.Success : BetaToast.Kind.Warning,
                   messages);
             // Resetting the timestamp opens the 10-second gate in Refresh.
             setUpCheckedAt = DateTime.MinValue;   // refresh the list right away

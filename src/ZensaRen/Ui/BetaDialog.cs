@@ -235,11 +235,11 @@ public class BetaDialog : Window
             AiCommands.lastOutput = TestHooks.Describe(fields);
             return false;
         }
-        if (AiCommands.dpi is { } supply)
+        if (AiCommands.ParamQueue is { } supply)
         {
             // Cleared before applying, so a supply pre-fills only the next dialog shown, never
             // later ones.
-            AiCommands.dpi = null;
+            AiCommands.ParamQueue = null;
             AiCommands.extraOutput = TestHooks.Apply(fields, supply);
         }
         BetaBusy.Stop();

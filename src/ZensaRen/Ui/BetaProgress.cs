@@ -5,7 +5,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Effects;
+using System.Windows.Media.Effects;
 using System.Windows.Interop;
 using System.Windows.Media;
 using Autodesk.Revit.UI;
@@ -153,7 +153,7 @@ public sealed class BetaProgress : IDisposable
 
 		var outer = new StackPanel { Margin = new Thickness(18, 14, 18, 14) };
 		var titleRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-		var icon = Helpers.WindowBranding.LoadImage(UiStrings.DN());            // #182: the favicon is the progress icon
+		var icon = Licensing.WindowBranding.LoadImage(UiStrings.DN());            // #182: the favicon is the progress icon
 		if (icon != null)
 			titleRow.Children.Add(new Image { Source = icon, Width = 20, Height = 20, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center });
 		titleRow.Children.Add(new TextBlock

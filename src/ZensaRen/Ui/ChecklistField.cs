@@ -16,7 +16,7 @@ namespace ZensaRen.Ui
         readonly StackPanel _stack = new StackPanel();
         readonly List<KeyValuePair<CheckBox, object>> _items = new List<KeyValuePair<CheckBox, object>>();
 
-        public ChecklistField(string label, double height) : base(label)
+        public ChecklistField(string label, double height) : base(label, null, null)
         {
             var root = new StackPanel();
             var border = new Border

@@ -44,7 +44,7 @@ namespace ZensaRen.Ui
 
         public List<ColorRow> Rows => rows;
 
-        public ColorListField(string label, double height) : base(label)
+        public ColorListField(string label, double height) : base(label, null, null)
         {
             StackPanel root = new StackPanel();
             Grid boxGrid = new Grid();

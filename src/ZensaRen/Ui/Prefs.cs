@@ -235,7 +235,7 @@ public static class Prefs
 		{
 			if (!string.IsNullOrEmpty(text))
 			{
-				return text.Split('|').ToList();
+				return text.Split(Localization.UiStrings.EI()).ToList();
 			}
 			return new List<string>();
 		}
