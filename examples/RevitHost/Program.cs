@@ -1,0 +1,28 @@
+// RevitHost: stands in for Revit so the AI connection can be tried on Linux. It opens a stand-in document
+// (3 levels, 2 grids, 3 walls), starts the MCP server on the pipe "ZensaRen-Mcp" and runs Revit's idle loop,
+// which executes the tool calls the server raises as ExternalEvents, until Ctrl+C or standard input closes.
+// In Revit, App.OnStartup starts the server only when ConnectionSettings.AutoStart is set and the licence is
+// valid; this host starts it directly (McpServer.Start(AiRevitBridge.Create())), making or faking no licence.
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using ZensaRen.Ai;
+
+var doc = new Document { Title = "RevitHost" };
+var levels = new[] { 0.0, 10, 20 }.Select(z => Level.Create(doc, z)).ToList();
+Grid.Create(doc, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(0, 40, 0)));
+Grid.Create(doc, Line.CreateBound(new XYZ(30, 0, 0), new XYZ(30, 40, 0)));
+var wallType = doc.AddElement(new WallType { Name = "Generic 200mm" });
+wallType.SetCompoundStructure(new CompoundStructure(0.656));
+foreach (var (a, b) in new[] { (new XYZ(0, 0, 0), new XYZ(30, 0, 0)), (new XYZ(30, 0, 0), new XYZ(30, 40, 0)), (new XYZ(30, 40, 0), new XYZ(0, 40, 0)) })
+    Wall.Create(doc, Line.CreateBound(a, b), wallType.Id, levels[0].Id, 10, 0, false, false);
+// Revit hands the add-in its UIApplication; the idle loop passes it to every ExternalEvent handler.
+var uiApp = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+
+McpServer.Start(AiRevitBridge.Create());
+Console.WriteLine("RevitHost: MCP server on pipe '" + McpServer.PipeName + "'; Ctrl+C or end of input stops it.");
+var stop = new ManualResetEventSlim();
+Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
+new Thread(() => { while (Console.In.ReadLine() != null) { } stop.Set(); }) { IsBackground = true }.Start();
+while (!stop.IsSet) { uiApp.Idle(); stop.Wait(20); }
+McpServer.Stop();
+Console.WriteLine("RevitHost: stopped.");
