@@ -62,6 +62,8 @@ public class GridsFromCadCommand : LicensedCommand
     {
         var grids = CompareCadCommand.Cad(UiStrings.Compare_OPT_Grids(), curves, closed)
             .Select(item => Grid.Create(doc, Line.CreateBound(item.Start, item.End))).ToList();
+        // Temporary names first, as RenumberGrids does, so a target name never meets another new grid's default name.
+        foreach (Grid grid in grids) grid.Name = UiStrings.zC() + grid.Id;
         foreach (var entry in RenumberGridsCommand.Compute(grids, true, false, false, false, true, true).AllEntries())
             try { entry.Key.Name = entry.Value; } catch { /* a name taken by an older grid stays Revit's */ }
         return grids;
