@@ -1290,7 +1290,7 @@ namespace ZensaRen.Ai
 
             List<object[]> rows = totals.OrderBy(kv => kv.Key).Select(kv =>
             {
-                string[] parts = kv.Key.Split('\t');
+                string[] parts = kv.Key.Split(UiStrings.fz());
                 return new object[]
                 {
                     parts[0], parts[1], parts[2], (int)kv.Value[0],
@@ -1299,12 +1299,12 @@ namespace ZensaRen.Ai
             }).ToList();
             // Volumes are summed per category and level across all types, sorted by that pair.
             List<object> byLevel = totals
-                .GroupBy(kv => kv.Key.Split('\t')[0] + UiStrings.fz() + kv.Key.Split('\t')[1])
+                .GroupBy(kv => kv.Key.Split(UiStrings.fz())[0] + UiStrings.fz() + kv.Key.Split(UiStrings.fz())[1])
                 .OrderBy(g => g.Key)
                 .Select(g => (object)new Dictionary<string, object>
                 {
-                    [UiStrings.NL()] = g.Key.Split('\t')[0],
-                    [UiStrings.nK()] = g.Key.Split('\t')[1],
+                    [UiStrings.NL()] = g.Key.Split(UiStrings.fz())[0],
+                    [UiStrings.nK()] = g.Key.Split(UiStrings.fz())[1],
                     [UiStrings.gn()] = (int)g.Sum(kv => kv.Value[0]),
                     [UiStrings.aCa()] = Math.Round(g.Sum(kv => kv.Value[1]), 3),
                 }).ToList();
