@@ -11,12 +11,11 @@ namespace Autodesk.Revit.DB
             if (elementIds == null || elementIds.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The id collection is empty.");
             _items = elementIds.Select(document.GetElement).Where(e => e != null).Distinct().ToList();
         }
-        // Elements visible in a view: those it owns, and model elements that are not hidden in it.
+        // Elements visible in a view: those it owns, and model elements that are not hidden in it (View.Shows).
         public FilteredElementCollector(Document document, ElementId viewId)
         {
             if (document.GetElement(viewId) is not View view) throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a view.");
-            _items = document.Elements.Where(e => e.OwnerViewId == viewId
-                || !e.ViewSpecific && e.Category != null && e is not ElementType && e is not View && !e.IsHidden(view));
+            _items = document.Elements.Where(view.Shows);
         }
 
         private FilteredElementCollector Where(Func<Element, bool> test) { _items = _items.Where(test).ToList(); return this; }

@@ -41,7 +41,7 @@ namespace Autodesk.Revit.DB
         public Location Location { get; internal set; }
         public ElementId GetTypeId() => TypeId;
         public virtual ElementId ChangeTypeId(ElementId typeId) { TypeId = typeId; return Id; }
-        public bool IsHidden(View view) => view != null && HiddenInViews.Contains(view.Id);
+        public bool IsHidden(View view) => view != null && (HiddenInViews.Contains(view.Id) || view.HiddenIds.Contains(Id));
         public ParameterSet Parameters => new(Params.Values);
         public Parameter LookupParameter(string name) => Params.Values.FirstOrDefault(p => p.Definition.Name == name);
         public Parameter get_Parameter(BuiltInParameter parameter) => Params.Values.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == parameter);
@@ -49,7 +49,14 @@ namespace Autodesk.Revit.DB
         // Model geometry is plain: an element has the geometry and box its creator (or a test) gave it.
         public GeometryElement Geometry { get; set; }
         public BoundingBoxXYZ BoundingBox { get; set; }
-        public GeometryElement get_Geometry(Options options) => Geometry;
+        // With ComputeReferences, each face of the element's own solids refers back to the element at the face's origin.
+        public GeometryElement get_Geometry(Options options)
+        {
+            if (options?.ComputeReferences == true)
+                foreach (var f in Geometry?.OfType<Solid>().SelectMany(s => s.Faces) ?? Enumerable.Empty<Face>())
+                    f.Reference ??= new Reference(this) { Point = (f as PlanarFace)?.Origin };
+            return Geometry;
+        }
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
         public ICollection<ElementId> GetDependentElements(ElementFilter filter) =>
             Document.Elements.Where(e => e.HostId == Id && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
@@ -181,6 +188,8 @@ namespace Autodesk.Revit.DB
     {
         public Reference(Element element) { ElementId = element.Id; }
         public ElementId ElementId { get; }
+        // Stand-in: where a face or reference plane reference lies (null: at the element's location).
+        internal XYZ Point { get; init; }
         public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
     }
 }

@@ -326,8 +326,9 @@ namespace Autodesk.Revit.DB
             : Location is LocationCurve c ? Math.Atan2((c.Curve.GetEndPoint(1) - c.Curve.GetEndPoint(0)).Y, (c.Curve.GetEndPoint(1) - c.Curve.GetEndPoint(0)).X) : 0;
         public XYZ HandOrientation => new(Math.Cos(Angle), Math.Sin(Angle), 0);
         public XYZ FacingOrientation => new(-Math.Sin(Angle), Math.Cos(Angle), 0);
-        // The family defines no named references in the stand-in.
-        public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) => new List<Reference>();
+        // The family's centre reference planes pass through its insertion point; it defines no other named references.
+        public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) =>
+            referenceType is FamilyInstanceReferenceType.CenterLeftRight or FamilyInstanceReferenceType.CenterFrontBack ? new List<Reference> { new(this) } : new List<Reference>();
         public override BoundingBoxXYZ get_BoundingBox(View view)
         {
             if (BoundingBox != null || Symbol?.BoundingBox is not { } box) return BoundingBox;

@@ -77,7 +77,7 @@ namespace Autodesk.Revit.DB
         }
 
         // Where a reference sits: the datum's line, the level's height, or the element's location point or line.
-        private static XYZ Position(Document doc, Reference reference) => doc.GetElement(reference.ElementId) switch
+        private static XYZ Position(Document doc, Reference reference) => reference.Point ?? doc.GetElement(reference.ElementId) switch
         {
             Grid g => g.Curve?.GetEndPoint(0),
             Level l => new XYZ(0, 0, l.Elevation),
@@ -133,7 +133,7 @@ namespace Autodesk.Revit.DB
             if (view is null or View3D or ViewSchedule || view.IsTemplate || curve is null) throw new RevitArgumentException("Detail curves cannot be drawn in this view.");
             if (new[] { 0, 1 }.Any(i => Math.Abs((curve.GetEndPoint(i) - view.Origin).DotProduct(view.ViewDirection)) > 1e-6))
                 throw new RevitArgumentException("The curve is not in the plane of the view.");
-            return view.Document.AddElement(new DetailCurve { GeometryCurve = curve, OwnerViewId = view.Id });
+            return view.Document.AddElement(new DetailCurve { GeometryCurve = curve, OwnerViewId = view.Id, Category = Category.GetCategory(view.Document, BuiltInCategory.OST_Lines) });
         }
     }
 }
