@@ -980,7 +980,7 @@ namespace ZensaRen.Commands
                 direction = direction.Negate();
             }
             canonical = direction;
-            return Math.Round(direction.X, 3).ToString() + L.EI() + Math.Round(direction.Y, 3).ToString() + L.EI() + Math.Round(direction.Z, 3).ToString();
+            return (Math.Round(direction.X, 3) + 0.0).ToString() + L.EI() + (Math.Round(direction.Y, 3) + 0.0).ToString() + L.EI() + (Math.Round(direction.Z, 3) + 0.0).ToString();
         }
 
         private bool IsBubbleVisible(DatumPlane datum, DatumEnds end)
