@@ -45,8 +45,8 @@ public class ViewsAndSheetsTests
 
     private static FamilySymbol VsSymbol(Document doc, BuiltInCategory category, string name)
     {
-        var family = doc.AddElement(new Family { Name = name + " family", Category = Category.GetCategory(doc, category) });
-        var symbol = doc.AddElement(new FamilySymbol { Family = family, Name = name });
+        var family = doc.AddElement(new Family { Name = name + " family" });
+        var symbol = doc.AddElement(new FamilySymbol { Family = family, Name = name, Category = Category.GetCategory(doc, category) });
         symbol.Activate();
         return symbol;
     }
@@ -624,6 +624,24 @@ public class ViewsAndSheetsTests
         Assert.Equal("old", dst.LookupParameter("Locked").AsString());
         Assert.Equal("dst", dst.LookupParameter("Fixed").AsString());
         Assert.Null(dst.LookupParameter("Only Here"));
+    }
+
+    [Fact]
+    public void SheetNamesStepPastTheirEndsAndCompareNumbersByValue()
+    {
+        Assert.Equal("A-5", SheetHelpers.IncrementName("A-5", 0));
+        Assert.Equal("Sheet 09", SheetHelpers.IncrementName("Sheet 10", -1));
+        Assert.Equal("d", SheetHelpers.IncrementName("b", 2));
+        Assert.Equal("Plan ZA2", SheetHelpers.IncrementName("Plan Z", 1));
+        Assert.Equal("Plan zA2", SheetHelpers.IncrementName("Plan z", 1));
+        Assert.Equal("A2", SheetHelpers.IncrementName("", 1));
+        Assert.Equal("Cover", SheetHelpers.MakeUniqueName("Cover", new HashSet<string> { "cover" }));
+
+        var cmp = NaturalSheetComparer.Instance;
+        Assert.Equal(0, cmp.Compare("A01", "a1"));
+        Assert.True(cmp.Compare("A", "A1") < 0);
+        Assert.True(cmp.Compare("A2b", "A10") < 0);
+        Assert.Equal(0, cmp.Compare(null, ""));
     }
 
     // ---- rename sheets / views on a sheet ------------------------------------------------------
