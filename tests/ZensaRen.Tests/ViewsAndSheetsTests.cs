@@ -122,9 +122,7 @@ public class ViewsAndSheetsTests
     {
         var doc = new Document();
         var section = doc.AddElement(new ViewSection { Name = "Section 1" });
-        var nested = typeof(ExtendLevelsCommand).GetNestedTypes(Any).FirstOrDefault(t => t.GetMethod("FirstLastGridRange", Any) != null);
-        var owner = typeof(ExtendLevelsCommand).GetMethod("FirstLastGridRange", Any) != null ? typeof(ExtendLevelsCommand) : nested;
-        double[] Range() => (double[])VsCall(owner, "FirstLastGridRange", doc, section, XYZ.BasisX);
+        double[] Range() => (double[])VsCall(typeof(ExtendLevelsCommand), "FirstLastGridRange", doc, section, section.RightDirection);
 
         Assert.Null(Range());
         VsGrid(doc, 4, -10, 4, 10);
@@ -150,7 +148,8 @@ public class ViewsAndSheetsTests
         cols[2].AddParameter("Mark", StorageType.String, "b-7");
         cols[3].AddParameter("Mark", StorageType.String, " ");
         cols[3].AddParameter("Blank", StorageType.None);
-        var group = VsNew(t, "CategoryGroup", ("Category", cols[0].Category), ("Elements", new List<Element>(cols)));
+        var shown = new FilteredElementCollector(doc, plan.Id).WhereElementIsNotElementType().Where(e => e.Category?.Id == cols[0].Category.Id).ToList();
+        var group = VsNew(t, "CategoryGroup", ("Category", cols[0].Category), ("Elements", shown));
 
         var sources = ((IEnumerable)VsCall(t, "CollectSources", doc, group)).Cast<object>()
             .Select(s => (VsGet<string>(s, "Name"), VsGet<bool>(s, "IsTypeParameter"))).ToList();
