@@ -128,4 +128,59 @@ public class ModellingTests
         Assert.Equal(250.0, ModCall<double>(typeof(BeamsCommand), "SlabThickness", doc, level));
         Assert.Equal(180.0, ModCall<double>(typeof(BeamsCommand), "SlabThickness", doc, other));
     }
+
+    static object ModPrivate(Type type, string name, Type[] types, params object[] args) =>
+        (types == null ? type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static) : type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static, types))!.Invoke(null, args);
+
+    [Fact]
+    public void RibsRunAcrossASlabAroundItsOpeningAndAsBeamSystems()
+    {
+        var doc = new Document();
+        var level = Level.Create(doc, 3);
+        var slab = Floor.Create(doc, new List<CurveLoop> { ModLoop(ModRect(0, 0, 20, 10)), ModLoop(ModRect(8, 4, 12, 6)) }, ModFloorType(doc, "S", 250).Id, level.Id);
+        var sym = ModSymbol(doc, BuiltInCategory.OST_StructuralFraming, "Rib", "Base", ("FT", 0.5), ("Fv", 1.0));
+
+        var loops = (List<List<Curve>>)ModPrivate(typeof(RibsCommand), "Outlines", new[] { typeof(Document), typeof(Floor) }, doc, slab);
+        Assert.Equal(2, loops.Count);
+        Assert.Equal(200, Loops.Area(Loops.Polygon(loops[0])), 6);
+        var outline = Tuple.Create(loops, XYZ.BasisX);
+
+        var runs = RibsCommand.BuildBeamLines(outline, 0.5, 2, 0);
+        Assert.Equal(6, runs.Count);
+        Assert.Equal(new[] { 1.0, 3, 5, 5, 7, 9 }, runs.Select(r => Math.Round(r.Item1.Y, 9)).OrderBy(y => y));
+        var cut = runs.Where(r => Math.Abs(r.Item1.Y - 5) < 1e-9).OrderBy(r => r.Item1.X).ToList();
+        Assert.Equal(new[] { 0.0, 8, 12, 20 }, new[] { cut[0].Item1.X, cut[0].Item2.X, cut[1].Item1.X, cut[1].Item2.X }.Select(x => Math.Round(x, 9)));
+        Assert.Equal(new[] { 2.5, 7.5 }, RibsCommand.BuildBeamLines(outline, 0.5, 0, 3).Where(r => r.Item1.X < 1e-9).Select(r => Math.Round(r.Item1.Y, 9)).Where(y => y != 5).OrderBy(y => y));
+        Assert.Equal(2, RibsCommand.BuildBeamLines(outline, 0.5, 50, 0).Count);
+        Assert.Empty(RibsCommand.BuildBeamLines(Tuple.Create(new List<List<Curve>> { ModRect(0, 0, 20, 0.8) }, XYZ.BasisX), 0.5, 50, 0));
+        Assert.Single(RibsCommand.BuildBeamLines(Tuple.Create(new List<List<Curve>> { ModRect(0, 0, 0.5, 10) }, XYZ.BasisY), 0.2, 5, 0));
+
+        var maker = new BeamTools.TypeMaker(doc, sym, "R", false);
+        var existing = new Existing.Beams(doc, level);
+        foreach (var run in runs)
+        {
+            var curve = Line.CreateBound(run.Item1, run.Item2);
+            Assert.Equal(Existing.Hit.None, existing.Match(curve, 0.5, 1.0, level.ProjectElevation));
+            existing.Add(curve, 0.5, 1.0, level.ProjectElevation);
+            BeamTools.Place(doc, run.Item1, run.Item2, maker.Get(0.5, 1.0), level, true, 0);
+        }
+        Assert.Equal(6, new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).GetElementCount());
+
+        var notes = new List<string>();
+        var outlines = new List<Tuple<List<List<Curve>>, XYZ>> { outline };
+        var other = Level.Create(doc, 9);
+        var kept = ModPrivate(typeof(RibsCommand), "ClipByBeams", null, doc, other, outlines, notes, 0);
+        Assert.Same(outlines, kept);
+
+        var plane = SketchPlane.Create(doc, level.Id);
+        var system = (BeamSystem)ModPrivate(typeof(RibsCommand), "CreateSystem", null, doc, loops, new XYZ(2, 0, 5), plane, level, notes);
+        Assert.Empty(notes);
+        Assert.Equal(8, system.Profile.Cast<Curve>().Count());
+        Assert.Equal(XYZ.BasisX.X, system.Direction.X, 9);
+        Assert.All(system.Profile.Cast<Curve>(), c => Assert.Equal(3, c.GetEndPoint(0).Z, 9));
+        system.LayoutRule = new LayoutRuleFixedNumber(4);
+        system.BeamType = maker.Get(0.5, 1.0);
+        Assert.NotEmpty(system.GetBeamIds());
+
+    }
 }
