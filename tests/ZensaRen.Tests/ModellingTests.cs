@@ -183,4 +183,110 @@ public class ModellingTests
         Assert.NotEmpty(system.GetBeamIds());
 
     }
+
+    static List<Curve> ModPoly(params double[] mm)
+    {
+        var p = Enumerable.Range(0, mm.Length / 2).Select(i => new XYZ(mm[2 * i] * Mm, mm[2 * i + 1] * Mm, 0)).ToList();
+        return Enumerable.Range(0, p.Count).Select(i => (Curve)Line.CreateBound(p[i], p[(i + 1) % p.Count])).ToList();
+    }
+
+    static List<Tuple<XYZ, XYZ, double>> ModCollect(List<Curve> lines, out List<Tuple<Arc, double>> arcs, out List<string> issues, out int skipped)
+    {
+        var args = new object[] { lines, null, null, null, null, 0, null };
+        var found = (List<Tuple<XYZ, XYZ, double>>)ModPrivate(typeof(WallsCommand), "Collect", null, args);
+        (arcs, issues, skipped) = ((List<Tuple<Arc, double>>)args[2], (List<string>)args[4], (int)args[5]);
+        Assert.Empty((List<string>)args[3]);
+        return found;
+    }
+
+    [Fact]
+    public void WallsAreReadFromOutlinesAndBuiltBetweenLevelsOncePerThickness()
+    {
+        var doc = new Document();
+        var level = Level.Create(doc, 0);
+        var ceiling = Level.Create(doc, 10);
+        var baseType = doc.AddElement(new WallType { Name = "Wall 300" });
+        baseType.SetCompoundStructure(new CompoundStructure(300 * Mm));
+
+        double c = Math.Cos(0.5), s = Math.Sin(0.5);
+        var l = new[] { 0, 0, 4000, 0, 4000, 3000, 3800, 3000, 3800, 200, 0, 200.0 };
+        var turnedL = ModPoly(Enumerable.Range(0, 6).SelectMany(i => new[] { 10000 + l[2 * i] * c - l[2 * i + 1] * s, l[2 * i] * s + l[2 * i + 1] * c }).ToArray());
+        var ring = new List<Curve>
+        {
+            Arc.Create(new XYZ(5000 * Mm, -9000 * Mm, 0), new XYZ(-5000 * Mm, -9000 * Mm, 0), new XYZ(0, -4000 * Mm, 0)),
+            Line.CreateBound(new XYZ(-5000 * Mm, -9000 * Mm, 0), new XYZ(-4750 * Mm, -9000 * Mm, 0)),
+            Arc.Create(new XYZ(-4750 * Mm, -9000 * Mm, 0), new XYZ(4750 * Mm, -9000 * Mm, 0), new XYZ(0, -4250 * Mm, 0)),
+            Line.CreateBound(new XYZ(4750 * Mm, -9000 * Mm, 0), new XYZ(5000 * Mm, -9000 * Mm, 0)),
+        };
+        var rect = ModPoly(0, 0, 4000, 0, 4000, 200, 0, 200);
+        rect[0] = Line.CreateBound(rect[0].GetEndPoint(0), rect[0].GetEndPoint(1) - new XYZ(30 * Mm, 0, 0));
+        var stray = Line.CreateBound(new XYZ(0, 20, 0), new XYZ(5, 20, 0));
+
+        var straight = ModCollect(rect.Concat(turnedL).Concat(ring).Append(stray).ToList(), out var arcs, out var issues, out int skipped);
+        Assert.Equal(3, straight.Count);
+        Assert.All(straight, w => Assert.Equal(200 * Mm, w.Item3, 6));
+        var first = straight.Single(w => w.Item1.X < 1);
+        Assert.Equal(100 * Mm, first.Item1.Y, 6);
+        Assert.Equal(4000 * Mm, first.Item1.DistanceTo(first.Item2), 6);
+        var legs = straight.Where(w => w != first).Select(w => w.Item1.DistanceTo(w.Item2) / Mm).OrderBy(x => x).ToList();
+        Assert.Equal(2800, legs[0], 0);
+        Assert.Equal(4000, legs[1], 0);
+        Assert.Single(arcs);
+        Assert.Equal(4875 * Mm, arcs[0].Item1.Radius, 6);
+        Assert.Equal(250 * Mm, arcs[0].Item2, 6);
+        Assert.Single(issues);
+        Assert.Equal(1, skipped);
+
+        void Build()
+        {
+            var byThickness = new Dictionary<string, WallType>();
+            var host = Existing.Beams.Walls(doc, level);
+            foreach (var (from, to, width) in straight.Select(w => (w.Item1, w.Item2, w.Item3)).Concat(arcs.Select(a => (a.Item1.GetEndPoint(0), a.Item1.GetEndPoint(1), a.Item2))))
+            {
+                var arc = arcs.FirstOrDefault(a => a.Item2 == width && a.Item1.GetEndPoint(0) == from)?.Item1;
+                string key = TypeTools.Mm(width);
+                if (!byThickness.TryGetValue(key, out var wt))
+                    wt = byThickness[key] = TypeTools.WithThickness(baseType, Math.Round(width / Mm) * Mm, ModCall<string>(typeof(WallsCommand), "Name", baseType.Name));
+                XYZ a0 = from, a1 = to;
+                BeamTools.Straighten(ref a0, ref a1);
+                Curve curve = arc != null ? arc : Line.CreateBound(Loops.At(a0, level.Elevation), Loops.At(a1, level.Elevation));
+                if (host.Match(curve, Math.Round(width / Mm) * Mm, 0, 0) != Existing.Hit.None) continue;
+                host.Add(curve, Math.Round(width / Mm) * Mm, 0, 0);
+                var wall = Wall.Create(doc, curve, wt.Id, level.Id, ceiling.Elevation - level.Elevation, 0, false, true);
+                wall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE)?.Set(ceiling.Id);
+            }
+        }
+        Build();
+        var walls = new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>().ToList();
+        Assert.Equal(4, walls.Count);
+        Assert.Equal(new[] { 200.0, 200, 200, 250 }, walls.Select(w => Math.Round(w.Width / Mm)).OrderBy(x => x));
+        Assert.Equal(3, new FilteredElementCollector(doc).OfClass(typeof(WallType)).GetElementCount());
+        Assert.All(walls, w => Assert.Equal(ceiling.Id, w.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).AsElementId()));
+        Build();
+        Assert.Equal(4, new FilteredElementCollector(doc).OfClass(typeof(Wall)).GetElementCount());
+    }
+
+    [Fact]
+    public void WithThicknessKeepsAMatchingTypeReusesANamedOneOrSetsTheStructuralLayer()
+    {
+        var doc = new Document();
+        var floor = ModFloorType(doc, "Slab", 200);
+        Assert.Same(floor, TypeTools.WithThickness(floor, 200.04 * Mm, "Slab"));
+
+        var layered = doc.AddElement(new FloorType { Name = "Layered" });
+        layered.SetCompoundStructure(new CompoundStructure(20 * Mm, 150 * Mm, 30 * Mm) { StructuralMaterialIndex = 2 });
+        var made = TypeTools.WithThickness(layered, 250 * Mm, "Deck");
+        Assert.NotSame(layered, made);
+        Assert.Equal(250, Math.Round(TypeTools.Thickness(made) / Mm, 6));
+        Assert.Equal(80, Math.Round(made.GetCompoundStructure().GetLayerWidth(2) / Mm, 6));
+        Assert.Equal(150, Math.Round(made.GetCompoundStructure().GetLayerWidth(1) / Mm, 6));
+        Assert.Equal(200, Math.Round(TypeTools.Thickness(layered) / Mm, 6));
+        Assert.Same(made, TypeTools.WithThickness(floor, 250 * Mm, "Deck"));
+
+        var widest = doc.AddElement(new FloorType { Name = "Widest" });
+        widest.SetCompoundStructure(new CompoundStructure(20 * Mm, 150 * Mm, 30 * Mm));
+        var thin = TypeTools.WithThickness(widest, 100 * Mm, "Thin");
+        Assert.Equal(new[] { 20.0, 50, 30 }, Enumerable.Range(0, 3).Select(i => Math.Round(thin.GetCompoundStructure().GetLayerWidth(i) / Mm, 6)));
+        Assert.Throws<InvalidOperationException>(() => TypeTools.WithThickness(doc.AddElement(new FloorType { Name = "Solid" }), 100 * Mm, "Solid"));
+    }
 }
