@@ -289,4 +289,59 @@ public class ModellingTests
         Assert.Equal(new[] { 20.0, 50, 30 }, Enumerable.Range(0, 3).Select(i => Math.Round(thin.GetCompoundStructure().GetLayerWidth(i) / Mm, 6)));
         Assert.Throws<InvalidOperationException>(() => TypeTools.WithThickness(doc.AddElement(new FloorType { Name = "Solid" }), 100 * Mm, "Solid"));
     }
+
+    static FamilySymbol ModFooting(Document doc, string family, bool typeSizes)
+    {
+        var sym = ModSymbol(doc, BuiltInCategory.OST_StructuralFoundation, family, "Pad", typeSizes ? new[] { ("VI", 1.0), ("Ft", 1.0), ("Vj", 1.0) } : new (string, double)[0]);
+        if (!typeSizes) foreach (var n in new[] { "VI", "Ft", "Vj" }) sym.Family.AddInstanceParameter(n, StorageType.Double, 0.0);
+        sym.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(-1, -0.5, -1), Max = new XYZ(1, 0.5, 0) };
+        return sym;
+    }
+
+    [Fact]
+    public void FootingsArePlacedFromRectanglesSizedPerTypeAndHungFromTheLevel()
+    {
+        var doc = new Document();
+        var level = Level.Create(doc, 2);
+        var sym = ModFooting(doc, "Footing", true);
+        var builderType = typeof(FootingsCommand).GetNestedType("FootingBuilder", BindingFlags.NonPublic)!;
+        var builder = Activator.CreateInstance(builderType, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, new object[] { doc, sym, level, 500 * Mm }, null);
+        var place = builderType.GetMethod("PlaceFooting")!;
+        Func<Element, bool> notExcluded = e => ModCall<bool>(typeof(FootingsCommand), "IsNotExcludedInstance", e);
+
+        var loops = new[] { ModRect(0, 0, 2000 * Mm, 1000 * Mm), ModRect(5000 * Mm, 0, 6000 * Mm, 2000 * Mm), ModRect(9000 * Mm, 0, 10500 * Mm, 1500 * Mm) };
+        void Run()
+        {
+            var existing = new Existing.Points(doc, BuiltInCategory.OST_StructuralFoundation, level, notExcluded);
+            foreach (var loop in loops)
+            {
+                Assert.True(Loops.TryRectangle(loop, out var center, out double wx, out double dy, out double rot));
+                Existing.Box(loop, out var origin, out double ex, out double ey);
+                if (existing.Match(origin, ex, ey) != Existing.Hit.None) continue;
+                existing.Add(origin, ex, ey);
+                var fi = (FamilyInstance)place.Invoke(builder, new object[] { center, wx, dy, rot });
+                ModCall<object>(typeof(FootingsCommand), "Elevate", doc, fi, level.Elevation, false);
+            }
+        }
+        Run();
+        var footings = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().ToList();
+        Assert.Equal(3, footings.Count);
+        Assert.Equal(3, new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).GetElementCount());
+        Assert.Same(footings[0].Symbol, footings[1].Symbol);
+        Assert.Equal(new[] { 2000.0, 1000, 500 }, new[] { "VI", "Ft", "Vj" }.Select(n => Math.Round(footings[0].Symbol.LookupParameter(n).AsDouble() / Mm, 6)));
+        Assert.Equal(1500, Math.Round(footings[2].Symbol.LookupParameter("Ft").AsDouble() / Mm, 6));
+        Assert.Equal(0, ((LocationPoint)footings[0].Location).Rotation, 9);
+        Assert.Equal(Math.PI / 2, ((LocationPoint)footings[1].Location).Rotation, 9);
+        Assert.Equal(new XYZ(5500 * Mm, 1000 * Mm, 3).ToString(), ((LocationPoint)footings[1].Location).Point.ToString());
+        Assert.Equal(level.Elevation, footings[2].get_BoundingBox(null).Min.Z, 9);
+        Run();
+        Assert.Equal(3, new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).GetElementCount());
+
+        var plain = ModFooting(doc, "Loose", false);
+        var loose = Activator.CreateInstance(builderType, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, new object[] { doc, plain, level, 400 * Mm }, null);
+        var one = (FamilyInstance)place.Invoke(loose, new object[] { new XYZ(0, 20, 0), 3.0, 2.0, 0.0 });
+        Assert.Same(plain, one.Symbol);
+        Assert.Equal(new[] { 3.0, 2.0, 400 * Mm }, new[] { "VI", "Ft", "Vj" }.Select(n => one.LookupParameter(n).AsDouble()));
+        Assert.Equal(4, new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).GetElementCount());
+    }
 }
