@@ -344,4 +344,75 @@ public class ModellingTests
         Assert.Equal(new[] { 3.0, 2.0, 400 * Mm }, new[] { "VI", "Ft", "Vj" }.Select(n => one.LookupParameter(n).AsDouble()));
         Assert.Equal(4, new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).GetElementCount());
     }
+
+    static Solid ModBox(double x0, double y0, double x1, double y1, double z0, double z1) =>
+        GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { ModLoop(ModRect(x0, y0, x1, y1, z0)) }, XYZ.BasisZ, z1 - z0);
+
+    static FamilyInstance ModPlaced(Document doc, FamilySymbol sym, Level level, StructuralType kind, Solid body)
+    {
+        sym.Activate();
+        var at = (body.GetBoundingBox().Transform.Origin);
+        var fi = kind == StructuralType.Beam
+            ? doc.Create.NewFamilyInstance(Line.CreateBound(new XYZ(at.X - 1, at.Y, level.Elevation), new XYZ(at.X + 1, at.Y, level.Elevation)), sym, level, kind)
+            : doc.Create.NewFamilyInstance(new XYZ(at.X, at.Y, level.Elevation), sym, level, kind);
+        fi.Geometry = new GeometryElement(new GeometryObject[] { body });
+        return fi;
+    }
+
+    [Fact]
+    public void BlindingIsBuiltUnderTheSoffitsOfFootingsAndTiesOnALevel()
+    {
+        var doc = new Document();
+        var level = Level.Create(doc, 0);
+        var lower = Level.Create(doc, -10);
+        var pad = ModSymbol(doc, BuiltInCategory.OST_StructuralFoundation, "Pad", "P");
+        var tie = ModSymbol(doc, BuiltInCategory.OST_StructuralFraming, "Tie", "T");
+        var a = ModPlaced(doc, pad, level, StructuralType.Footing, ModBox(0, 0, 2, 2, -1, 0));
+        var b = ModPlaced(doc, pad, level, StructuralType.Footing, ModBox(2, 0, 4, 2, -1, 0));
+        var far = ModPlaced(doc, pad, level, StructuralType.Footing, ModBox(20, 0, 22, 3, -2, 0));
+        var beam = ModPlaced(doc, tie, level, StructuralType.Beam, ModBox(4, 0.5, 10, 1.5, -1, 0));
+        ModPlaced(doc, pad, lower, StructuralType.Footing, ModBox(0, 0, 2, 2, -11, -10));
+        var blindingType = ModFloorType(doc, "Foundation 300", 300, true);
+
+        var onLevel = ModCall<List<Element>>(typeof(BlindingCommand), "OnLevel", doc, level, true, true);
+        Assert.Equal(new[] { a.Id, b.Id, far.Id, beam.Id }, onLevel.Select(e => e.Id));
+        Assert.Equal(new[] { beam.Id }, ModCall<List<Element>>(typeof(BlindingCommand), "OnLevel", doc, level, false, true).Select(e => e.Id));
+
+        double thick = 100 * Mm, ext = 0.25;
+        var slabs = new List<(double Top, Solid Slab)>();
+        foreach (var e in onLevel.Take(3))
+        {
+            var soffit = ModCall<List<Solid>>(typeof(BlindingCommand), "SolidsOf", e).SelectMany(x => x.Faces.OfType<PlanarFace>()).Single(f => f.FaceNormal.Z < -0.999);
+            slabs.Add((soffit.Origin.Z, ModCall<Solid>(typeof(BlindingCommand), "MakeSlab", soffit.GetEdgesAsCurveLoops()[0], soffit.Origin.Z, thick, ext)));
+        }
+        var box = slabs[2].Slab.GetBoundingBox();
+        var lo = box.Transform.OfPoint(box.Min);
+        var hi = box.Transform.OfPoint(box.Max);
+        Assert.Equal(new[] { 19.75, -0.25, Math.Round(-2 - thick, 9) }, new[] { lo.X, lo.Y, lo.Z }.Select(v => Math.Round(v, 9)));
+        Assert.Equal(new[] { 22.25, 3.25, -2.0 }, new[] { hi.X, hi.Y, hi.Z }.Select(v => Math.Round(v, 9)));
+        Assert.Equal(2.5 * 3.5 * thick, slabs[2].Slab.Volume, 9);
+
+        var clusters = ModCall<List<List<Solid>>>(typeof(BlindingCommand), "Cluster", slabs.Select(x => x.Slab).ToList());
+        Assert.Equal(new[] { 1, 2 }, clusters.Select(c => c.Count).OrderBy(n => n));
+        var pair = ModCall<Solid>(typeof(BlindingCommand), "MergeGroup", clusters.Single(c => c.Count == 2));
+        Assert.Equal((4.5 * 2.5) * thick, pair.Volume, 9);
+
+        var types = new List<FloorType> { blindingType };
+        var ft = ModCall<FloorType>(typeof(BlindingCommand), "EnsureFloorType", doc, types, thick);
+        Assert.NotSame(blindingType, ft);
+        Assert.Equal(100, Math.Round(TypeTools.Thickness(ft) / Mm, 6));
+        Assert.Equal(300, Math.Round(TypeTools.Thickness(blindingType) / Mm, 6));
+        types.Add(ft);
+        Assert.Same(ft, ModCall<FloorType>(typeof(BlindingCommand), "EnsureFloorType", doc, types, thick));
+
+        var single = ModCall<Solid>(typeof(BlindingCommand), "MergeGroup", clusters.Single(c => c.Count == 1));
+        var top = single.Faces.OfType<PlanarFace>().Single(f => f.FaceNormal.Z > 0.999 && Math.Abs(f.Origin.Z - slabs[2].Top) < 2 * Mm);
+        var loops = top.GetEdgesAsCurveLoops().Select(l => ModCall<CurveLoop>(typeof(BlindingCommand), "Local", l, level.ProjectElevation - slabs[2].Top)).ToList();
+        var floor = TypeTools.CreateFloor(doc, loops, ft, level, true);
+        floor.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(slabs[2].Top - level.ProjectElevation);
+        Assert.Equal(2.5 * 3.5, floor.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED).AsDouble(), 9);
+        Assert.Equal(-2 - thick, floor.get_BoundingBox(null).Min.Z, 9);
+        Assert.True(Existing.A(floor, level));
+        Assert.False(Existing.A(floor, lower));
+    }
 }
