@@ -415,4 +415,90 @@ public class ModellingTests
         Assert.True(Existing.A(floor, level));
         Assert.False(Existing.A(floor, lower));
     }
+
+    static ImportInstance ModCad(Document doc, params (string Layer, IEnumerable<GeometryObject> Items)[] layers)
+    {
+        var parent = Category.GetCategory(doc, BuiltInCategory.OST_Lines);
+        var all = new List<GeometryObject>();
+        foreach (var (layer, items) in layers)
+        {
+            var style = doc.Settings.Categories.NewSubcategory(parent, layer).GetGraphicsStyle(GraphicsStyleType.Projection);
+            foreach (var o in items) { o.GraphicsStyleId = style.Id; all.Add(o); }
+        }
+        return doc.AddElement(new ImportInstance { Geometry = new GeometryElement(all) });
+    }
+
+    [Fact]
+    public void ColumnsAreReadFromCadRectanglesAndCirclesAndPlacedWithSizedTypes()
+    {
+        var doc = new Document();
+        var level = Level.Create(doc, 0);
+        var top = Level.Create(doc, 10);
+        var sym = ModSymbol(doc, BuiltInCategory.OST_StructuralColumns, "Column", "Base", ("b", 1.0), ("h", 1.0));
+        sym.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(-0.5, -1, 0), Max = new XYZ(0.5, 1, 1) };
+        var circle = Arc.Create(new XYZ(30, 0, 0), 250 * Mm, 0, 2 * Math.PI, XYZ.BasisX, XYZ.BasisY);
+        circle.MakeUnbound();
+        var cad = ModCad(doc,
+            ("COL", ModRect(0, 0, 600 * Mm, 300 * Mm).Concat(ModRect(100 * Mm, 50 * Mm, 500 * Mm, 250 * Mm))
+                .Concat(ModRect(10, 0, 10 + 300 * Mm, 600 * Mm)).Concat(ModRect(20, 0, 20 + 600 * Mm, 300 * Mm))
+                .Append(Line.CreateBound(new XYZ(0, 5, 0), new XYZ(1, 5, 0)))),
+            ("ROUND", new GeometryObject[] {
+                Arc.Create(new XYZ(20.5, 0, 0), new XYZ(19.5, 0, 0), new XYZ(20, 0.5, 0)),
+                Arc.Create(new XYZ(19.5, 0, 0), new XYZ(20.5, 0, 0), new XYZ(20, -0.5, 0)),
+                circle,
+                Arc.Create(new XYZ(41, 0, 0), new XYZ(39, 0, 0), new XYZ(40, 1, 0)),
+                Line.CreateBound(new XYZ(0, 9, 0), new XYZ(1, 9, 0)) }));
+        Assert.Equal(new[] { "COL", "ROUND" }, CadGeometry.Layers(cad));
+
+        var command = new ColumnsRectCommand();
+        var readArgs = new object[] { CadGeometry.Curves(cad, "col"), 0 };
+        var rects = ((System.Collections.IEnumerable)typeof(ColumnsFromCadCommand).GetMethod("ReadCad", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(command, readArgs)).Cast<object>().ToList();
+        Assert.Equal(3, rects.Count);
+        Assert.Equal(1, (int)readArgs[1]);
+        Assert.Equal(1, typeof(ColumnsFromCadCommand).GetField("duplicates", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(command));
+        T Of<T>(object placement, string field) => (T)placement.GetType().GetField(field)!.GetValue(placement);
+        Assert.All(rects, r => Assert.Equal(new[] { 600.0, 300 }, new[] { Of<double>(r, "Width"), Of<double>(r, "Depth") }.Select(v => Math.Round(v / Mm, 9))));
+        Assert.Equal(new[] { 0.0, 0, Math.Round(Math.PI / 2, 9) }, rects.Select(r => Math.Round(Of<double>(r, "Rotation"), 9)).OrderBy(a => a));
+
+        var roundArgs = new object[] { CadGeometry.Curves(cad, "ROUND"), 0 };
+        var rounds = ((System.Collections.IEnumerable)ModPrivate(typeof(ColumnsFromCadCommand), "ReadCadRound", null, roundArgs)).Cast<object>().ToList();
+        Assert.Equal(new[] { 305.0, 500 }, rounds.Select(r => Math.Round(Of<double>(r, "Width") / Mm, 9)));
+        Assert.Equal(2, (int)roundArgs[1]);
+
+        string[] widths = { "Width", "Foundation Width", "b", "B", "Footing Width" }, lengths = { "Length", "Foundation Length", "h", "H", "Depth" };
+        string pA = ModCall<string>(typeof(ColumnsFromCadCommand), "FindExisting", sym, widths);
+        string pB = ModCall<string>(typeof(ColumnsFromCadCommand), "FindExisting", sym, lengths);
+        Assert.Equal(("b", "h"), (pA, pB));
+        Assert.Null(ModCall<string>(typeof(ColumnsFromCadCommand), "FindExisting", sym, new[] { "Diameter" }));
+        Assert.True(ModCall<bool>(typeof(ColumnsFromCadCommand), "CompatTypeMatches", doc, sym, pA, pB, level));
+        Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).ToElements());
+
+        var pool = new List<FamilySymbol> { sym };
+        var existing = new Existing.Points(doc, BuiltInCategory.OST_StructuralColumns, level);
+        foreach (var f in rects)
+        {
+            double w = Of<double>(f, "Width"), d = Of<double>(f, "Depth");
+            var at = Of<XYZ>(f, "Location");
+            if (existing.Match(at, w, d) != Existing.Hit.None) continue;
+            existing.Add(at, w, d);
+            bool Has(FamilySymbol t, string n, double v) => ModCall<bool>(typeof(ColumnsFromCadCommand), "Has", t, n, v);
+            var use = pool.FirstOrDefault(t => Has(t, pA, d) && Has(t, pB, w)) ?? pool.FirstOrDefault(t => Has(t, pA, w) && Has(t, pB, d));
+            if (use == null)
+            {
+                use = ModCall<FamilySymbol>(typeof(ColumnsFromCadCommand), "DuplicateUnused", sym, pool, "Base");
+                ModCall<object>(typeof(ColumnsFromCadCommand), "Set", use, pA, d);
+                ModCall<object>(typeof(ColumnsFromCadCommand), "Set", use, pB, w);
+            }
+            TypeTools.Activate(use);
+            var fi = doc.Create.NewFamilyInstance(new XYZ(at.X, at.Y, level.Elevation), use, level, StructuralType.Column);
+            fi.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM).Set(top.Id);
+        }
+        Assert.Equal(new[] { "Base", "Base_2" }, pool.Select(t => t.Name));
+        var columns = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().ToList();
+        Assert.Equal(3, columns.Count);
+        Assert.All(columns, c => Assert.Same(pool[1], c.Symbol));
+        Assert.Equal(300 * Mm, pool[1].LookupParameter("b").AsDouble(), 9);
+        Assert.Equal(3, new Existing.Points(doc, BuiltInCategory.OST_StructuralColumns, level).Count);
+        Assert.Equal(0, new Existing.Points(doc, BuiltInCategory.OST_StructuralColumns, top).Count);
+    }
 }
