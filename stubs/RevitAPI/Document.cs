@@ -49,7 +49,9 @@ namespace Autodesk.Revit.DB
         // Model geometry is plain: an element has the geometry and box its creator (or a test) gave it.
         public GeometryElement Geometry { get; set; }
         public BoundingBoxXYZ BoundingBox { get; set; }
-        public GeometryElement get_Geometry(Options options) => Geometry;
+        public GeometryElement get_Geometry(Options options) => Geometry ?? Shape();
+        // The geometry an element's own data gives it (a floor's slab), when none was set.
+        internal virtual GeometryElement Shape() => null;
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
         public ICollection<ElementId> GetDependentElements(ElementFilter filter) =>
             Document.Elements.Where(e => e.HostId == Id && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();

@@ -239,6 +239,9 @@ namespace Autodesk.Revit.DB
             return p.Select((a, i) => a.X * p[(i + 1) % p.Count].Y - p[(i + 1) % p.Count].X * a.Y).Sum() / 2;
         }
         public override BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox ?? Box(Loops.SelectMany(l => l).SelectMany(c => new[] { c.GetEndPoint(0), c.GetEndPoint(1) }), 0, TopZ - Thickness, TopZ);
+        // The slab: its sketch loops extruded from its bottom up to its top.
+        internal override GeometryElement Shape() => Thickness <= 0 || Loops.Count == 0 ? null : new(new GeometryObject[] { GeometryCreationUtilities.CreateExtrusionGeometry(
+            Loops.Select(l => CurveLoop.CreateViaTransform(l, Transform.CreateTranslation(new XYZ(0, 0, TopZ - Thickness - l.First().GetEndPoint(0).Z)))).ToList(), XYZ.BasisZ, Thickness) });
         internal override void Map(Func<XYZ, XYZ> f, double angle)
         {
             Lift(f, BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM);
