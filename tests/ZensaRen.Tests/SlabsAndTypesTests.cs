@@ -1,0 +1,93 @@
+using System.Reflection;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Xunit;
+using ZensaRen.Commands;
+using ZensaRen.Infrastructure;
+
+namespace ZensaRen.Tests;
+
+public class SlabsAndTypesTests
+{
+    const double Mm = 1 / 304.8;
+
+    static List<Curve> SlabRect(double x0, double y0, double x1, double y1, double z = 0)
+    {
+        var p = new[] { new XYZ(x0, y0, z), new XYZ(x1, y0, z), new XYZ(x1, y1, z), new XYZ(x0, y1, z) };
+        return Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(p[i], p[(i + 1) % 4])).ToList();
+    }
+
+    static CurveLoop SlabLoop(IEnumerable<Curve> curves)
+    {
+        var loop = new CurveLoop();
+        foreach (var c in curves) loop.Append(c);
+        return loop;
+    }
+
+    static FloorType SlabType(Document doc, string name, double mm, bool foundation = false)
+    {
+        var t = doc.AddElement(new FloorType { Name = name, IsFoundationSlab = foundation });
+        t.SetCompoundStructure(new CompoundStructure(mm * Mm));
+        return t;
+    }
+
+    static T SlabCall<T>(Type type, string name, params object[] args) =>
+        (T)type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static)!.Invoke(null, args);
+
+    static ImportInstance SlabCad(Document doc, params (string Layer, IEnumerable<GeometryObject> Items)[] layers)
+    {
+        var parent = Category.GetCategory(doc, BuiltInCategory.OST_Lines);
+        var all = new List<GeometryObject>();
+        foreach (var (layer, items) in layers)
+        {
+            var style = doc.Settings.Categories.NewSubcategory(parent, layer).GetGraphicsStyle(GraphicsStyleType.Projection);
+            foreach (var o in items) { o.GraphicsStyleId = style.Id; all.Add(o); }
+        }
+        return doc.AddElement(new ImportInstance { Geometry = new GeometryElement(all) });
+    }
+
+    static double SlabArea(Floor f) => f.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED).AsDouble();
+
+    [Fact]
+    public void SlabsAreBuiltFromACadLayerWithHolesFromHoleLayersAndNotTwice()
+    {
+        var doc = new Document();
+        var level = Level.Create(doc, 4);
+        var baseType = SlabType(doc, "Floor 250", 250);
+        string holes = "Holes " + ((string[])typeof(SlabFromLinesCommand).GetField("holeLayerMarkers", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null))[0];
+        var gapped = SlabRect(30, 0, 34, 4);
+        gapped[0] = Line.CreateBound(gapped[0].GetEndPoint(0), gapped[0].GetEndPoint(1) - new XYZ(0.1, 0, 0));
+        var cad = SlabCad(doc,
+            ("SLAB", SlabRect(0, 0, 10, 8).Concat(SlabRect(1, 1, 3, 3)).Concat(SlabRect(20, 0, 24, 4)).Concat(gapped)
+                .Append(Line.CreateBound(new XYZ(0, 20, 0), new XYZ(5, 20, 0)))),
+            (holes, SlabRect(6, 4, 8, 6).Concat(SlabRect(50, 0, 52, 2)).Concat(SlabRect(1.5, 1.5, 2.5, 2.5))),
+            ("OTHER", SlabRect(21, 1, 22, 2)));
+
+        var groups = Loops.GroupWithHoles(SlabCall<List<List<Curve>>>(typeof(SlabFromLinesCommand), "BuildLoops", CadGeometry.Curves(cad, "SLAB"), null));
+        var args = new object[] { cad, "SLAB", groups, null };
+        Assert.Equal(1, SlabCall<int>(typeof(SlabFromLinesCommand), "AddHolesFromOtherLayers", args));
+        Assert.Equal(holes, args[3]);
+        Assert.Equal(new[] { 1, 1, 3 }, groups.Select(g => g.Count).OrderBy(n => n));
+
+        void Build()
+        {
+            var type = TypeTools.WithThickness(baseType, 200 * Mm, "Slab");
+            var existing = Existing.Areas.Floors(doc, level, false);
+            foreach (var group in groups)
+            {
+                var loops = group.Select(loop => Loops.ToCurveLoop(loop, level.Elevation)).ToList();
+                if (existing.Count > 0 && existing.Match(loops, type.Name, level.ProjectElevation - 0.5) != Existing.Hit.None) continue;
+                var floor = TypeTools.CreateFloor(doc, loops, type, level, true);
+                floor.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(-0.5);
+            }
+        }
+        Build();
+        var floors = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().ToList();
+        Assert.Equal(new[] { 15.9, 16, 80 - 4 - 4 }, floors.Select(SlabArea).Select(a => Math.Round(a, 6)).OrderBy(a => a));
+        Assert.All(floors, f => Assert.Equal(200, Math.Round(TypeTools.Thickness(f.FloorType) / Mm, 6)));
+        Assert.All(floors, f => Assert.Equal(3.5 - 200 * Mm, f.get_BoundingBox(null).Min.Z, 9));
+        Build();
+        Assert.Equal(3, new FilteredElementCollector(doc).OfClass(typeof(Floor)).GetElementCount());
+        Assert.Equal(2, new FilteredElementCollector(doc).OfClass(typeof(FloorType)).GetElementCount());
+    }
+}
