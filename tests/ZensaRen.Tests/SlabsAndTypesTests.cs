@@ -90,4 +90,61 @@ public class SlabsAndTypesTests
         Assert.Equal(3, new FilteredElementCollector(doc).OfClass(typeof(Floor)).GetElementCount());
         Assert.Equal(2, new FilteredElementCollector(doc).OfClass(typeof(FloorType)).GetElementCount());
     }
+
+    [Fact]
+    public void LayerTableLoopsAreDeduplicatedTypedPerRowAndCutInPlan()
+    {
+        var doc = new Document();
+        var baseType = SlabType(doc, "Floor 250", 250);
+        var outline = new[] { new XYZ(0, 0, 0), new XYZ(10, 0, 0), new XYZ(10, 8, 0), new XYZ(0, 8, 0) };
+        var gapped = SlabRect(20, 0, 24, 4);
+        gapped[0] = Line.CreateBound(gapped[0].GetEndPoint(0), gapped[0].GetEndPoint(1) - new XYZ(0.1, 0, 0));
+        var cad = SlabCad(doc, ("ROW", new GeometryObject[]
+        {
+            PolyLine.Create(outline.Append(outline[0]).ToList()),
+            PolyLine.Create(new[] { outline[2], outline[1], outline[0], outline[3], outline[2] }),
+            PolyLine.Create(new[] { new XYZ(0, 20, 0), new XYZ(3, 20, 0), new XYZ(3, 23, 0) }),
+        }.Concat(gapped)));
+
+        CadGeometry.Split(cad, "ROW", out var loose, out var closed);
+        Assert.Equal(2, closed.Count);
+        var loops = SlabCall<List<List<Curve>>>(typeof(SlabFromLinesCommand), "RemoveDuplicateLoops", closed);
+        Assert.Single(loops);
+        var args = new object[] { Loops.Unique(loose, Mm), null };
+        loops.AddRange(SlabCall<List<List<Curve>>>(typeof(SlabFromLinesCommand), "BuildLoops", args));
+        Assert.Equal(2, loops.Count);
+        Assert.Equal(2, ((List<Curve>)args[1]).Count);
+
+        var types = new Dictionary<string, FloorType> { [baseType.Name] = baseType };
+        FloorType Resolve(string name, double mm) => SlabCall<FloorType>(typeof(SlabFromLinesCommand), "ResolveRowType", types, baseType, name, mm);
+        Assert.Same(baseType, Resolve("", 0));
+        Assert.Same(baseType, Resolve("Floor 250", 250));
+        Assert.Equal(200, Math.Round(TypeTools.Thickness(Resolve("", 200)) / Mm, 6));
+        var custom = Resolve("Custom", 150.4);
+        Assert.Equal("Custom", custom.Name);
+        Assert.Equal(150, Math.Round(TypeTools.Thickness(custom) / Mm, 6));
+        Assert.Same(custom, Resolve("Custom", 150));
+        var thicker = Resolve("Custom", 180);
+        Assert.NotSame(custom, thicker);
+        Assert.Equal(180, Math.Round(TypeTools.Thickness(thicker) / Mm, 6));
+        Assert.Same(thicker, Resolve("Custom", 180));
+        Assert.Equal(4, new FilteredElementCollector(doc).OfClass(typeof(FloorType)).GetElementCount());
+
+        var group = new List<List<Curve>> { loops[0] };
+        var resolved = SlabCut.Resolve(group, 3);
+        Assert.Single(resolved);
+        Assert.All(resolved[0].SelectMany(l => l), c => Assert.Equal(3, c.GetEndPoint(0).Z, 9));
+        var cutter = Assert.Single(SlabCut.Cutters(group, 3, 0.5));
+        var box = cutter.GetBoundingBox();
+        Assert.Equal(new[] { -0.5, -0.5, 0 }, new[] { box.Transform.OfPoint(box.Min).X, box.Transform.OfPoint(box.Min).Y, box.Transform.OfPoint(box.Min).Z }.Select(v => Math.Round(v, 9)));
+        Assert.Equal(11 * 9, cutter.Volume, 6);
+
+        var far = SlabCut.Cutters(new List<List<Curve>> { SlabRect(50, 50, 52, 52) }, 3, 0);
+        var pieces = SlabCut.Subtract(resolved[0], far, out int dropped);
+        Assert.Equal(0, dropped);
+        Assert.Equal(80, RibsCommand.Area(Assert.Single(pieces)[0]), 6);
+        Assert.Equal(3, pieces[0][0].First().GetEndPoint(0).Z, 9);
+        Assert.Empty(SlabCut.Subtract(SlabCut.Resolve(new List<List<Curve>> { SlabRect(0, 0, 0.9, 0.9) }, 3)[0], far, out dropped));
+        Assert.Equal(1, dropped);
+    }
 }
