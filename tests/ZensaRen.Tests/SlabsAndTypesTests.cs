@@ -147,4 +147,75 @@ public class SlabsAndTypesTests
         Assert.Empty(SlabCut.Subtract(SlabCut.Resolve(new List<List<Curve>> { SlabRect(0, 0, 0.9, 0.9) }, 3)[0], far, out dropped));
         Assert.Equal(1, dropped);
     }
+
+    static FamilySymbol SlabSymbol(Document doc, BuiltInCategory cat, string name)
+    {
+        var fam = doc.AddElement(new Family { Name = name, Category = Category.GetCategory(doc, cat) });
+        var sym = doc.AddElement(new FamilySymbol { Family = fam, Name = name });
+        sym.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(-0.5, -0.5, 0), Max = new XYZ(0.5, 0.5, 1) };
+        sym.Activate();
+        return sym;
+    }
+
+    [Fact]
+    public void FloorsAreCopiedUpStoreysWithTheirLevelsShiftedAndOffsetsKept()
+    {
+        var doc = new Document();
+        var l0 = Level.Create(doc, 0);
+        var l1 = Level.Create(doc, 10);
+        var l2 = Level.Create(doc, 20);
+        var levels = new List<Level> { l0, l1, l2 };
+        var column = doc.Create.NewFamilyInstance(new XYZ(1, 1, 0.5), SlabSymbol(doc, BuiltInCategory.OST_StructuralColumns, "C"), l0, StructuralType.Column);
+        var beam = doc.Create.NewFamilyInstance(Line.CreateBound(new XYZ(0, 5, 0), new XYZ(8, 5, 0)), SlabSymbol(doc, BuiltInCategory.OST_StructuralFraming, "B"), l0, StructuralType.Beam);
+        beam.get_Parameter(BuiltInParameter.STRUCTURAL_BEAM_END0_ELEVATION).Set(-0.3);
+        beam.get_Parameter(BuiltInParameter.STRUCTURAL_BEAM_END1_ELEVATION).Set(-0.4);
+        var floor = Floor.Create(doc, new List<CurveLoop> { SlabLoop(SlabRect(0, 0, 8, 8)) }, SlabType(doc, "F", 200).Id, l0.Id);
+        floor.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(-0.2);
+        var wallType = doc.AddElement(new WallType { Name = "W" });
+        wallType.SetCompoundStructure(new CompoundStructure(0.8));
+        var wall = Wall.Create(doc, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(0, 8, 0)), wallType.Id, l0.Id, 10, 0, false, true);
+        wall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).Set(l1.Id);
+        Floor.Create(doc, new List<CurveLoop> { SlabLoop(SlabRect(0, 0, 8, 8, 10)) }, SlabType(doc, "G", 200).Id, l1.Id);
+
+        var byCategory = SlabCall<Dictionary<string, List<Element>>>(typeof(CopyFloorsCommand), "Elements", doc, l0, levels);
+        Assert.Equal(new[] { column.Id }, byCategory[Localization.UiStrings.ak()].Select(e => e.Id));
+        Assert.Equal(new[] { beam.Id }, byCategory[Localization.UiStrings.at()].Select(e => e.Id));
+        Assert.Equal(new[] { floor.Id }, byCategory[Localization.UiStrings.Bf()].Select(e => e.Id));
+        Assert.Equal(new[] { wall.Id }, byCategory[Localization.UiStrings.BE()].Select(e => e.Id));
+        Assert.Equal(10, SlabCall<double>(typeof(CopyFloorsCommand), "StoreyHeight", levels, 0));
+        Assert.True(double.IsNaN(SlabCall<double>(typeof(CopyFloorsCommand), "StoreyHeight", levels, 2)));
+        Assert.True(double.IsNaN(SlabCall<double>(typeof(CopyFloorsCommand), "StoreyHeight", levels, -1)));
+
+        var items = byCategory.Values.SelectMany(v => v).ToList();
+        Assert.Empty(SlabCall<HashSet<ElementId>>(typeof(CopyFloorsCommand), "HostsCopied", doc, items, 20.0));
+        var copied = ElementTransformUtils.CopyElements(doc, items.Select(e => e.Id).ToList(), new XYZ(0, 0, 20));
+        var originals = SlabCall<Dictionary<ElementId, Element>>(typeof(CopyFloorsCommand), "Originals", doc, items, copied, 20.0);
+        Assert.Equal(4, originals.Count);
+        var outOfRange = new List<BuiltInParameter>();
+        foreach (var id in copied)
+        {
+            var copy = doc.GetElement(id);
+            var original = originals[id];
+            if (copy.Category.Id == new ElementId(BuiltInCategory.OST_StructuralFraming))
+            {
+                Assert.True(SlabCall<bool>(typeof(CopyFloorsCommand), "UpdateProperty", doc, original, copy, BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM, BuiltInParameter.STRUCTURAL_BEAM_END0_ELEVATION, levels, 2, BuiltInParameter.STRUCTURAL_BEAM_END1_ELEVATION));
+                continue;
+            }
+            foreach (var pair in SlabCall<IEnumerable<BuiltInParameter[]>>(typeof(CopyFloorsCommand), "Properties", copy))
+                if (!SlabCall<bool>(typeof(CopyFloorsCommand), "UpdateProperty", doc, original, copy, pair[0], pair[1], levels, 2, null))
+                    outOfRange.Add(pair[0]);
+        }
+        Assert.Equal(new[] { BuiltInParameter.FAMILY_TOP_LEVEL_PARAM, BuiltInParameter.WALL_HEIGHT_TYPE }, outOfRange.OrderBy(p => p.ToString()));
+        Element Copy(Element source) => doc.GetElement(originals.Single(o => o.Value == source).Key);
+        Assert.Equal(l2.Id, Copy(floor).LevelId);
+        Assert.Equal(-0.2, Copy(floor).get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble(), 9);
+        Assert.Equal(l2.Id, Copy(beam).get_Parameter(BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM).AsElementId());
+        Assert.Equal(-0.4, Copy(beam).get_Parameter(BuiltInParameter.STRUCTURAL_BEAM_END1_ELEVATION).AsDouble(), 9);
+        Assert.Equal(l2.Id, Copy(column).get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM).AsElementId());
+        Assert.Equal(0.5, Copy(column).get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM).AsDouble(), 9);
+        Assert.Equal(l2.Id, Copy(wall).get_Parameter(BuiltInParameter.WALL_BASE_CONSTRAINT).AsElementId());
+        Assert.Equal(0, Copy(wall).get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble(), 9);
+        var linked = SlabCall<HashSet<ElementId>>(typeof(CopyFloorsCommand), "HostsCopied", doc, items, 20.0);
+        Assert.Subset(linked, new HashSet<ElementId> { floor.Id, column.Id, wall.Id });
+    }
 }
