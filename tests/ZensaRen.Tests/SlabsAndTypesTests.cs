@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
@@ -217,5 +218,91 @@ public class SlabsAndTypesTests
         Assert.Equal(0, Copy(wall).get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble(), 9);
         var linked = SlabCall<HashSet<ElementId>>(typeof(CopyFloorsCommand), "HostsCopied", doc, items, 20.0);
         Assert.Subset(linked, new HashSet<ElementId> { floor.Id, column.Id, wall.Id });
+    }
+
+    static string SlabXlsx()
+    {
+        const string ns = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"";
+        var parts = new Dictionary<string, string>
+        {
+            ["xl/workbook.xml"] = $"<workbook {ns} xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"Beams\" sheetId=\"1\" r:id=\"rId1\"/><sheet name=\"Slabs\" sheetId=\"2\"/></sheets></workbook>",
+            ["xl/_rels/workbook.xml.rels"] = "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Target=\"worksheets/beams.xml\"/></Relationships>",
+            ["xl/sharedStrings.xml"] = $"<sst {ns}><si><t>Name</t></si><si><r><t>B</t></r><r><t>1</t></r></si></sst>",
+            ["xl/worksheets/beams.xml"] = $"<worksheet {ns}><sheetData>" +
+                "<row r=\"1\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"inlineStr\"><is><t>b</t></is></c><c r=\"C1\" t=\"inlineStr\"><is><t>h</t></is></c></row>" +
+                "<row r=\"2\"><c r=\"A2\" t=\"s\"><v>1</v></c><c r=\"B2\"><v>300</v></c><c r=\"C2\"><v>600</v></c></row>" +
+                "<row r=\"3\"><c r=\"A3\" t=\"inlineStr\"><is><t> B2 </t></is></c><c r=\"B3\" t=\"inlineStr\"><is><t>250,5</t></is></c><c r=\"C3\"><v>500</v></c></row>" +
+                "<row r=\"5\"><c r=\"A5\" t=\"inlineStr\"><is><t>Bad</t></is></c><c r=\"C5\"><v>400</v></c></row>" +
+                "</sheetData></worksheet>",
+            ["xl/worksheets/sheet2.xml"] = $"<worksheet {ns}><sheetData><row><c t=\"inlineStr\"><is><t>S1</t></is></c><c><v>0.2</v></c></row></sheetData></worksheet>",
+        };
+        string path = Path.Combine(Path.GetTempPath(), "zensaren-types-" + Guid.NewGuid().ToString("N") + ".xlsx");
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        foreach (var (name, xml) in parts)
+        {
+            using var w = new StreamWriter(zip.CreateEntry(name).Open());
+            w.Write(xml);
+        }
+        return path;
+    }
+
+    [Fact]
+    public void TypesAreDefinedFromAWorkbookAndTheirSizesSetThroughTheFirstWritableParameter()
+    {
+        string path = SlabXlsx();
+        try
+        {
+            Assert.Equal(new[] { "Beams", "Slabs" }, XlsxReader.SheetNames(path));
+            var cells = XlsxReader.ReadSheet(path, "Beams");
+            Assert.Equal(5, cells.Count);
+            Assert.All(cells, row => Assert.Equal(3, row.Length));
+            Assert.Equal(new[] { "Name", "b", "h" }, cells[0]);
+            Assert.Equal(new[] { "B1", "300", "600" }, cells[1]);
+            Assert.Equal(new[] { "", "", "" }, cells[3]);
+            Assert.Equal(new[] { "Bad", "", "400" }, cells[4]);
+            Assert.Equal(new[] { "S1", "0.2" }, XlsxReader.ReadSheet(path, "Slabs")[0]);
+            Assert.Throws<InvalidOperationException>(() => XlsxReader.ReadSheet(path, "beams"));
+
+            var doc = new Document();
+            var fam = doc.AddElement(new Family { Name = "Beam", Category = Category.GetCategory(doc, BuiltInCategory.OST_StructuralFraming) });
+            var baseBeam = doc.AddElement(new FamilySymbol { Family = fam, Name = "Base" });
+            baseBeam.AddParameter("FT", StorageType.Double, 1.0, readOnly: true);
+            baseBeam.AddParameter("FV", StorageType.Double, 1.0);
+            baseBeam.AddParameter("Fw", StorageType.Double, 1.0);
+            string[] Field(string name) => (string[])typeof(DefineTypesCommand).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+            void Set(Element e, string[] names, double mm, string label) => SlabCall<object>(typeof(DefineTypesCommand), "SetParam", e, names, mm / 304.8, label);
+            string Fmt(double mm) => SlabCall<string>(typeof(DefineTypesCommand), "Fmt", mm);
+
+            var byName = new Dictionary<string, ElementType>(StringComparer.OrdinalIgnoreCase);
+            int created = 0;
+            foreach (var row in cells.Skip(1).Where(r => r[0].Trim().Length > 0))
+            {
+                var values = row.Skip(1).Select(c => XlsxReader.TryNumber(c, out var v) && v > 0 ? v : double.NaN).ToArray();
+                if (values.Any(double.IsNaN)) continue;
+                string name = row[0].Trim() + Localization.UiStrings.hi() + string.Join(Localization.UiStrings.qn(), values.Select(Fmt)) + Localization.UiStrings.hJ();
+                if (byName.ContainsKey(name)) continue;
+                var et = byName[name] = baseBeam.Duplicate(name);
+                created++;
+                Set(et, Field("DDim"), values[0], name);
+                Set(et, Field("BHint"), values[1], name);
+            }
+            Assert.Equal(2, created);
+            var b2 = byName.Values.Single(t => t.Name.StartsWith("B2"));
+            Assert.Contains(Fmt(250.5), b2.Name);
+            Assert.Equal(250.5, b2.LookupParameter("FV").AsDouble() * 304.8, 9);
+            Assert.Equal(500, b2.LookupParameter("Fw").AsDouble() * 304.8, 9);
+            Assert.Equal(1.0, b2.LookupParameter("FT").AsDouble());
+            Assert.Equal("300", Fmt(300.0000004));
+            Assert.Equal(1, baseBeam.LookupParameter("FV").AsDouble());
+
+            var slab = doc.AddElement(new FloorType { Name = "Slab" });
+            slab.AddParameter("Core " + Localization.UiStrings.VG(), StorageType.Double, 0.0);
+            Set(slab, Field("DName"), 200, "S1");
+            Assert.Equal(200, slab.LookupParameter("Core " + Localization.UiStrings.VG()).AsDouble() * 304.8, 9);
+            var error = Assert.Throws<TargetInvocationException>(() => Set(slab, Field("SDim"), 200, "S1"));
+            Assert.IsType<InvalidOperationException>(error.InnerException);
+            Assert.Throws<TargetInvocationException>(() => Set(slab, Field("DName").ToArray(), 200, "S1"));
+        }
+        finally { File.Delete(path); }
     }
 }
