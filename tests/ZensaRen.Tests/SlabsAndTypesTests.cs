@@ -305,4 +305,44 @@ public class SlabsAndTypesTests
         }
         finally { File.Delete(path); }
     }
+
+    [Fact]
+    public void PilesAreOffsetToTheBottomOfTheNearestFoundationSlabOverThem()
+    {
+        var doc = new Document();
+        var level = Level.Create(doc, 0);
+        var raft = SlabType(doc, "Raft", 600, true);
+        var upper = Floor.Create(doc, new List<CurveLoop> { SlabLoop(SlabRect(0, 0, 10, 10)), SlabLoop(SlabRect(6, 6, 8, 8)) }, raft.Id, level.Id);
+        upper.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(-1.0);
+        var lower = Floor.Create(doc, new List<CurveLoop> { SlabLoop(SlabRect(0, 0, 4, 4)) }, SlabType(doc, "Cap", 500, true).Id, level.Id);
+        lower.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(-4.0);
+        Floor.Create(doc, new List<CurveLoop> { SlabLoop(SlabRect(20, 0, 30, 10)) }, SlabType(doc, "Plain", 200).Id, level.Id);
+        var floors = new FilteredElementCollector(doc).OfClass(typeof(Floor)).OfCategory(BuiltInCategory.OST_StructuralFoundation).Cast<Floor>()
+            .Select(f => new KeyValuePair<Floor, BoundingBoxXYZ>(f, f.get_BoundingBox(null))).ToList();
+        Assert.Equal(2, floors.Count);
+
+        var pileFamily = doc.AddElement(new Family { Name = "Pile", Category = Category.GetCategory(doc, BuiltInCategory.OST_StructuralFoundation) });
+        var pileType = doc.AddElement(new FamilySymbol { Family = pileFamily, Name = "P" });
+        pileType.Activate();
+        FamilyInstance Pile(double x, double y, double z, StructuralType kind = StructuralType.Footing) =>
+            doc.Create.NewFamilyInstance(new XYZ(x, y, z), pileType, level, kind);
+        int Offset(FamilyInstance pile) => SlabCall<int>(typeof(OffsetPileCommand), "OffsetOne", doc, pile, floors);
+        double OffsetOf(FamilyInstance pile) => pile.get_Parameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM).AsDouble();
+
+        var mid = Pile(5, 5, -3);
+        Assert.Equal(2, Offset(mid));
+        Assert.Equal(-1 - 600 * Mm, OffsetOf(mid), 6);
+        var deep = Pile(2, 2, -6);
+        Assert.Equal(2, Offset(deep));
+        Assert.Equal(-4 - 500 * Mm, OffsetOf(deep), 6);
+        var high = Pile(2, 2, 0);
+        Assert.Equal(2, Offset(high));
+        Assert.Equal(-1 - 600 * Mm, OffsetOf(high), 6);
+        var inHole = Pile(7, 7, -3);
+        Assert.Equal(1, Offset(inHole));
+        Assert.Equal(0, OffsetOf(inHole));
+        Assert.Null(SlabCall<double?>(typeof(OffsetPileCommand), "GetFloorBottomZ", upper, new XYZ(7, 7, -3), floors[0].Value));
+        Assert.Equal(1, Offset(Pile(25, 5, -3)));
+        Assert.Equal(0, Offset(Pile(5, 5, -3, StructuralType.Column)));
+    }
 }
