@@ -221,9 +221,14 @@ public class ModellingTests
         var rect = ModPoly(0, 0, 4000, 0, 4000, 200, 0, 200);
         rect[0] = Line.CreateBound(rect[0].GetEndPoint(0), rect[0].GetEndPoint(1) - new XYZ(30 * Mm, 0, 0));
         var stray = Line.CreateBound(new XYZ(0, 20, 0), new XYZ(5, 20, 0));
+        var taper = ModPoly(0, 30000, 4000, 30000, 4000, 30400, 0, 30150);
 
-        var straight = ModCollect(rect.Concat(turnedL).Concat(ring).Append(stray).ToList(), out var arcs, out var issues, out int skipped);
-        Assert.Equal(3, straight.Count);
+        var straight = ModCollect(rect.Concat(turnedL).Concat(ring).Concat(taper).Append(stray).ToList(), out var arcs, out var issues, out int skipped);
+        Assert.Equal(4, straight.Count);
+        var traced = straight.Single(w => w.Item1.Y > 20000 * Mm);
+        Assert.Equal(360 * Mm, traced.Item3, 6);
+        Assert.Equal(4000 * Mm, Math.Abs(traced.Item2.X - traced.Item1.X), 6);
+        straight.Remove(traced);
         Assert.All(straight, w => Assert.Equal(200 * Mm, w.Item3, 6));
         var first = straight.Single(w => w.Item1.X < 1);
         Assert.Equal(100 * Mm, first.Item1.Y, 6);
@@ -234,9 +239,10 @@ public class ModellingTests
         Assert.Single(arcs);
         Assert.Equal(4875 * Mm, arcs[0].Item1.Radius, 6);
         Assert.Equal(250 * Mm, arcs[0].Item2, 6);
-        Assert.Single(issues);
+        Assert.Equal(2, issues.Count);
         Assert.Equal(1, skipped);
 
+        straight.Add(traced);
         void Build()
         {
             var byThickness = new Dictionary<string, WallType>();
@@ -258,12 +264,12 @@ public class ModellingTests
         }
         Build();
         var walls = new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>().ToList();
-        Assert.Equal(4, walls.Count);
-        Assert.Equal(new[] { 200.0, 200, 200, 250 }, walls.Select(w => Math.Round(w.Width / Mm)).OrderBy(x => x));
-        Assert.Equal(3, new FilteredElementCollector(doc).OfClass(typeof(WallType)).GetElementCount());
+        Assert.Equal(5, walls.Count);
+        Assert.Equal(new[] { 200.0, 200, 200, 250, 360 }, walls.Select(w => Math.Round(w.Width / Mm)).OrderBy(x => x));
+        Assert.Equal(4, new FilteredElementCollector(doc).OfClass(typeof(WallType)).GetElementCount());
         Assert.All(walls, w => Assert.Equal(ceiling.Id, w.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).AsElementId()));
         Build();
-        Assert.Equal(4, new FilteredElementCollector(doc).OfClass(typeof(Wall)).GetElementCount());
+        Assert.Equal(5, new FilteredElementCollector(doc).OfClass(typeof(Wall)).GetElementCount());
     }
 
     [Fact]
