@@ -315,13 +315,25 @@ public class ModellingTests
         var place = builderType.GetMethod("PlaceFooting")!;
         Func<Element, bool> notExcluded = e => ModCall<bool>(typeof(FootingsCommand), "IsNotExcludedInstance", e);
 
-        var loops = new[] { ModRect(0, 0, 2000 * Mm, 1000 * Mm), ModRect(5000 * Mm, 0, 6000 * Mm, 2000 * Mm), ModRect(9000 * Mm, 0, 10500 * Mm, 1500 * Mm) };
+        var raft = ModFloorType(doc, "Raft", 300, true);
+        var strip = new List<Curve> { Line.CreateBound(new XYZ(0, 10, 0), new XYZ(6, 10, 0)), Line.CreateBound(new XYZ(6, 10, 0), new XYZ(6, 14, 0)),
+            Line.CreateBound(new XYZ(6, 14, 0), new XYZ(4, 14, 0)), Line.CreateBound(new XYZ(4, 14, 0), new XYZ(4, 12, 0)),
+            Line.CreateBound(new XYZ(4, 12, 0), new XYZ(0, 12, 0)), Line.CreateBound(new XYZ(0, 12, 0), new XYZ(0, 10, 0)) };
+        var loops = new[] { ModRect(0, 0, 2000 * Mm, 1000 * Mm), ModRect(5000 * Mm, 0, 6000 * Mm, 2000 * Mm), ModRect(9000 * Mm, 0, 10500 * Mm, 1500 * Mm), strip };
         void Run()
         {
             var existing = new Existing.Points(doc, BuiltInCategory.OST_StructuralFoundation, level, notExcluded);
+            var areas = Existing.Areas.Floors(doc, level, true);
             foreach (var loop in loops)
             {
-                Assert.True(Loops.TryRectangle(loop, out var center, out double wx, out double dy, out double rot));
+                if (!Loops.TryRectangle(loop, out var center, out double wx, out double dy, out double rot))
+                {
+                    var boundary = new List<CurveLoop> { Loops.ToCurveLoop(loop, level.Elevation) };
+                    if (areas.Count > 0 && areas.Match(boundary, TypeTools.Mm(500 * Mm), double.NaN) != Existing.Hit.None) continue;
+                    var slab = TypeTools.CreateFloor(doc, boundary, TypeTools.WithThickness(raft, 500 * Mm, "Strip"), level, true);
+                    slab.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(500 * Mm);
+                    continue;
+                }
                 Existing.Box(loop, out var origin, out double ex, out double ey);
                 if (existing.Match(origin, ex, ey) != Existing.Hit.None) continue;
                 existing.Add(origin, ex, ey);
@@ -340,8 +352,13 @@ public class ModellingTests
         Assert.Equal(Math.PI / 2, ((LocationPoint)footings[1].Location).Rotation, 9);
         Assert.Equal(new XYZ(5500 * Mm, 1000 * Mm, 3).ToString(), ((LocationPoint)footings[1].Location).Point.ToString());
         Assert.Equal(level.Elevation, footings[2].get_BoundingBox(null).Min.Z, 9);
+        var strips = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().ToList();
+        Assert.Equal(16, Assert.Single(strips).get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED).AsDouble(), 9);
+        Assert.Equal(500, Math.Round(TypeTools.Thickness(strips[0].FloorType) / Mm, 6));
+        Assert.Equal(level.Elevation, strips[0].get_BoundingBox(null).Min.Z, 9);
         Run();
         Assert.Equal(3, new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).GetElementCount());
+        Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Floor)).ToElements());
 
         var plain = ModFooting(doc, "Loose", false);
         var loose = Activator.CreateInstance(builderType, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, new object[] { doc, plain, level, 400 * Mm }, null);
