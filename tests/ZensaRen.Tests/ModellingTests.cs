@@ -437,6 +437,11 @@ public class ModellingTests
         Assert.Equal(-2 - thick, floor.get_BoundingBox(null).Min.Z, 9);
         Assert.True(Existing.A(floor, level));
         Assert.False(Existing.A(floor, lower));
+
+        ModPlaced(doc, ModSymbol(doc, BuiltInCategory.OST_StructuralFoundation, "Pile " + Localization.UiStrings.ah(), "K"), level, StructuralType.Footing, ModBox(30, 0, 31, 1, -1, 0));
+        var raft = Floor.Create(doc, new List<CurveLoop> { ModLoop(ModRect(40, 0, 45, 5)) }, ModFloorType(doc, "Raft", 400, true).Id, level.Id);
+        var after = ModCall<List<Element>>(typeof(BlindingCommand), "OnLevel", doc, level, true, false).Select(e => e.Id).ToList();
+        Assert.Equal(new[] { a.Id, b.Id, far.Id, raft.Id }, after);
     }
 
     static ImportInstance ModCad(Document doc, params (string Layer, IEnumerable<GeometryObject> Items)[] layers)
