@@ -310,7 +310,7 @@ public class SlabsAndTypesTests
     public void PilesAreOffsetToTheBottomOfTheNearestFoundationSlabOverThem()
     {
         var doc = new Document();
-        var level = Level.Create(doc, 0);
+        var level = Level.Create(doc, 1);
         var raft = SlabType(doc, "Raft", 600, true);
         var upper = Floor.Create(doc, new List<CurveLoop> { SlabLoop(SlabRect(0, 0, 10, 10)), SlabLoop(SlabRect(6, 6, 8, 8)) }, raft.Id, level.Id);
         upper.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(-1.0);
