@@ -344,13 +344,15 @@ namespace Autodesk.Revit.DB
         {
             base.Bind();
             Func<object> level = () => LevelId;
-            Action<object> setLevel = v => LevelId = (ElementId)v;
+            // A beam's location line sits at its reference level plus its end offsets, so changing either moves it.
+            Action<object> setLevel = StructuralType != StructuralType.Beam ? v => LevelId = (ElementId)v
+                : v => { Raise(2, ((Document?.GetElement((ElementId)v) as Level)?.Elevation ?? 0) - ((Document?.GetElement(LevelId) as Level)?.Elevation ?? 0)); LevelId = (ElementId)v; };
             AddParameter(BuiltInParameter.SCHEDULE_LEVEL_PARAM, StorageType.ElementId, get: level, set: setLevel);
             if (StructuralType == StructuralType.Beam)
             {
                 AddParameter(BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM, StorageType.ElementId, get: level, set: setLevel);
-                AddParameter(BuiltInParameter.STRUCTURAL_BEAM_END0_ELEVATION, StorageType.Double, 0.0);
-                AddParameter(BuiltInParameter.STRUCTURAL_BEAM_END1_ELEVATION, StorageType.Double, 0.0);
+                AddParameter(BuiltInParameter.STRUCTURAL_BEAM_END0_ELEVATION, StorageType.Double, get: () => _end0, set: v => { Raise(0, (double)v - _end0); _end0 = (double)v; });
+                AddParameter(BuiltInParameter.STRUCTURAL_BEAM_END1_ELEVATION, StorageType.Double, get: () => _end1, set: v => { Raise(1, (double)v - _end1); _end1 = (double)v; });
                 AddParameter(BuiltInParameter.STRUCTURAL_FRAME_CUT_LENGTH, StorageType.Double, readOnly: true, get: () => (Location as LocationCurve)?.Curve?.Length ?? 0);
             }
             else if (StructuralType == StructuralType.Column)
@@ -365,6 +367,16 @@ namespace Autodesk.Revit.DB
                 AddParameter(BuiltInParameter.LEVEL_PARAM, StorageType.ElementId, get: level, set: setLevel);
                 AddParameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM, StorageType.Double, 0.0);
             }
+        }
+
+        private double _end0, _end1;
+        // Raises one end of the location line (a line's end; half the rise for other curves), or both (end 2).
+        private void Raise(int end, double dz)
+        {
+            if (Math.Abs(dz) < 1e-12 || Location is not LocationCurve { Curve: { } c } lc) return;
+            XYZ a = c.GetEndPoint(0), b = c.GetEndPoint(1), up = new(0, 0, dz);
+            lc.Curve = c is Line && end < 2 ? Line.CreateBound(end == 0 ? a + up : a, end == 1 ? b + up : b)
+                : c.CreateTransformed(Transform.CreateTranslation(end < 2 ? up / 2 : up));
         }
 
         internal override void Map(Func<XYZ, XYZ> f, double angle)
