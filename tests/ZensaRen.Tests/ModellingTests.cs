@@ -78,6 +78,7 @@ public class ModellingTests
         Assert.Equal(Existing.Hit.Different, again.Match(axes[0].Item1, 400 * Mm, 600 * Mm, 10));
         Assert.Equal(Existing.Hit.Different, again.Match(axes[0].Item1, 300 * Mm, 800 * Mm, 10));
         Assert.Equal(Existing.Hit.None, again.Match(axes[0].Item1, 300 * Mm, 600 * Mm, 12));
+        Assert.Equal(Existing.Hit.None, again.Match(axes[0].Item1, 300 * Mm, 600 * Mm, 10 - 0.4));
         Assert.Equal(0, new Existing.Beams(doc, Level.Create(doc, 20)).Count);
     }
 
@@ -116,7 +117,8 @@ public class ModellingTests
         var axis = ((LocationCurve)beam.Location).Curve;
         Assert.Equal(0.025, axis.GetEndPoint(0).Y, 9);
         Assert.Equal(0.025, axis.GetEndPoint(1).Y, 9);
-        Assert.Equal(0, axis.GetEndPoint(0).Z, 9);
+        Assert.Equal(0.5, axis.GetEndPoint(0).Z, 9);
+        Assert.Equal(Existing.Hit.Same, new Existing.Beams(doc, level).Match(axis, 200 * Mm, 500 * Mm, level.ProjectElevation + 0.5));
 
         Assert.Equal(300.0, ModCall<double>(typeof(BeamsCommand), "SlabThickness", doc, level));
         var other = Level.Create(doc, 12);

@@ -216,8 +216,8 @@ public class SlabsAndTypesTests
         Assert.Equal(0.5, Copy(column).get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM).AsDouble(), 9);
         Assert.Equal(l2.Id, Copy(wall).get_Parameter(BuiltInParameter.WALL_BASE_CONSTRAINT).AsElementId());
         Assert.Equal(0, Copy(wall).get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble(), 9);
-        var linked = SlabCall<HashSet<ElementId>>(typeof(CopyFloorsCommand), "HostsCopied", doc, items, 20.0);
-        Assert.Subset(linked, new HashSet<ElementId> { floor.Id, column.Id, wall.Id });
+        Assert.Equal(20 - 0.4, ((LocationCurve)Copy(beam).Location).Curve.GetEndPoint(1).Z, 9);
+        Assert.Equal(items.Count, SlabCall<HashSet<ElementId>>(typeof(CopyFloorsCommand), "HostsCopied", doc, items, 20.0).Count);
     }
 
     static string SlabXlsx()
