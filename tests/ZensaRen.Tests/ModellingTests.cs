@@ -157,6 +157,25 @@ public class ModellingTests
         Assert.Empty(RibsCommand.BuildBeamLines(Tuple.Create(new List<List<Curve>> { ModRect(0, 0, 20, 0.8) }, XYZ.BasisX), 0.5, 50, 0));
         Assert.Single(RibsCommand.BuildBeamLines(Tuple.Create(new List<List<Curve>> { ModRect(0, 0, 0.5, 10) }, XYZ.BasisY), 0.2, 5, 0));
 
+        var drawn = ModRect(0, 0, 8, 5).Concat(ModRect(3, 1, 4, 2)).Concat(ModRect(20, 0, 23, 9)).Append(Line.CreateBound(new XYZ(0, 30, 0), new XYZ(4, 30, 0))).ToList();
+        List<Tuple<List<List<Curve>>, XYZ>> Drawn(string layout, out int missed)
+        {
+            var args = new object[] { drawn, layout, 0 };
+            var result = (List<Tuple<List<List<Curve>>, XYZ>>)ModPrivate(typeof(RibsCommand), "Outlines", new[] { typeof(List<Curve>), typeof(string), typeof(int).MakeByRefType() }, args);
+            missed = (int)args[2];
+            return result;
+        }
+        var shortSpan = Drawn("", out int missed);
+        Assert.Equal(1, missed);
+        Assert.Equal(new[] { 2, 1 }, shortSpan.Select(o => o.Item1.Count));
+        Assert.Equal(1, Math.Abs(shortSpan[0].Item2.Y), 9);
+        Assert.Equal(1, Math.Abs(shortSpan[1].Item2.X), 9);
+        Assert.All(Drawn(Localization.UiStrings.zS(), out _), o => Assert.Equal(XYZ.BasisX.ToString(), o.Item2.ToString()));
+        var twoWay = Drawn(Localization.UiStrings.zr(), out _);
+        Assert.Equal(4, twoWay.Count);
+        Assert.Same(twoWay[0].Item1, twoWay[1].Item1);
+        Assert.Equal(0, twoWay[0].Item2.DotProduct(twoWay[1].Item2), 9);
+
         var maker = new BeamTools.TypeMaker(doc, sym, "R", false);
         var existing = new Existing.Beams(doc, level);
         foreach (var run in runs)
