@@ -458,6 +458,12 @@ public class ModellingTests
         Assert.Equal(-2 - thick, floor.get_BoundingBox(null).Min.Z, 9);
         Assert.True(Existing.A(floor, level));
         Assert.False(Existing.A(floor, lower));
+        var laid = Assert.Single(ModCall<List<Solid>>(typeof(BlindingCommand), "SolidsOf", floor));
+        Assert.Equal(slabs[2].Top, ModCall<double>(typeof(BlindingCommand), "SolidTop", laid), 9);
+        Assert.True(ModCall<bool>(typeof(BlindingCommand), "AnyBoxOverlap", laid, new List<Solid> { slabs[2].Slab }));
+        Assert.False(ModCall<bool>(typeof(BlindingCommand), "AnyBoxOverlap", laid, new List<Solid> { slabs[0].Slab, slabs[1].Slab }));
+        Assert.True(ModCall<bool>(typeof(BlindingCommand), "SolidsOverlap", slabs[0].Slab, ModBox(1, 1, 3, 3, -1.5, -0.5)));
+        Assert.False(ModCall<bool>(typeof(BlindingCommand), "SolidsOverlap", slabs[0].Slab, ModBox(0, 0, 2, 2, -1, 0)));
 
         ModPlaced(doc, ModSymbol(doc, BuiltInCategory.OST_StructuralFoundation, "Pile " + Localization.UiStrings.ah(), "K"), level, StructuralType.Footing, ModBox(30, 0, 31, 1, -1, 0));
         var raft = Floor.Create(doc, new List<CurveLoop> { ModLoop(ModRect(40, 0, 45, 5)) }, ModFloorType(doc, "Raft", 400, true).Id, level.Id);
