@@ -52,11 +52,14 @@ namespace Autodesk.Revit.DB
         // With ComputeReferences, each face of the element's own solids refers back to the element at the face's origin.
         public GeometryElement get_Geometry(Options options)
         {
+            var geometry = Geometry ?? Shape();
             if (options?.ComputeReferences == true)
-                foreach (var f in Geometry?.OfType<Solid>().SelectMany(s => s.Faces) ?? Enumerable.Empty<Face>())
+                foreach (var f in geometry?.OfType<Solid>().SelectMany(s => s.Faces) ?? Enumerable.Empty<Face>())
                     f.Reference ??= new Reference(this) { Point = (f as PlanarFace)?.Origin };
-            return Geometry;
+            return geometry;
         }
+        // The geometry an element's own data gives it (a floor's slab), when none was set.
+        internal virtual GeometryElement Shape() => null;
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
         public ICollection<ElementId> GetDependentElements(ElementFilter filter) =>
             Document.Elements.Where(e => e.HostId == Id && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
