@@ -186,6 +186,11 @@ public class ModellingTests
             BeamTools.Place(doc, run.Item1, run.Item2, maker.Get(0.5, 1.0), level, true, 0);
         }
         Assert.Equal(6, new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).GetElementCount());
+        // A beam sized through the FV width name gets its body from its axis and width, as TypeMaker sizes it.
+        var fvSym = ModSymbol(doc, BuiltInCategory.OST_StructuralFraming, "FvBeam", "Base", (Localization.UiStrings.FV(), 0.4), (Localization.UiStrings.Fw(), 0.8));
+        TypeTools.Activate(fvSym);
+        var body = (Solid)ModPrivate(typeof(RibsCommand), "Body", null, BeamTools.Place(doc, new XYZ(0, 20, 3), new XYZ(10, 20, 3), fvSym, level, true, 0));
+        Assert.Equal(10.4 * 0.4, body.Volume, 6);
 
         var notes = new List<string>();
         var outlines = new List<Tuple<List<List<Curve>>, XYZ>> { outline };

@@ -636,7 +636,7 @@ public class RibsCommand : LicensedCommand
             double size = 0;
             // The first positive length among these parameters, on the type or else the instance,
             // gives the width.
-            foreach (string name in new[] { UiStrings.FT(), UiStrings.Ft(), UiStrings.FU(), UiStrings.Fu() })
+            foreach (string name in new[] { UiStrings.FT(), UiStrings.Ft(), UiStrings.FU(), UiStrings.Fu(), UiStrings.FV() })
             {
                 Parameter parameter = instance.Symbol?.LookupParameter(name) ?? instance.LookupParameter(name);
                 if (parameter != null && parameter.StorageType == StorageType.Double && parameter.AsDouble() > 0)
