@@ -4,26 +4,12 @@ using Autodesk.Revit.DB.Structure;
 using Xunit;
 using ZensaRen.Commands;
 using ZensaRen.Infrastructure;
+using static ZensaRen.Tests.TestModel;
 
 namespace ZensaRen.Tests;
 
 public class ModellingTests
 {
-    const double Mm = 1 / 304.8;
-
-    static List<Curve> ModRect(double x0, double y0, double x1, double y1, double z = 0)
-    {
-        var p = new[] { new XYZ(x0, y0, z), new XYZ(x1, y0, z), new XYZ(x1, y1, z), new XYZ(x0, y1, z) };
-        return Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(p[i], p[(i + 1) % 4])).ToList();
-    }
-
-    static CurveLoop ModLoop(IEnumerable<Curve> curves)
-    {
-        var loop = new CurveLoop();
-        foreach (var c in curves) loop.Append(c);
-        return loop;
-    }
-
     static FamilySymbol ModSymbol(Document doc, BuiltInCategory cat, string family, string name, params (string Name, double Value)[] sizes)
     {
         var fam = doc.AddElement(new Family { Name = family, Category = Category.GetCategory(doc, cat) });
@@ -31,16 +17,6 @@ public class ModellingTests
         foreach (var (n, v) in sizes) sym.AddParameter(n, StorageType.Double, v);
         return sym;
     }
-
-    static FloorType ModFloorType(Document doc, string name, double mm, bool foundation = false)
-    {
-        var t = doc.AddElement(new FloorType { Name = name, IsFoundationSlab = foundation });
-        t.SetCompoundStructure(new CompoundStructure(mm * Mm));
-        return t;
-    }
-
-    static T ModCall<T>(Type type, string name, params object[] args) =>
-        (T)type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static)!.Invoke(null, args);
 
     [Fact]
     public void BeamsFromOutlinesArePlacedSizedAndMatchedOnTheirLevel()
@@ -120,15 +96,15 @@ public class ModellingTests
         Assert.Equal(0.5, axis.GetEndPoint(0).Z, 9);
         Assert.Equal(Existing.Hit.Same, new Existing.Beams(doc, level).Match(axis, 200 * Mm, 500 * Mm, level.ProjectElevation + 0.5));
 
-        Assert.Equal(300.0, ModCall<double>(typeof(BeamsCommand), "SlabThickness", doc, level));
+        Assert.Equal(300.0, Call<double>(typeof(BeamsCommand), "SlabThickness", doc, level));
         var other = Level.Create(doc, 12);
-        var square = new List<CurveLoop> { ModLoop(ModRect(0, 0, 5, 5)) };
+        var square = new List<CurveLoop> { Loop(Rect(0, 0, 5, 5)) };
         foreach (var mm in new[] { 200, 200, 250, 250 })
-            Floor.Create(doc, square, ModFloorType(doc, "F" + doc.Elements.Count(), mm).Id, level.Id);
+            Floor.Create(doc, square, NewFloorType(doc, "F" + doc.Elements.Count(), mm).Id, level.Id);
         foreach (var mm in new[] { 180, 180, 180 })
-            Floor.Create(doc, square, ModFloorType(doc, "G" + doc.Elements.Count(), mm).Id, other.Id);
-        Assert.Equal(250.0, ModCall<double>(typeof(BeamsCommand), "SlabThickness", doc, level));
-        Assert.Equal(180.0, ModCall<double>(typeof(BeamsCommand), "SlabThickness", doc, other));
+            Floor.Create(doc, square, NewFloorType(doc, "G" + doc.Elements.Count(), mm).Id, other.Id);
+        Assert.Equal(250.0, Call<double>(typeof(BeamsCommand), "SlabThickness", doc, level));
+        Assert.Equal(180.0, Call<double>(typeof(BeamsCommand), "SlabThickness", doc, other));
     }
 
     static object ModPrivate(Type type, string name, Type[] types, params object[] args) =>
@@ -139,7 +115,7 @@ public class ModellingTests
     {
         var doc = new Document();
         var level = Level.Create(doc, 3);
-        var slab = Floor.Create(doc, new List<CurveLoop> { ModLoop(ModRect(0, 0, 20, 10)), ModLoop(ModRect(8, 4, 12, 6)) }, ModFloorType(doc, "S", 250).Id, level.Id);
+        var slab = Floor.Create(doc, new List<CurveLoop> { Loop(Rect(0, 0, 20, 10)), Loop(Rect(8, 4, 12, 6)) }, NewFloorType(doc, "S", 250).Id, level.Id);
         var sym = ModSymbol(doc, BuiltInCategory.OST_StructuralFraming, "Rib", "Base", ("FT", 0.5), ("Fv", 1.0));
 
         var loops = (List<List<Curve>>)ModPrivate(typeof(RibsCommand), "Outlines", new[] { typeof(Document), typeof(Floor) }, doc, slab);
@@ -154,10 +130,10 @@ public class ModellingTests
         Assert.Equal(new[] { 0.0, 8, 12, 20 }, new[] { cut[0].Item1.X, cut[0].Item2.X, cut[1].Item1.X, cut[1].Item2.X }.Select(x => Math.Round(x, 9)));
         Assert.Equal(new[] { 2.5, 7.5 }, RibsCommand.BuildBeamLines(outline, 0.5, 0, 3).Where(r => r.Item1.X < 1e-9).Select(r => Math.Round(r.Item1.Y, 9)).Where(y => y != 5).OrderBy(y => y));
         Assert.Equal(2, RibsCommand.BuildBeamLines(outline, 0.5, 50, 0).Count);
-        Assert.Empty(RibsCommand.BuildBeamLines(Tuple.Create(new List<List<Curve>> { ModRect(0, 0, 20, 0.8) }, XYZ.BasisX), 0.5, 50, 0));
-        Assert.Single(RibsCommand.BuildBeamLines(Tuple.Create(new List<List<Curve>> { ModRect(0, 0, 0.5, 10) }, XYZ.BasisY), 0.2, 5, 0));
+        Assert.Empty(RibsCommand.BuildBeamLines(Tuple.Create(new List<List<Curve>> { Rect(0, 0, 20, 0.8) }, XYZ.BasisX), 0.5, 50, 0));
+        Assert.Single(RibsCommand.BuildBeamLines(Tuple.Create(new List<List<Curve>> { Rect(0, 0, 0.5, 10) }, XYZ.BasisY), 0.2, 5, 0));
 
-        var drawn = ModRect(0, 0, 8, 5).Concat(ModRect(3, 1, 4, 2)).Concat(ModRect(20, 0, 23, 9)).Append(Line.CreateBound(new XYZ(0, 30, 0), new XYZ(4, 30, 0))).ToList();
+        var drawn = Rect(0, 0, 8, 5).Concat(Rect(3, 1, 4, 2)).Concat(Rect(20, 0, 23, 9)).Append(Line.CreateBound(new XYZ(0, 30, 0), new XYZ(4, 30, 0))).ToList();
         List<Tuple<List<List<Curve>>, XYZ>> Drawn(string layout, out int missed)
         {
             var args = new object[] { drawn, layout, 0 };
@@ -278,7 +254,7 @@ public class ModellingTests
                 var arc = arcs.FirstOrDefault(a => a.Item2 == width && a.Item1.GetEndPoint(0) == from)?.Item1;
                 string key = TypeTools.Mm(width);
                 if (!byThickness.TryGetValue(key, out var wt))
-                    wt = byThickness[key] = TypeTools.WithThickness(baseType, Math.Round(width / Mm) * Mm, ModCall<string>(typeof(WallsCommand), "Name", baseType.Name));
+                    wt = byThickness[key] = TypeTools.WithThickness(baseType, Math.Round(width / Mm) * Mm, Call<string>(typeof(WallsCommand), "Name", baseType.Name));
                 XYZ a0 = from, a1 = to;
                 BeamTools.Straighten(ref a0, ref a1);
                 Curve curve = arc != null ? arc : Line.CreateBound(Loops.At(a0, level.Elevation), Loops.At(a1, level.Elevation));
@@ -302,7 +278,7 @@ public class ModellingTests
     public void WithThicknessKeepsAMatchingTypeReusesANamedOneOrSetsTheStructuralLayer()
     {
         var doc = new Document();
-        var floor = ModFloorType(doc, "Slab", 200);
+        var floor = NewFloorType(doc, "Slab", 200);
         Assert.Same(floor, TypeTools.WithThickness(floor, 200.04 * Mm, "Slab"));
 
         var layered = doc.AddElement(new FloorType { Name = "Layered" });
@@ -339,13 +315,13 @@ public class ModellingTests
         var builderType = typeof(FootingsCommand).GetNestedType("FootingBuilder", BindingFlags.NonPublic)!;
         var builder = Activator.CreateInstance(builderType, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, new object[] { doc, sym, level, 500 * Mm }, null);
         var place = builderType.GetMethod("PlaceFooting")!;
-        Func<Element, bool> notExcluded = e => ModCall<bool>(typeof(FootingsCommand), "IsNotExcludedInstance", e);
+        Func<Element, bool> notExcluded = e => Call<bool>(typeof(FootingsCommand), "IsNotExcludedInstance", e);
 
-        var raft = ModFloorType(doc, "Raft", 300, true);
+        var raft = NewFloorType(doc, "Raft", 300, true);
         var strip = new List<Curve> { Line.CreateBound(new XYZ(0, 10, 0), new XYZ(6, 10, 0)), Line.CreateBound(new XYZ(6, 10, 0), new XYZ(6, 14, 0)),
             Line.CreateBound(new XYZ(6, 14, 0), new XYZ(4, 14, 0)), Line.CreateBound(new XYZ(4, 14, 0), new XYZ(4, 12, 0)),
             Line.CreateBound(new XYZ(4, 12, 0), new XYZ(0, 12, 0)), Line.CreateBound(new XYZ(0, 12, 0), new XYZ(0, 10, 0)) };
-        var loops = new[] { ModRect(0, 0, 2000 * Mm, 1000 * Mm), ModRect(5000 * Mm, 0, 6000 * Mm, 2000 * Mm), ModRect(9000 * Mm, 0, 10500 * Mm, 1500 * Mm), strip };
+        var loops = new[] { Rect(0, 0, 2000 * Mm, 1000 * Mm), Rect(5000 * Mm, 0, 6000 * Mm, 2000 * Mm), Rect(9000 * Mm, 0, 10500 * Mm, 1500 * Mm), strip };
         void Run()
         {
             var existing = new Existing.Points(doc, BuiltInCategory.OST_StructuralFoundation, level, notExcluded);
@@ -364,7 +340,7 @@ public class ModellingTests
                 if (existing.Match(origin, ex, ey) != Existing.Hit.None) continue;
                 existing.Add(origin, ex, ey);
                 var fi = (FamilyInstance)place.Invoke(builder, new object[] { center, wx, dy, rot });
-                ModCall<object>(typeof(FootingsCommand), "Elevate", doc, fi, level.Elevation, false);
+                Call<object>(typeof(FootingsCommand), "Elevate", doc, fi, level.Elevation, false);
             }
         }
         Run();
@@ -395,7 +371,7 @@ public class ModellingTests
     }
 
     static Solid ModBox(double x0, double y0, double x1, double y1, double z0, double z1) =>
-        GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { ModLoop(ModRect(x0, y0, x1, y1, z0)) }, XYZ.BasisZ, z1 - z0);
+        GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { Loop(Rect(x0, y0, x1, y1, z0)) }, XYZ.BasisZ, z1 - z0);
 
     static FamilyInstance ModPlaced(Document doc, FamilySymbol sym, Level level, StructuralType kind, Solid body)
     {
@@ -421,18 +397,18 @@ public class ModellingTests
         var far = ModPlaced(doc, pad, level, StructuralType.Footing, ModBox(20, 0, 22, 3, -2, 0));
         var beam = ModPlaced(doc, tie, level, StructuralType.Beam, ModBox(4, 0.5, 10, 1.5, -1, 0));
         ModPlaced(doc, pad, lower, StructuralType.Footing, ModBox(0, 0, 2, 2, -11, -10));
-        var blindingType = ModFloorType(doc, "Foundation 300", 300, true);
+        var blindingType = NewFloorType(doc, "Foundation 300", 300, true);
 
-        var onLevel = ModCall<List<Element>>(typeof(BlindingCommand), "OnLevel", doc, level, true, true);
+        var onLevel = Call<List<Element>>(typeof(BlindingCommand), "OnLevel", doc, level, true, true);
         Assert.Equal(new[] { a.Id, b.Id, far.Id, beam.Id }, onLevel.Select(e => e.Id));
-        Assert.Equal(new[] { beam.Id }, ModCall<List<Element>>(typeof(BlindingCommand), "OnLevel", doc, level, false, true).Select(e => e.Id));
+        Assert.Equal(new[] { beam.Id }, Call<List<Element>>(typeof(BlindingCommand), "OnLevel", doc, level, false, true).Select(e => e.Id));
 
         double thick = 100 * Mm, ext = 0.25;
         var slabs = new List<(double Top, Solid Slab)>();
         foreach (var e in onLevel.Take(3))
         {
-            var soffit = ModCall<List<Solid>>(typeof(BlindingCommand), "SolidsOf", e).SelectMany(x => x.Faces.OfType<PlanarFace>()).Single(f => f.FaceNormal.Z < -0.999);
-            slabs.Add((soffit.Origin.Z, ModCall<Solid>(typeof(BlindingCommand), "MakeSlab", soffit.GetEdgesAsCurveLoops()[0], soffit.Origin.Z, thick, ext)));
+            var soffit = Call<List<Solid>>(typeof(BlindingCommand), "SolidsOf", e).SelectMany(x => x.Faces.OfType<PlanarFace>()).Single(f => f.FaceNormal.Z < -0.999);
+            slabs.Add((soffit.Origin.Z, Call<Solid>(typeof(BlindingCommand), "MakeSlab", soffit.GetEdgesAsCurveLoops()[0], soffit.Origin.Z, thick, ext)));
         }
         var box = slabs[2].Slab.GetBoundingBox();
         var lo = box.Transform.OfPoint(box.Min);
@@ -441,51 +417,39 @@ public class ModellingTests
         Assert.Equal(new[] { 22.25, 3.25, -2.0 }, new[] { hi.X, hi.Y, hi.Z }.Select(v => Math.Round(v, 9)));
         Assert.Equal(2.5 * 3.5 * thick, slabs[2].Slab.Volume, 9);
 
-        var clusters = ModCall<List<List<Solid>>>(typeof(BlindingCommand), "Cluster", slabs.Select(x => x.Slab).ToList());
+        var clusters = Call<List<List<Solid>>>(typeof(BlindingCommand), "Cluster", slabs.Select(x => x.Slab).ToList());
         Assert.Equal(new[] { 1, 2 }, clusters.Select(c => c.Count).OrderBy(n => n));
-        var pair = ModCall<Solid>(typeof(BlindingCommand), "MergeGroup", clusters.Single(c => c.Count == 2));
+        var pair = Call<Solid>(typeof(BlindingCommand), "MergeGroup", clusters.Single(c => c.Count == 2));
         Assert.Equal((4.5 * 2.5) * thick, pair.Volume, 9);
 
         var types = new List<FloorType> { blindingType };
-        var ft = ModCall<FloorType>(typeof(BlindingCommand), "EnsureFloorType", doc, types, thick);
+        var ft = Call<FloorType>(typeof(BlindingCommand), "EnsureFloorType", doc, types, thick);
         Assert.NotSame(blindingType, ft);
         Assert.Equal(100, Math.Round(TypeTools.Thickness(ft) / Mm, 6));
         Assert.Equal(300, Math.Round(TypeTools.Thickness(blindingType) / Mm, 6));
         types.Add(ft);
-        Assert.Same(ft, ModCall<FloorType>(typeof(BlindingCommand), "EnsureFloorType", doc, types, thick));
+        Assert.Same(ft, Call<FloorType>(typeof(BlindingCommand), "EnsureFloorType", doc, types, thick));
 
-        var single = ModCall<Solid>(typeof(BlindingCommand), "MergeGroup", clusters.Single(c => c.Count == 1));
+        var single = Call<Solid>(typeof(BlindingCommand), "MergeGroup", clusters.Single(c => c.Count == 1));
         var top = single.Faces.OfType<PlanarFace>().Single(f => f.FaceNormal.Z > 0.999 && Math.Abs(f.Origin.Z - slabs[2].Top) < 2 * Mm);
-        var loops = top.GetEdgesAsCurveLoops().Select(l => ModCall<CurveLoop>(typeof(BlindingCommand), "Local", l, level.ProjectElevation - slabs[2].Top)).ToList();
+        var loops = top.GetEdgesAsCurveLoops().Select(l => Call<CurveLoop>(typeof(BlindingCommand), "Local", l, level.ProjectElevation - slabs[2].Top)).ToList();
         var floor = TypeTools.CreateFloor(doc, loops, ft, level, true);
         floor.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(slabs[2].Top - level.ProjectElevation);
         Assert.Equal(2.5 * 3.5, floor.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED).AsDouble(), 9);
         Assert.Equal(-2 - thick, floor.get_BoundingBox(null).Min.Z, 9);
         Assert.True(Existing.A(floor, level));
         Assert.False(Existing.A(floor, lower));
-        var laid = Assert.Single(ModCall<List<Solid>>(typeof(BlindingCommand), "SolidsOf", floor));
-        Assert.Equal(slabs[2].Top, ModCall<double>(typeof(BlindingCommand), "SolidTop", laid), 9);
-        Assert.True(ModCall<bool>(typeof(BlindingCommand), "AnyBoxOverlap", laid, new List<Solid> { slabs[2].Slab }));
-        Assert.False(ModCall<bool>(typeof(BlindingCommand), "AnyBoxOverlap", laid, new List<Solid> { slabs[0].Slab, slabs[1].Slab }));
-        Assert.True(ModCall<bool>(typeof(BlindingCommand), "SolidsOverlap", slabs[0].Slab, ModBox(1, 1, 3, 3, -1.5, -0.5)));
-        Assert.False(ModCall<bool>(typeof(BlindingCommand), "SolidsOverlap", slabs[0].Slab, ModBox(0, 0, 2, 2, -1, 0)));
+        var laid = Assert.Single(Call<List<Solid>>(typeof(BlindingCommand), "SolidsOf", floor));
+        Assert.Equal(slabs[2].Top, Call<double>(typeof(BlindingCommand), "SolidTop", laid), 9);
+        Assert.True(Call<bool>(typeof(BlindingCommand), "AnyBoxOverlap", laid, new List<Solid> { slabs[2].Slab }));
+        Assert.False(Call<bool>(typeof(BlindingCommand), "AnyBoxOverlap", laid, new List<Solid> { slabs[0].Slab, slabs[1].Slab }));
+        Assert.True(Call<bool>(typeof(BlindingCommand), "SolidsOverlap", slabs[0].Slab, ModBox(1, 1, 3, 3, -1.5, -0.5)));
+        Assert.False(Call<bool>(typeof(BlindingCommand), "SolidsOverlap", slabs[0].Slab, ModBox(0, 0, 2, 2, -1, 0)));
 
         ModPlaced(doc, ModSymbol(doc, BuiltInCategory.OST_StructuralFoundation, "Pile " + Localization.UiStrings.ah(), "K"), level, StructuralType.Footing, ModBox(30, 0, 31, 1, -1, 0));
-        var raft = Floor.Create(doc, new List<CurveLoop> { ModLoop(ModRect(40, 0, 45, 5)) }, ModFloorType(doc, "Raft", 400, true).Id, level.Id);
-        var after = ModCall<List<Element>>(typeof(BlindingCommand), "OnLevel", doc, level, true, false).Select(e => e.Id).ToList();
+        var raft = Floor.Create(doc, new List<CurveLoop> { Loop(Rect(40, 0, 45, 5)) }, NewFloorType(doc, "Raft", 400, true).Id, level.Id);
+        var after = Call<List<Element>>(typeof(BlindingCommand), "OnLevel", doc, level, true, false).Select(e => e.Id).ToList();
         Assert.Equal(new[] { a.Id, b.Id, far.Id, raft.Id }, after);
-    }
-
-    static ImportInstance ModCad(Document doc, params (string Layer, IEnumerable<GeometryObject> Items)[] layers)
-    {
-        var parent = Category.GetCategory(doc, BuiltInCategory.OST_Lines);
-        var all = new List<GeometryObject>();
-        foreach (var (layer, items) in layers)
-        {
-            var style = doc.Settings.Categories.NewSubcategory(parent, layer).GetGraphicsStyle(GraphicsStyleType.Projection);
-            foreach (var o in items) { o.GraphicsStyleId = style.Id; all.Add(o); }
-        }
-        return doc.AddElement(new ImportInstance { Geometry = new GeometryElement(all) });
     }
 
     [Fact]
@@ -498,9 +462,9 @@ public class ModellingTests
         sym.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(-0.5, -1, 0), Max = new XYZ(0.5, 1, 1) };
         var circle = Arc.Create(new XYZ(30, 0, 0), 250 * Mm, 0, 2 * Math.PI, XYZ.BasisX, XYZ.BasisY);
         circle.MakeUnbound();
-        var cad = ModCad(doc,
-            ("COL", ModRect(0, 0, 600 * Mm, 300 * Mm).Concat(ModRect(100 * Mm, 50 * Mm, 500 * Mm, 250 * Mm))
-                .Concat(ModRect(10, 0, 10 + 300 * Mm, 600 * Mm)).Concat(ModRect(20, 0, 20 + 600 * Mm, 300 * Mm))
+        var cad = Cad(doc,
+            ("COL", Rect(0, 0, 600 * Mm, 300 * Mm).Concat(Rect(100 * Mm, 50 * Mm, 500 * Mm, 250 * Mm))
+                .Concat(Rect(10, 0, 10 + 300 * Mm, 600 * Mm)).Concat(Rect(20, 0, 20 + 600 * Mm, 300 * Mm))
                 .Append(Line.CreateBound(new XYZ(0, 5, 0), new XYZ(1, 5, 0)))),
             ("ROUND", new GeometryObject[] {
                 Arc.Create(new XYZ(20.5, 0, 0), new XYZ(19.5, 0, 0), new XYZ(20, 0.5, 0)),
@@ -526,11 +490,11 @@ public class ModellingTests
         Assert.Equal(2, (int)roundArgs[1]);
 
         string[] widths = { "Width", "Foundation Width", "b", "B", "Footing Width" }, lengths = { "Length", "Foundation Length", "h", "H", "Depth" };
-        string pA = ModCall<string>(typeof(ColumnsFromCadCommand), "FindExisting", sym, widths);
-        string pB = ModCall<string>(typeof(ColumnsFromCadCommand), "FindExisting", sym, lengths);
+        string pA = Call<string>(typeof(ColumnsFromCadCommand), "FindExisting", sym, widths);
+        string pB = Call<string>(typeof(ColumnsFromCadCommand), "FindExisting", sym, lengths);
         Assert.Equal(("b", "h"), (pA, pB));
-        Assert.Null(ModCall<string>(typeof(ColumnsFromCadCommand), "FindExisting", sym, new[] { "Diameter" }));
-        Assert.True(ModCall<bool>(typeof(ColumnsFromCadCommand), "CompatTypeMatches", doc, sym, pA, pB, level));
+        Assert.Null(Call<string>(typeof(ColumnsFromCadCommand), "FindExisting", sym, new[] { "Diameter" }));
+        Assert.True(Call<bool>(typeof(ColumnsFromCadCommand), "CompatTypeMatches", doc, sym, pA, pB, level));
         Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).ToElements());
 
         var pool = new List<FamilySymbol> { sym };
@@ -541,13 +505,13 @@ public class ModellingTests
             var at = Of<XYZ>(f, "Location");
             if (existing.Match(at, w, d) != Existing.Hit.None) continue;
             existing.Add(at, w, d);
-            bool Has(FamilySymbol t, string n, double v) => ModCall<bool>(typeof(ColumnsFromCadCommand), "Has", t, n, v);
+            bool Has(FamilySymbol t, string n, double v) => Call<bool>(typeof(ColumnsFromCadCommand), "Has", t, n, v);
             var use = pool.FirstOrDefault(t => Has(t, pA, d) && Has(t, pB, w)) ?? pool.FirstOrDefault(t => Has(t, pA, w) && Has(t, pB, d));
             if (use == null)
             {
-                use = ModCall<FamilySymbol>(typeof(ColumnsFromCadCommand), "DuplicateUnused", sym, pool, "Base");
-                ModCall<object>(typeof(ColumnsFromCadCommand), "Set", use, pA, d);
-                ModCall<object>(typeof(ColumnsFromCadCommand), "Set", use, pB, w);
+                use = Call<FamilySymbol>(typeof(ColumnsFromCadCommand), "DuplicateUnused", sym, pool, "Base");
+                Call<object>(typeof(ColumnsFromCadCommand), "Set", use, pA, d);
+                Call<object>(typeof(ColumnsFromCadCommand), "Set", use, pB, w);
             }
             TypeTools.Activate(use);
             var fi = doc.Create.NewFamilyInstance(new XYZ(at.X, at.Y, level.Elevation), use, level, StructuralType.Column);

@@ -5,48 +5,12 @@ using Autodesk.Revit.DB.Structure;
 using Xunit;
 using ZensaRen.Commands;
 using ZensaRen.Infrastructure;
+using static ZensaRen.Tests.TestModel;
 
 namespace ZensaRen.Tests;
 
 public class SlabsAndTypesTests
 {
-    const double Mm = 1 / 304.8;
-
-    static List<Curve> SlabRect(double x0, double y0, double x1, double y1, double z = 0)
-    {
-        var p = new[] { new XYZ(x0, y0, z), new XYZ(x1, y0, z), new XYZ(x1, y1, z), new XYZ(x0, y1, z) };
-        return Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(p[i], p[(i + 1) % 4])).ToList();
-    }
-
-    static CurveLoop SlabLoop(IEnumerable<Curve> curves)
-    {
-        var loop = new CurveLoop();
-        foreach (var c in curves) loop.Append(c);
-        return loop;
-    }
-
-    static FloorType SlabType(Document doc, string name, double mm, bool foundation = false)
-    {
-        var t = doc.AddElement(new FloorType { Name = name, IsFoundationSlab = foundation });
-        t.SetCompoundStructure(new CompoundStructure(mm * Mm));
-        return t;
-    }
-
-    static T SlabCall<T>(Type type, string name, params object[] args) =>
-        (T)type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static)!.Invoke(null, args);
-
-    static ImportInstance SlabCad(Document doc, params (string Layer, IEnumerable<GeometryObject> Items)[] layers)
-    {
-        var parent = Category.GetCategory(doc, BuiltInCategory.OST_Lines);
-        var all = new List<GeometryObject>();
-        foreach (var (layer, items) in layers)
-        {
-            var style = doc.Settings.Categories.NewSubcategory(parent, layer).GetGraphicsStyle(GraphicsStyleType.Projection);
-            foreach (var o in items) { o.GraphicsStyleId = style.Id; all.Add(o); }
-        }
-        return doc.AddElement(new ImportInstance { Geometry = new GeometryElement(all) });
-    }
-
     static double SlabArea(Floor f) => f.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED).AsDouble();
 
     [Fact]
@@ -54,19 +18,19 @@ public class SlabsAndTypesTests
     {
         var doc = new Document();
         var level = Level.Create(doc, 4);
-        var baseType = SlabType(doc, "Floor 250", 250);
+        var baseType = NewFloorType(doc, "Floor 250", 250);
         string holes = "Holes " + ((string[])typeof(SlabFromLinesCommand).GetField("holeLayerMarkers", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null))[0];
-        var gapped = SlabRect(30, 0, 34, 4);
+        var gapped = Rect(30, 0, 34, 4);
         gapped[0] = Line.CreateBound(gapped[0].GetEndPoint(0), gapped[0].GetEndPoint(1) - new XYZ(0.1, 0, 0));
-        var cad = SlabCad(doc,
-            ("SLAB", SlabRect(0, 0, 10, 8).Concat(SlabRect(1, 1, 3, 3)).Concat(SlabRect(20, 0, 24, 4)).Concat(gapped)
+        var cad = Cad(doc,
+            ("SLAB", Rect(0, 0, 10, 8).Concat(Rect(1, 1, 3, 3)).Concat(Rect(20, 0, 24, 4)).Concat(gapped)
                 .Append(Line.CreateBound(new XYZ(0, 20, 0), new XYZ(5, 20, 0)))),
-            (holes, SlabRect(6, 4, 8, 6).Concat(SlabRect(50, 0, 52, 2)).Concat(SlabRect(1.5, 1.5, 2.5, 2.5))),
-            ("OTHER", SlabRect(21, 1, 22, 2)));
+            (holes, Rect(6, 4, 8, 6).Concat(Rect(50, 0, 52, 2)).Concat(Rect(1.5, 1.5, 2.5, 2.5))),
+            ("OTHER", Rect(21, 1, 22, 2)));
 
-        var groups = Loops.GroupWithHoles(SlabCall<List<List<Curve>>>(typeof(SlabFromLinesCommand), "BuildLoops", CadGeometry.Curves(cad, "SLAB"), null));
+        var groups = Loops.GroupWithHoles(Call<List<List<Curve>>>(typeof(SlabFromLinesCommand), "BuildLoops", CadGeometry.Curves(cad, "SLAB"), null));
         var args = new object[] { cad, "SLAB", groups, null };
-        Assert.Equal(1, SlabCall<int>(typeof(SlabFromLinesCommand), "AddHolesFromOtherLayers", args));
+        Assert.Equal(1, Call<int>(typeof(SlabFromLinesCommand), "AddHolesFromOtherLayers", args));
         Assert.Equal(holes, args[3]);
         Assert.Equal(new[] { 1, 1, 3 }, groups.Select(g => g.Count).OrderBy(n => n));
 
@@ -96,11 +60,11 @@ public class SlabsAndTypesTests
     public void LayerTableLoopsAreDeduplicatedTypedPerRowAndCutInPlan()
     {
         var doc = new Document();
-        var baseType = SlabType(doc, "Floor 250", 250);
+        var baseType = NewFloorType(doc, "Floor 250", 250);
         var outline = new[] { new XYZ(0, 0, 0), new XYZ(10, 0, 0), new XYZ(10, 8, 0), new XYZ(0, 8, 0) };
-        var gapped = SlabRect(20, 0, 24, 4);
+        var gapped = Rect(20, 0, 24, 4);
         gapped[0] = Line.CreateBound(gapped[0].GetEndPoint(0), gapped[0].GetEndPoint(1) - new XYZ(0.1, 0, 0));
-        var cad = SlabCad(doc, ("ROW", new GeometryObject[]
+        var cad = Cad(doc, ("ROW", new GeometryObject[]
         {
             PolyLine.Create(outline.Append(outline[0]).ToList()),
             PolyLine.Create(new[] { outline[2], outline[1], outline[0], outline[3], outline[2] }),
@@ -109,15 +73,15 @@ public class SlabsAndTypesTests
 
         CadGeometry.Split(cad, "ROW", out var loose, out var closed);
         Assert.Equal(2, closed.Count);
-        var loops = SlabCall<List<List<Curve>>>(typeof(SlabFromLinesCommand), "RemoveDuplicateLoops", closed);
+        var loops = Call<List<List<Curve>>>(typeof(SlabFromLinesCommand), "RemoveDuplicateLoops", closed);
         Assert.Single(loops);
         var args = new object[] { Loops.Unique(loose, Mm), null };
-        loops.AddRange(SlabCall<List<List<Curve>>>(typeof(SlabFromLinesCommand), "BuildLoops", args));
+        loops.AddRange(Call<List<List<Curve>>>(typeof(SlabFromLinesCommand), "BuildLoops", args));
         Assert.Equal(2, loops.Count);
         Assert.Equal(2, ((List<Curve>)args[1]).Count);
 
         var types = new Dictionary<string, FloorType> { [baseType.Name] = baseType };
-        FloorType Resolve(string name, double mm) => SlabCall<FloorType>(typeof(SlabFromLinesCommand), "ResolveRowType", types, baseType, name, mm);
+        FloorType Resolve(string name, double mm) => Call<FloorType>(typeof(SlabFromLinesCommand), "ResolveRowType", types, baseType, name, mm);
         Assert.Same(baseType, Resolve("", 0));
         Assert.Same(baseType, Resolve("Floor 250", 250));
         Assert.Equal(200, Math.Round(TypeTools.Thickness(Resolve("", 200)) / Mm, 6));
@@ -140,12 +104,12 @@ public class SlabsAndTypesTests
         Assert.Equal(new[] { -0.5, -0.5, 0 }, new[] { box.Transform.OfPoint(box.Min).X, box.Transform.OfPoint(box.Min).Y, box.Transform.OfPoint(box.Min).Z }.Select(v => Math.Round(v, 9)));
         Assert.Equal(11 * 9, cutter.Volume, 6);
 
-        var far = SlabCut.Cutters(new List<List<Curve>> { SlabRect(50, 50, 52, 52) }, 3, 0);
+        var far = SlabCut.Cutters(new List<List<Curve>> { Rect(50, 50, 52, 52) }, 3, 0);
         var pieces = SlabCut.Subtract(resolved[0], far, out int dropped);
         Assert.Equal(0, dropped);
         Assert.Equal(80, RibsCommand.Area(Assert.Single(pieces)[0]), 6);
         Assert.Equal(3, pieces[0][0].First().GetEndPoint(0).Z, 9);
-        Assert.Empty(SlabCut.Subtract(SlabCut.Resolve(new List<List<Curve>> { SlabRect(0, 0, 0.9, 0.9) }, 3)[0], far, out dropped));
+        Assert.Empty(SlabCut.Subtract(SlabCut.Resolve(new List<List<Curve>> { Rect(0, 0, 0.9, 0.9) }, 3)[0], far, out dropped));
         Assert.Equal(1, dropped);
     }
 
@@ -170,27 +134,27 @@ public class SlabsAndTypesTests
         var beam = doc.Create.NewFamilyInstance(Line.CreateBound(new XYZ(0, 5, 0), new XYZ(8, 5, 0)), SlabSymbol(doc, BuiltInCategory.OST_StructuralFraming, "B"), l0, StructuralType.Beam);
         beam.get_Parameter(BuiltInParameter.STRUCTURAL_BEAM_END0_ELEVATION).Set(-0.3);
         beam.get_Parameter(BuiltInParameter.STRUCTURAL_BEAM_END1_ELEVATION).Set(-0.4);
-        var floor = Floor.Create(doc, new List<CurveLoop> { SlabLoop(SlabRect(0, 0, 8, 8)) }, SlabType(doc, "F", 200).Id, l0.Id);
+        var floor = Floor.Create(doc, new List<CurveLoop> { Loop(Rect(0, 0, 8, 8)) }, NewFloorType(doc, "F", 200).Id, l0.Id);
         floor.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(-0.2);
         var wallType = doc.AddElement(new WallType { Name = "W" });
         wallType.SetCompoundStructure(new CompoundStructure(0.8));
         var wall = Wall.Create(doc, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(0, 8, 0)), wallType.Id, l0.Id, 10, 0, false, true);
         wall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).Set(l1.Id);
-        Floor.Create(doc, new List<CurveLoop> { SlabLoop(SlabRect(0, 0, 8, 8, 10)) }, SlabType(doc, "G", 200).Id, l1.Id);
+        Floor.Create(doc, new List<CurveLoop> { Loop(Rect(0, 0, 8, 8, 10)) }, NewFloorType(doc, "G", 200).Id, l1.Id);
 
-        var byCategory = SlabCall<Dictionary<string, List<Element>>>(typeof(CopyFloorsCommand), "Elements", doc, l0, levels);
+        var byCategory = Call<Dictionary<string, List<Element>>>(typeof(CopyFloorsCommand), "Elements", doc, l0, levels);
         Assert.Equal(new[] { column.Id }, byCategory[Localization.UiStrings.ak()].Select(e => e.Id));
         Assert.Equal(new[] { beam.Id }, byCategory[Localization.UiStrings.at()].Select(e => e.Id));
         Assert.Equal(new[] { floor.Id }, byCategory[Localization.UiStrings.Bf()].Select(e => e.Id));
         Assert.Equal(new[] { wall.Id }, byCategory[Localization.UiStrings.BE()].Select(e => e.Id));
-        Assert.Equal(10, SlabCall<double>(typeof(CopyFloorsCommand), "StoreyHeight", levels, 0));
-        Assert.True(double.IsNaN(SlabCall<double>(typeof(CopyFloorsCommand), "StoreyHeight", levels, 2)));
-        Assert.True(double.IsNaN(SlabCall<double>(typeof(CopyFloorsCommand), "StoreyHeight", levels, -1)));
+        Assert.Equal(10, Call<double>(typeof(CopyFloorsCommand), "StoreyHeight", levels, 0));
+        Assert.True(double.IsNaN(Call<double>(typeof(CopyFloorsCommand), "StoreyHeight", levels, 2)));
+        Assert.True(double.IsNaN(Call<double>(typeof(CopyFloorsCommand), "StoreyHeight", levels, -1)));
 
         var items = byCategory.Values.SelectMany(v => v).ToList();
-        Assert.Empty(SlabCall<HashSet<ElementId>>(typeof(CopyFloorsCommand), "HostsCopied", doc, items, 20.0));
+        Assert.Empty(Call<HashSet<ElementId>>(typeof(CopyFloorsCommand), "HostsCopied", doc, items, 20.0));
         var copied = ElementTransformUtils.CopyElements(doc, items.Select(e => e.Id).ToList(), new XYZ(0, 0, 20));
-        var originals = SlabCall<Dictionary<ElementId, Element>>(typeof(CopyFloorsCommand), "Originals", doc, items, copied, 20.0);
+        var originals = Call<Dictionary<ElementId, Element>>(typeof(CopyFloorsCommand), "Originals", doc, items, copied, 20.0);
         Assert.Equal(4, originals.Count);
         var outOfRange = new List<BuiltInParameter>();
         foreach (var id in copied)
@@ -199,11 +163,11 @@ public class SlabsAndTypesTests
             var original = originals[id];
             if (copy.Category.Id == new ElementId(BuiltInCategory.OST_StructuralFraming))
             {
-                Assert.True(SlabCall<bool>(typeof(CopyFloorsCommand), "UpdateProperty", doc, original, copy, BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM, BuiltInParameter.STRUCTURAL_BEAM_END0_ELEVATION, levels, 2, BuiltInParameter.STRUCTURAL_BEAM_END1_ELEVATION));
+                Assert.True(Call<bool>(typeof(CopyFloorsCommand), "UpdateProperty", doc, original, copy, BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM, BuiltInParameter.STRUCTURAL_BEAM_END0_ELEVATION, levels, 2, BuiltInParameter.STRUCTURAL_BEAM_END1_ELEVATION));
                 continue;
             }
-            foreach (var pair in SlabCall<IEnumerable<BuiltInParameter[]>>(typeof(CopyFloorsCommand), "Properties", copy))
-                if (!SlabCall<bool>(typeof(CopyFloorsCommand), "UpdateProperty", doc, original, copy, pair[0], pair[1], levels, 2, null))
+            foreach (var pair in Call<IEnumerable<BuiltInParameter[]>>(typeof(CopyFloorsCommand), "Properties", copy))
+                if (!Call<bool>(typeof(CopyFloorsCommand), "UpdateProperty", doc, original, copy, pair[0], pair[1], levels, 2, null))
                     outOfRange.Add(pair[0]);
         }
         Assert.Equal(new[] { BuiltInParameter.FAMILY_TOP_LEVEL_PARAM, BuiltInParameter.WALL_HEIGHT_TYPE }, outOfRange.OrderBy(p => p.ToString()));
@@ -217,7 +181,7 @@ public class SlabsAndTypesTests
         Assert.Equal(l2.Id, Copy(wall).get_Parameter(BuiltInParameter.WALL_BASE_CONSTRAINT).AsElementId());
         Assert.Equal(0, Copy(wall).get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble(), 9);
         Assert.Equal(20 - 0.4, ((LocationCurve)Copy(beam).Location).Curve.GetEndPoint(1).Z, 9);
-        Assert.Equal(items.Count, SlabCall<HashSet<ElementId>>(typeof(CopyFloorsCommand), "HostsCopied", doc, items, 20.0).Count);
+        Assert.Equal(items.Count, Call<HashSet<ElementId>>(typeof(CopyFloorsCommand), "HostsCopied", doc, items, 20.0).Count);
     }
 
     static string SlabXlsx()
@@ -270,8 +234,8 @@ public class SlabsAndTypesTests
             baseBeam.AddParameter("FV", StorageType.Double, 1.0);
             baseBeam.AddParameter("Fw", StorageType.Double, 1.0);
             string[] Field(string name) => (string[])typeof(DefineTypesCommand).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
-            void Set(Element e, string[] names, double mm, string label) => SlabCall<object>(typeof(DefineTypesCommand), "SetParam", e, names, mm / 304.8, label);
-            string Fmt(double mm) => SlabCall<string>(typeof(DefineTypesCommand), "Fmt", mm);
+            void Set(Element e, string[] names, double mm, string label) => Call<object>(typeof(DefineTypesCommand), "SetParam", e, names, mm / 304.8, label);
+            string Fmt(double mm) => Call<string>(typeof(DefineTypesCommand), "Fmt", mm);
 
             var byName = new Dictionary<string, ElementType>(StringComparer.OrdinalIgnoreCase);
             int created = 0;
@@ -311,12 +275,12 @@ public class SlabsAndTypesTests
     {
         var doc = new Document();
         var level = Level.Create(doc, 1);
-        var raft = SlabType(doc, "Raft", 600, true);
-        var upper = Floor.Create(doc, new List<CurveLoop> { SlabLoop(SlabRect(0, 0, 10, 10)), SlabLoop(SlabRect(6, 6, 8, 8)) }, raft.Id, level.Id);
+        var raft = NewFloorType(doc, "Raft", 600, true);
+        var upper = Floor.Create(doc, new List<CurveLoop> { Loop(Rect(0, 0, 10, 10)), Loop(Rect(6, 6, 8, 8)) }, raft.Id, level.Id);
         upper.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(-1.0);
-        var lower = Floor.Create(doc, new List<CurveLoop> { SlabLoop(SlabRect(0, 0, 4, 4)) }, SlabType(doc, "Cap", 500, true).Id, level.Id);
+        var lower = Floor.Create(doc, new List<CurveLoop> { Loop(Rect(0, 0, 4, 4)) }, NewFloorType(doc, "Cap", 500, true).Id, level.Id);
         lower.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(-4.0);
-        Floor.Create(doc, new List<CurveLoop> { SlabLoop(SlabRect(20, 0, 30, 10)) }, SlabType(doc, "Plain", 200).Id, level.Id);
+        Floor.Create(doc, new List<CurveLoop> { Loop(Rect(20, 0, 30, 10)) }, NewFloorType(doc, "Plain", 200).Id, level.Id);
         var floors = new FilteredElementCollector(doc).OfClass(typeof(Floor)).OfCategory(BuiltInCategory.OST_StructuralFoundation).Cast<Floor>()
             .Select(f => new KeyValuePair<Floor, BoundingBoxXYZ>(f, f.get_BoundingBox(null))).ToList();
         Assert.Equal(2, floors.Count);
@@ -326,7 +290,7 @@ public class SlabsAndTypesTests
         pileType.Activate();
         FamilyInstance Pile(double x, double y, double z, StructuralType kind = StructuralType.Footing) =>
             doc.Create.NewFamilyInstance(new XYZ(x, y, z), pileType, level, kind);
-        int Offset(FamilyInstance pile) => SlabCall<int>(typeof(OffsetPileCommand), "OffsetOne", doc, pile, floors);
+        int Offset(FamilyInstance pile) => Call<int>(typeof(OffsetPileCommand), "OffsetOne", doc, pile, floors);
         double OffsetOf(FamilyInstance pile) => pile.get_Parameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM).AsDouble();
 
         var mid = Pile(5, 5, -3);
@@ -341,7 +305,7 @@ public class SlabsAndTypesTests
         var inHole = Pile(7, 7, -3);
         Assert.Equal(1, Offset(inHole));
         Assert.Equal(0, OffsetOf(inHole));
-        Assert.Null(SlabCall<double?>(typeof(OffsetPileCommand), "GetFloorBottomZ", upper, new XYZ(7, 7, -3), floors[0].Value));
+        Assert.Null(Call<double?>(typeof(OffsetPileCommand), "GetFloorBottomZ", upper, new XYZ(7, 7, -3), floors[0].Value));
         Assert.Equal(1, Offset(Pile(25, 5, -3)));
         Assert.Equal(0, Offset(Pile(5, 5, -3, StructuralType.Column)));
     }
