@@ -75,6 +75,9 @@ public class AiConnectionTests : IDisposable
             var listed = (Dict)MiniJson.Parse((string)ToolResult(call)["text"]);
             Assert.Equal(3d, listed[S.no()]);
             Assert.Equal(walls.Select(w => (double)w.Value), ((List<object>)listed[S.np()]).Cast<Dict>().Select(e => (double)e[S.IL()]));
+            // A tool's own error (AiTools.Error: an unknown category) comes back flagged as an error.
+            var failed = Send("{\"jsonrpc\":\"2.0\",\"id\":4,\"method\":\"tools/call\",\"params\":{\"name\":\"" + S.Nu() + "\",\"arguments\":{\"" + S.NL() + "\":\"No such category\"}}}");
+            Assert.True((bool)((Dict)failed["result"])["isError"]);
         }
         finally { idle.Cancel(); }
     }

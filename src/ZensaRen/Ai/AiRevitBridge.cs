@@ -46,7 +46,7 @@ public class AiRevitBridge : IExternalEventHandler
             }
             catch (System.Exception e)
             {
-                job.Result = new Dictionary<string, object> { ["error"] = e.Message };
+                job.Result = new Dictionary<string, object> { [Localization.UiStrings.gx()] = e.Message };
             }
             finally
             {
@@ -70,11 +70,11 @@ public class AiRevitBridge : IExternalEventHandler
         // pending returns Pending and shares that call.
         ExternalEventRequest req = _evt.Raise();
         if (req != ExternalEventRequest.Accepted && req != ExternalEventRequest.Pending)
-            return new Dictionary<string, object> { ["error"] = "Revit busy (ExternalEvent " + req + ") — try again." };
+            return new Dictionary<string, object> { [Localization.UiStrings.gx()] = "Revit busy (ExternalEvent " + req + ") — try again." };
         // Must not be called on Revit's main thread. The wait would block the thread that runs
         // Execute, so the call could only end in a timeout.
         if (!job.Completed.Wait(timeout))
-            return new Dictionary<string, object> { ["error"] = "Revit did not answer in time — it may be blocked by a modal dialog." };
+            return new Dictionary<string, object> { [Localization.UiStrings.gx()] = "Revit did not answer in time — it may be blocked by a modal dialog." };
         return job.Result;
     }
 }

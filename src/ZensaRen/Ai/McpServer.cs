@@ -209,11 +209,11 @@ namespace ZensaRen.Ai
                         });
                     }
                     object result;
-                    if (_bridge == null) result = new Dictionary<string, object> { ["error"] = "Bridge no inicializado" };
+                    if (_bridge == null) result = new Dictionary<string, object> { [Localization.UiStrings.gx()] = "Bridge no inicializado" };
                     else result = _bridge.Run(name, args ?? new Dictionary<string, object>(), true, TimeSpan.FromMinutes(5), true);
-                    // This counts as an error only when "error" is the dictionary's sole key. For
-                    // example, {"error": "x", "n": 1} is reported as a success.
-                    bool isError = result is Dictionary<string, object> rd && rd.ContainsKey("error") && rd.Count == 1;
+                    // This counts as an error only when the error key (gx, as AiTools writes it) is the
+                    // dictionary's sole key. For example, {gx: "x", "n": 1} is reported as a success.
+                    bool isError = result is Dictionary<string, object> rd && rd.ContainsKey(Localization.UiStrings.gx()) && rd.Count == 1;
                     return Ok(id, new Dictionary<string, object>
                     {
                         ["content"] = new List<object> { new Dictionary<string, object> { ["type"] = "text", ["text"] = ZensaRen.Infrastructure.MiniJson.Write(result) } },
