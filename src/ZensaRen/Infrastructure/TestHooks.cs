@@ -657,8 +657,9 @@ public static class TestHooks
 /// <summary>Markers of the values.txt format that TestHooks reads and writes.</summary>
 internal static class Beta
 {
-   public const string Check = "☑";
-   public const string Uncheck = "☐";
+   /// <summary>A ticked and an unticked box: the boolean texts that AiCommands also writes for true and false.</summary>
+   public static readonly string Check = Localization.UiStrings.Ei();
+   public static readonly string Uncheck = Localization.UiStrings.es();
    /// <summary>Key prefix of a demo note: "note: label" or "note: label 2".</summary>
    public const string Notes = "note: ";
    /// <summary>Picks the first item of a list, or every row of a checklist.</summary>
