@@ -1268,8 +1268,8 @@ namespace ZensaRen.Ai
                     }
                     catch { }
                     // Category, level and type are joined into one key. Rows and groups later
-                    // split it on '\t', so this separator must be that character and no category,
-                    // level or type name may contain one.
+                    // split it on this same separator, so no category, level or type name may
+                    // contain one.
                     string key = cat.Name + UiStrings.fz() + LevelNameOf(doc, e) + UiStrings.fz() + typeLabel;
                     double[] sums;
                     // Slots are count, volume, area and length, in the order the row columns use
