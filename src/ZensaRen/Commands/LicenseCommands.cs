@@ -7,7 +7,8 @@ using UiStrings = Localization.UiStrings;
 
 namespace ZensaRen.Commands;
 
-// The licence commands run without a licence: they are how one is put in place.
+// The licence commands run without a licence: they are how one is put in place. Info is licensed like
+// every other command (without a licence, the check itself shows the licence's message).
 
 /// <summary>Activates the licence key online, or deactivates the licence of this machine.</summary>
 [Transaction(TransactionMode.Manual)]
@@ -64,9 +65,9 @@ public class OfflineLicenseCommand : IExternalCommand
 
 /// <summary>The add-in's version and licence status.</summary>
 [Transaction(TransactionMode.Manual)]
-public class InfoCommand : IExternalCommand
+public class InfoCommand : LicensedCommand
 {
-    public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+    protected override Result ExecuteLicensed(ExternalCommandData commandData, ref string message, ElementSet elements)
     {
         TaskDialog.Show(UiStrings.InfoText(), Describe());
         return Result.Succeeded;
