@@ -1,12 +1,19 @@
-// RevitHost: stands in for Revit so the AI connection can be tried on Linux. It opens a stand-in document
-// (3 levels, 2 grids, 3 walls), starts the MCP server on the pipe "ZensaRen-Mcp" and runs Revit's idle loop,
-// which executes the tool calls the server raises as ExternalEvents, until Ctrl+C or standard input closes.
-// In Revit, App.OnStartup starts the server only when ConnectionSettings.AutoStart is set and the licence is
-// valid; this host starts it directly (McpServer.Start(AiRevitBridge.Create())), making or faking no licence.
+// RevitHost: stands in for Revit so the AI connection can be tried on Linux. Like App.OnStartup, it first loads
+// the licence (LicenseManager.LoadLicense()); when that is not valid it prints the licence's message, starts
+// nothing and exits with 1. With a valid licence it opens a stand-in document (3 levels, 2 grids, 3 walls),
+// starts the MCP server on the pipe "ZensaRen-Mcp" and runs Revit's idle loop, which executes the tool calls
+// the server raises as ExternalEvents, until Ctrl+C or standard input closes. It makes or fakes no licence.
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Licensing;
 using ZensaRen.Ai;
 
+var licence = LicenseManager.LoadLicense();
+if (!licence.IsValid)
+{
+    Console.Error.WriteLine("RevitHost: no valid licence, the MCP server does not start: " + licence.Message);
+    return 1;
+}
 var doc = new Document { Title = "RevitHost" };
 var levels = new[] { 0.0, 10, 20 }.Select(z => Level.Create(doc, z)).ToList();
 Grid.Create(doc, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(0, 40, 0)));
@@ -26,3 +33,4 @@ new Thread(() => { while (Console.In.ReadLine() != null) { } stop.Set(); }) { Is
 while (!stop.IsSet) { uiApp.Idle(); stop.Wait(20); }
 McpServer.Stop();
 Console.WriteLine("RevitHost: stopped.");
+return 0;

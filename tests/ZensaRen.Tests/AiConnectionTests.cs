@@ -82,6 +82,34 @@ public class AiConnectionTests : IDisposable
         finally { idle.Cancel(); }
     }
 
+    // The relay that AI apps start joins its standard input and output to the pipe, and waits for every answer.
+    [Fact]
+    public void RelayCarriesRequestsToThePipeAndAnswersBack()
+    {
+        var app = AiHost(out _);
+        var idle = new CancellationTokenSource();
+        new Thread(() => { while (!idle.IsCancellationRequested) { app.Idle(); Thread.Sleep(5); } }) { IsBackground = true }.Start();
+        try
+        {
+            Assert.True(McpServer.Start(AiRevitBridge.Create()));
+            var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            string root = bin.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            psi.ArgumentList.Add(Path.Combine(root, "src", "bin", bin.Parent.Name, "net8.0-windows", "server", "RalriTiaMcp.dll"));
+            using var relay = Process.Start(psi)!;
+            relay.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{}}");
+            relay.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}");
+            relay.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/call\",\"params\":{\"name\":\"" + S.Nu() + "\",\"arguments\":{\"" + S.NL() + "\":\"Walls\"}}}");
+            relay.StandardInput.Close();
+            var answers = relay.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => (Dict)MiniJson.Parse(l)).ToList();
+            Assert.True(relay.WaitForExit(10000));
+            Assert.Equal(0, relay.ExitCode);
+            Assert.Equal([1d, 2d], answers.Select(a => a["id"]));
+            Assert.Equal(3d, ((Dict)MiniJson.Parse((string)ToolResult(answers[1])["text"]))[S.no()]);
+        }
+        finally { idle.Cancel(); }
+    }
+
     [Fact]
     public void McpRulesReadOnlyErrorsAndNotifications()
     {
