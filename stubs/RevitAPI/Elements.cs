@@ -426,6 +426,7 @@ namespace Autodesk.Revit.DB
         private bool AddCad(string file, DWGImportOptions options, View view, bool link, out ElementId elementId)
         {
             elementId = ElementId.InvalidElementId;
+            if (options.ThisViewOnly && view is View3D) throw new Autodesk.Revit.Exceptions.ArgumentException("ThisViewOnly cannot be set for a 3D view.");
             if (!File.Exists(file)) return false;
             var type = AddElement(new CADLinkType { Name = Path.GetFileName(file), LinkPath = file });
             var cad = AddElement(new ImportInstance { IsLinked = link, TypeId = type.Id, Location = new LocationPoint(XYZ.Zero),

@@ -118,6 +118,12 @@ public class NewCommandsTests
             Assert.Equal(2, steps);
             Assert.True(linked.Single().IsLinked);
             Assert.Empty(errors);
+
+            // Revit refuses view-only CAD in a 3D view, so there it goes into the model.
+            var view3D = doc.AddElement(new View3D { Name = "3D" });
+            List<ImportInstance> in3D = ImportCadCommand.Place(doc, view3D, [chosen], false, errors, p => true);
+            Assert.Equal(ElementId.InvalidElementId, in3D.Single().OwnerViewId);
+            Assert.Empty(errors);
         }
         finally { Directory.Delete(folder, true); }
     }

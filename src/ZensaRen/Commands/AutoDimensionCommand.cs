@@ -329,8 +329,10 @@ namespace ZensaRen.Commands
                         if (_progress.Cancelled) break;
                         _view = view;
                         // Cleared per view so that AdjustTexts only touches this view's new
-                        // dimensions. The count is added to created before the next clear.
+                        // dimensions. The count is added to created before the next clear. The
+                        // bands taken start empty for each view too.
                         _created.Clear();
+                        _occupiedBands = null;
                         if (replaceCheck.IsChecked == true)
                         {
                             removed += DeleteOwnedDimensions(view);

@@ -27,7 +27,7 @@ public class ImportCadCommand : LicensedCommand
         var dialog = new BetaDialog(UiStrings.lx(), UiStrings.ImportCadTip(), UiStrings.ImportCadBtn(), UiStrings.H(), uiApp.MainWindowHandle);
         // Either field may stay empty, so neither goes through AddRow's validation.
         var files = dialog.Files(UiStrings.CadFile(), CadFilter);
-        var folder = dialog.Folder(UiStrings.aCg(), "folder");
+        var folder = dialog.Folder(UiStrings.aCg());
         dialog.AddElement(files.Root);
         dialog.AddElement(folder.Root);
         var link = dialog.AddCheck(UiStrings.ImportCadText(), "link", false);
@@ -66,7 +66,7 @@ public class ImportCadCommand : LicensedCommand
 
     /// <summary>
     /// Imports (or links) each file into the view at the project origin, in the caller's
-    /// transaction. A file Revit refuses is named in <paramref name="errors"/> with the reason;
+    /// transaction; into that view only, unless it is a 3D view, where Revit refuses view-only CAD. A file Revit refuses is named in <paramref name="errors"/> with the reason;
     /// <paramref name="step"/> is told of each file and stops the run by answering false.
     /// </summary>
     internal static List<ImportInstance> Place(Document doc, View view, List<string> paths, bool link, List<string> errors, Func<string, bool> step)
@@ -77,7 +77,7 @@ public class ImportCadCommand : LicensedCommand
             if (!step(path)) break;
             try
             {
-                var options = new DWGImportOptions { ThisViewOnly = true, Placement = ImportPlacement.Origin };
+                var options = new DWGImportOptions { ThisViewOnly = !(view is View3D), Placement = ImportPlacement.Origin };
                 ElementId id;
                 bool ok = link ? doc.Link(path, options, view, out id) : doc.Import(path, options, view, out id);
                 if (ok && doc.GetElement(id) is ImportInstance cad) placed.Add(cad);
