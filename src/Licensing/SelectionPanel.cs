@@ -98,7 +98,7 @@ namespace Licensing
       enabledBox = checkBox;
       // The overall switch is saved as soon as it toggles. Row choices are only written by
       // SavePrefs.
-      this.EnabledCheckBox.Checked += new RoutedEventHandler((object s, RoutedEventArgs e) => Prefs.Set(str, Localization.Strings.Km(), Localization.UiStrings.Ei()));
+      this.EnabledCheckBox.Checked += new RoutedEventHandler((object s, RoutedEventArgs e) => Prefs.Set(str, Localization.Strings.Km(), Localization.Strings.Ei()));
       this.EnabledCheckBox.Unchecked += new RoutedEventHandler((object s, RoutedEventArgs e) => Prefs.Set(str, Localization.Strings.Km(), Localization.Strings.es()));
       this.ContentPanel.Children.Add((UIElement) this.EnabledCheckBox);
       searchBox.TextChanged += new TextChangedEventHandler((object s, TextChangedEventArgs e) => this.ApplyFilter());

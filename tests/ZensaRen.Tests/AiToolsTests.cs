@@ -206,7 +206,7 @@ public class AiToolsTests
     public void TakeoffRowsSumEachCategoryPerLevelAndType()
     {
         var m = AiBuild();
-        m.L2.Name = "Level\t2";
+        m.L2.Name = "Level" + S.fz() + "2";
         var column = new FamilySymbol { Name = "C40" };
         m.Doc.AddElement(column);
         column.Family = m.Doc.AddElement(new Family { Name = "Concrete column" });

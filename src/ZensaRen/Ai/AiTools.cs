@@ -1236,9 +1236,9 @@ namespace ZensaRen.Ai
             return 0;
         }
 
-        /// <summary>The element's level name (schedule level, base level, else its own level), with no tab in it.</summary>
+        /// <summary>The element's level name (schedule level, base level, else its own level), with no takeoff key separator in it.</summary>
         private static string LevelNameOf(Document doc, Element e)
-            => ((doc.GetElement(Existing.LevelOf(e)) as Level)?.Name ?? UiStrings.Cb()).Replace('\t', ' ');
+            => ((doc.GetElement(Existing.LevelOf(e)) as Level)?.Name ?? UiStrings.Cb()).Replace(UiStrings.fz(), " ");
 
         /// <summary>Count, volume (m³), area (m²) and length (m) per category, level and type; optionally written to a workbook.</summary>
         private static object QuantityTakeoff(Document doc, Dictionary<string, object> args)
