@@ -27,7 +27,6 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
         public IList<Element> ToElements() => _items.ToList();
         public ICollection<ElementId> ToElementIds() => _items.Select(e => e.Id).ToList();
-        public Element FirstElement() => _items.FirstOrDefault();
         public int GetElementCount() => _items.Count();
         public IEnumerator<Element> GetEnumerator() => _items.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

@@ -170,7 +170,6 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> Delete(ICollection<ElementId> ids) => ids.ToList().Where(Contains).SelectMany(Delete).Distinct().ToList();
         public void Regenerate() { }
         public ElementId GetDefaultElementTypeId(ElementTypeGroup group) => DefaultTypes.TryGetValue(group, out var id) ? id : ElementId.InvalidElementId;
-        public void SetDefaultElementTypeId(ElementTypeGroup group, ElementId typeId) => DefaultTypes[group] = typeId;
         public IList<FailureMessage> GetWarnings() => Warnings.ToList();
         public FailureMessageKey PostFailure(FailureMessage failure) { Pending.Add(failure); return new FailureMessageKey(); }
     }
@@ -193,7 +192,6 @@ namespace Autodesk.Revit.DB
         public ElementId ElementId { get; }
         // Stand-in: where a face or reference plane reference lies (null: at the element's location).
         internal XYZ Point { get; init; }
-        public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
     }
 }
 

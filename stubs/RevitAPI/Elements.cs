@@ -109,8 +109,6 @@ namespace Autodesk.Revit.DB
             if (extentMode == DatumExtentType.Model) ModelCurve = curve; else _viewCurves[view.Id] = curve;
         }
         public bool IsBubbleVisibleInView(DatumEnds datumEnd, View view) => !_hiddenBubbles.Contains((datumEnd, view.Id));
-        public void ShowBubbleInView(DatumEnds datumEnd, View view) => _hiddenBubbles.Remove((datumEnd, view.Id));
-        public void HideBubbleInView(DatumEnds datumEnd, View view) => _hiddenBubbles.Add((datumEnd, view.Id));
         internal static string NextName(Document doc, Type type, Func<int, string> name)
         {
             int n = doc.Elements.Count(type.IsInstanceOfType) + 1;
@@ -140,7 +138,6 @@ namespace Autodesk.Revit.DB
             if (top <= bottom) throw new Autodesk.Revit.Exceptions.ArgumentException("The top must be above the bottom.");
             (Bottom, Top) = (bottom, top);
         }
-        public bool IsCurved => Curve is Arc;
         internal override void Map(Func<XYZ, XYZ> f, double angle) => Curve = Location.MapCurve(Curve, f);
         public static Grid Create(Document document, Line line) => Make(document, line);
         public static Grid Create(Document document, Arc arc) => Make(document, arc);
@@ -177,7 +174,6 @@ namespace Autodesk.Revit.DB
         }
         private Curve Curve => (Location as LocationCurve)?.Curve;
         public bool Flipped { get; private set; }
-        public void Flip() => Flipped = !Flipped;
         public WallType WallType => Document?.GetElement(TypeId) as WallType;
         public double Width => WallType?.Width ?? 0;
         private double BaseZ => (Lvl?.Elevation ?? 0) + get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble();
@@ -296,7 +292,6 @@ namespace Autodesk.Revit.DB
     public class Family : Element
     {
         internal readonly Dictionary<string, Parameter> InstanceParams = new();
-        public Category FamilyCategory { get => Category; set => Category = value; }
         /// <summary>Stand-in: a parameter every instance of the family gets when placed.</summary>
         public void AddInstanceParameter(string name, StorageType type, object value = null) => InstanceParams[name] = new Parameter(null, new Definition(name), type, value, false);
         public ISet<ElementId> GetFamilySymbolIds() => Document.Elements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id).ToHashSet();
@@ -314,7 +309,7 @@ namespace Autodesk.Revit.DB
 
     public class Instance : Element
     {
-        // The instance's placement: a rotation about Z by the location's angle, then a move to its point.
+        // The instance's placement: a move to its point (or its curve's start), with no rotation.
         public Transform GetTotalTransform() => Transform.CreateTranslation((Location as LocationPoint)?.Point ?? (Location as LocationCurve)?.Curve?.GetEndPoint(0) ?? XYZ.Zero);
     }
 
@@ -535,10 +530,9 @@ namespace Autodesk.Revit.DB
         public LayoutRuleFixedDistance(double spacing, BeamSystemJustifyType justifyType)
         {
             if (spacing <= 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The spacing must be positive.");
-            Spacing = spacing; JustifyType = justifyType;
+            Spacing = spacing;
         }
         public double Spacing { get; set; }
-        public BeamSystemJustifyType JustifyType { get; set; }
         internal override IEnumerable<double> Positions(double span)
         {
             int n = (int)Math.Floor(span / Spacing + 1e-9);

@@ -44,14 +44,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisZ { get; set; } = XYZ.BasisZ;
         public static Transform Identity => new();
         public static Transform CreateTranslation(XYZ vector) => new() { Origin = vector };
-        public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
-        {
-            XYZ k = axis.Normalize();
-            XYZ Rot(XYZ v) => v * Math.Cos(angle) + k.CrossProduct(v) * Math.Sin(angle) + k * (k.DotProduct(v) * (1 - Math.Cos(angle)));
-            var r = new Transform { BasisX = Rot(XYZ.BasisX), BasisY = Rot(XYZ.BasisY), BasisZ = Rot(XYZ.BasisZ) };
-            r.Origin = origin - r.OfVector(origin);
-            return r;
-        }
         public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
         public XYZ OfPoint(XYZ point) => Origin + OfVector(point);
         public XYZ OfVector(XYZ vec) => BasisX * vec.X + BasisY * vec.Y + BasisZ * vec.Z;

@@ -85,7 +85,6 @@ namespace Autodesk.Revit.DB
         public CategoryNameMap SubCategories => new(Subs.Where(c => _doc.Contains(c.Id)));
         public Color LineColor { get; set; }
         internal int LineWeight = 1;
-        public int? GetLineWeight(GraphicsStyleType type) => LineWeight;
         public void SetLineWeight(int weight, GraphicsStyleType type) => LineWeight = weight;
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type)
         {

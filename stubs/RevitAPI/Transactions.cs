@@ -34,7 +34,6 @@ namespace Autodesk.Revit.DB
         protected TransactionBase(Document document, string name) { Document = document; Name = name; }
         internal Document Document { get; }
         public string Name { get; set; }
-        public TransactionStatus GetStatus() => Status;
         internal TransactionStatus Status = TransactionStatus.Uninitialized;
         public bool HasStarted() => Status != TransactionStatus.Uninitialized;
         public bool HasEnded() => Status is TransactionStatus.Committed or TransactionStatus.RolledBack;
@@ -96,11 +95,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class SubTransaction : TransactionBase
-    {
-        public SubTransaction(Document document) : base(document, null) { }
-    }
-
     public class TransactionGroup : TransactionBase
     {
         public TransactionGroup(Document document, string name) : base(document, name) { }
@@ -112,7 +106,6 @@ namespace Autodesk.Revit.DB
     {
         internal IFailuresPreprocessor Preprocessor;
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
-        public IFailuresPreprocessor GetFailuresPreprocessor() => Preprocessor;
         internal FailureHandlingOptions Copy() => (FailureHandlingOptions)MemberwiseClone();
     }
 

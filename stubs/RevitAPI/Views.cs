@@ -99,9 +99,7 @@ namespace Autodesk.Revit.DB
             _filterOverrides.Remove(filterElementId); _hiddenFilters.Remove(filterElementId);
         }
         public void SetFilterOverrides(ElementId filterElementId, OverrideGraphicSettings settings) { if (!IsFilterApplied(filterElementId)) AddFilter(filterElementId); _filterOverrides[filterElementId] = settings.Copy(); }
-        public OverrideGraphicSettings GetFilterOverrides(ElementId filterElementId) => Applied(filterElementId) && _filterOverrides.TryGetValue(filterElementId, out var o) ? o.Copy() : new();
         public bool GetFilterVisibility(ElementId filterElementId) => Applied(filterElementId) && !_hiddenFilters.Contains(filterElementId);
-        public void SetFilterVisibility(ElementId filterElementId, bool visibility) { if (!IsFilterApplied(filterElementId)) AddFilter(filterElementId); if (visibility) _hiddenFilters.Remove(filterElementId); else _hiddenFilters.Add(filterElementId); }
         private bool Applied(ElementId id) => IsFilterApplied(id) ? true : throw new RevitArgumentException("The filter is not applied to this view.");
 
         public bool CanViewBeDuplicated(ViewDuplicateOption option) => !IsTemplate && this is not ViewSheet && option switch
@@ -158,7 +156,6 @@ namespace Autodesk.Revit.DB
         private PlanViewRange _range = new(ElementId.InvalidElementId);
         public ViewPlan() => ViewType = ViewType.FloorPlan;
         public PlanViewRange GetViewRange() => _range;
-        public void SetViewRange(PlanViewRange newViewRange) => _range = newViewRange;
         internal override void AfterCopy() => _range = _range.Copy();
 
         public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
@@ -185,8 +182,6 @@ namespace Autodesk.Revit.DB
         internal PlanViewRange Copy() => new(null) { _planes = new(_planes) };
         public ElementId GetLevelId(PlanViewPlane planViewPlane) => _planes[planViewPlane].Level;
         public double GetOffset(PlanViewPlane planViewPlane) => _planes[planViewPlane].Offset;
-        public void SetLevelId(PlanViewPlane planViewPlane, ElementId levelId) => _planes[planViewPlane] = (levelId, GetOffset(planViewPlane));
-        public void SetOffset(PlanViewPlane planViewPlane, double offset) => _planes[planViewPlane] = (GetLevelId(planViewPlane), offset);
     }
 
     public class ViewSection : View
@@ -330,9 +325,6 @@ namespace Autodesk.Revit.DB
     public class DisplacementElement : Element
     {
         private List<ElementId> _ids;
-        private XYZ _displacement;
-        public ICollection<ElementId> GetDisplacedElementIds() => _ids.ToList();
-        public XYZ GetRelativeDisplacement() => _displacement;
         public static bool IsAllowedAsDisplacedElement(Element element)
             => element is not (View or ElementType or DisplacementElement or BeamSystem) && element.Category != null && element.OwnerViewId == ElementId.InvalidElementId;
 
@@ -342,7 +334,7 @@ namespace Autodesk.Revit.DB
             var taken = document.Elements.OfType<DisplacementElement>().Where(d => d.OwnerViewId == ownerDBView.Id).SelectMany(d => d._ids).ToHashSet();
             if (displacedElemIds.Count == 0 || displacedElemIds.Any(id => document.GetElement(id) is not { } e || !IsAllowedAsDisplacedElement(e) || taken.Contains(id)))
                 throw new RevitArgumentException("One of the elements cannot be displaced in this view.");
-            return document.AddElement(new DisplacementElement { _ids = displacedElemIds.ToList(), _displacement = displacement, OwnerViewId = ownerDBView.Id });
+            return document.AddElement(new DisplacementElement { _ids = displacedElemIds.ToList(), OwnerViewId = ownerDBView.Id });
         }
     }
 

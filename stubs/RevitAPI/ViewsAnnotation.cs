@@ -13,7 +13,6 @@ namespace Autodesk.Revit.DB
     {
         private FormatOptions _units;
         public DimensionStyleType StyleType { get; init; }
-        public FormatOptions GetUnitsFormatOptions() => _units;
         public void SetUnitsFormatOptions(FormatOptions formatOptions) => _units = formatOptions;
     }
 
@@ -91,13 +90,12 @@ namespace Autodesk.Revit.DB
     public class TextNote : Element
     {
         public string Text { get; set; }
-        public XYZ Coord { get; set; }
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId)
         {
             if (document.GetElement(viewId) is not View view || view.IsTemplate || view is ViewSchedule) throw new RevitArgumentException("viewId is not a view that can hold text.");
             if (document.GetElement(typeId) is not TextNoteType) throw new RevitArgumentException("typeId is not a text note type.");
             if (string.IsNullOrEmpty(text)) throw new RevitArgumentException("The text is empty.");
-            var note = document.AddElement(new TextNote { Text = text, Coord = position, OwnerViewId = viewId });
+            var note = document.AddElement(new TextNote { Text = text, OwnerViewId = viewId });
             note.ChangeTypeId(typeId);
             return note;
         }
@@ -112,14 +110,12 @@ namespace Autodesk.Revit.DB
 
     public class FilledRegion : Element
     {
-        private List<CurveLoop> _boundaries;
-        public IList<CurveLoop> GetBoundaries() => _boundaries.ToList();
         public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
         {
             if (document.GetElement(typeId) is not FilledRegionType) throw new RevitArgumentException("typeId is not a filled region type.");
             if (document.GetElement(viewId) is not View view || view.IsTemplate || view is View3D or ViewSchedule) throw new RevitArgumentException("viewId is not a view that can hold a filled region.");
             if (boundaries == null || boundaries.Count == 0) throw new RevitArgumentException("A filled region needs a boundary.");
-            var region = document.AddElement(new FilledRegion { _boundaries = boundaries.ToList(), OwnerViewId = viewId });
+            var region = document.AddElement(new FilledRegion { OwnerViewId = viewId });
             region.ChangeTypeId(typeId);
             return region;
         }

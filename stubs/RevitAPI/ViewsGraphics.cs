@@ -63,15 +63,13 @@ namespace Autodesk.Revit.DB
     public class ParameterFilterElement : Element
     {
         private List<ElementId> _categories;
-        private ElementFilter _filter;
         public ICollection<ElementId> GetCategories() => _categories.ToList();
-        public ElementFilter GetElementFilter() => _filter;
         public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter elementFilter)
         {
             if (string.IsNullOrWhiteSpace(name) || document.Elements.OfType<ParameterFilterElement>().Any(f => f.Name == name))
                 throw new RevitArgumentException("The filter name is empty or already in use.");
             if (categories.Count == 0) throw new RevitArgumentException("A filter needs at least one category.");
-            return document.AddElement(new ParameterFilterElement { Name = name, _categories = categories.ToList(), _filter = elementFilter });
+            return document.AddElement(new ParameterFilterElement { Name = name, _categories = categories.ToList() });
         }
     }
 
@@ -101,9 +99,8 @@ namespace Autodesk.Revit.DB
         public static FilterRule CreateEqualsRule(ElementId parameter, string value) => new() { ParameterId = parameter, Value = value };
     }
 
-    public class ElementParameterFilter(IList<FilterRule> rules) : ElementFilter
+    public class ElementParameterFilter : ElementFilter
     {
-        private readonly List<FilterRule> _rules = rules.ToList();
-        public IList<FilterRule> GetRules() => _rules.ToList();
+        public ElementParameterFilter(IList<FilterRule> rules) { }
     }
 }

@@ -120,10 +120,9 @@ namespace Autodesk.Revit.UI
             => _tabs.TryGetValue(tabName, out var panels) ? panels.ToList() : throw new RevitArgumentException("There is no tab named " + tabName + ".");
     }
 
-    public class ContextualHelp(ContextualHelpType helpType, string helpPath)
+    public class ContextualHelp
     {
-        public ContextualHelpType HelpType => helpType;
-        public string HelpPath => helpPath;
+        public ContextualHelp(ContextualHelpType helpType, string helpPath) { }
     }
 
     public abstract class RibbonItemData(string name)
@@ -140,46 +139,38 @@ namespace Autodesk.Revit.UI
         public object Image { get; set; }
         public object LargeImage { get; set; }
         public void SetContextualHelp(ContextualHelp contextualHelp) => _help = contextualHelp;
-        public ContextualHelp GetContextualHelp() => _help;
     }
 
-    public class PushButtonData(string name, string text, string assemblyName, string className) : ButtonData(name, text)
+    public class PushButtonData : ButtonData
     {
-        public string AssemblyName { get; set; } = assemblyName;
-        public string ClassName { get; set; } = className;
+        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text) { }
     }
 
     public class PulldownButtonData(string name, string text) : ButtonData(name, text) { }
 
     public class RibbonItem
     {
-        internal RibbonItem(ButtonData data) { Name = data.Name; ItemText = data.Text; ToolTip = data.ToolTip; }
+        internal RibbonItem(ButtonData data) { Name = data.Name; ToolTip = data.ToolTip; }
         public string Name { get; }
-        public string ItemText { get; set; }
         public string ToolTip { get; set; }
     }
 
     public class PushButton : RibbonItem
     {
-        internal PushButton(PushButtonData data) : base(data) { AssemblyName = data.AssemblyName; ClassName = data.ClassName; }
-        public string AssemblyName { get; set; }
-        public string ClassName { get; set; }
+        internal PushButton(PushButtonData data) : base(data) { }
     }
 
     // Item names are unique across a panel and its drop-downs.
     public class PulldownButton : RibbonItem
     {
         private readonly RibbonPanel _panel;
-        private readonly List<PushButton> _buttons = new();
         internal PulldownButton(PulldownButtonData data, RibbonPanel panel) : base(data) => _panel = panel;
-        public PushButton AddPushButton(PushButtonData buttonData) { var b = new PushButton(_panel.Claim(buttonData)); _buttons.Add(b); return b; }
-        public IList<RibbonItem> GetItems() => _buttons.Cast<RibbonItem>().ToList();
+        public PushButton AddPushButton(PushButtonData buttonData) => new PushButton(_panel.Claim(buttonData));
     }
 
     public class RibbonPanel
     {
         private readonly HashSet<string> _names = new();
-        private readonly List<RibbonItem> _items = new();
         internal RibbonPanel(string name) => Name = name;
         public string Name { get; set; }
         internal T Claim<T>(T data) where T : RibbonItemData
@@ -192,12 +183,10 @@ namespace Autodesk.Revit.UI
                 PulldownButtonData pulldown => new PulldownButton(pulldown, this),
                 _ => throw new RevitArgumentException("This kind of item cannot be added."),
             };
-            _items.Add(item);
             return item;
         }
         public void AddSeparator() { }
         public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2, RibbonItemData item3) => new[] { item1, item2, item3 }.Select(AddItem).ToList();
-        public IList<RibbonItem> GetItems() => _items.ToList();
     }
 }
 
