@@ -44,6 +44,21 @@ public class AiConnectionTests : IDisposable
         return new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
     }
 
+    // Revit's idle loop on its own thread, until the source is cancelled.
+    static CancellationTokenSource RunIdle(UIApplication app)
+    {
+        var idle = new CancellationTokenSource();
+        new Thread(() => { while (!idle.IsCancellationRequested) { app.Idle(); Thread.Sleep(5); } }) { IsBackground = true }.Start();
+        return idle;
+    }
+
+    // A project's built dll in this repository, in the tests' own configuration.
+    static string BuiltDll(string project, string framework, string dll)
+    {
+        var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        return Path.Combine(bin.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, project, "bin", bin.Parent.Name, framework, dll);
+    }
+
     static Dict Rpc(string line) => (Dict)MiniJson.Parse(McpServer.Handle(line));
     static List<string> ToolNames(Dict listReply) => ((List<object>)((Dict)listReply["result"])["tools"]).Cast<Dict>().Select(t => (string)t["name"]).ToList();
     static Dict ToolResult(Dict callReply) => (Dict)((List<object>)((Dict)callReply["result"])["content"]).Cast<Dict>().Single();
@@ -52,8 +67,7 @@ public class AiConnectionTests : IDisposable
     public void McpServerAnswersToolsOverThePipeFromRevitsIdleLoop()
     {
         var app = AiHost(out var walls);
-        var idle = new CancellationTokenSource();
-        new Thread(() => { while (!idle.IsCancellationRequested) { app.Idle(); Thread.Sleep(5); } }) { IsBackground = true }.Start();
+        var idle = RunIdle(app);
         try
         {
             Assert.True(McpServer.Start(AiRevitBridge.Create()));
@@ -87,15 +101,12 @@ public class AiConnectionTests : IDisposable
     public void RelayCarriesRequestsToThePipeAndAnswersBack()
     {
         var app = AiHost(out _);
-        var idle = new CancellationTokenSource();
-        new Thread(() => { while (!idle.IsCancellationRequested) { app.Idle(); Thread.Sleep(5); } }) { IsBackground = true }.Start();
+        var idle = RunIdle(app);
         try
         {
             Assert.True(McpServer.Start(AiRevitBridge.Create()));
-            var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            string root = bin.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            psi.ArgumentList.Add(Path.Combine(root, "src", "bin", bin.Parent.Name, "net8.0-windows", "server", "RalriTiaMcp.dll"));
+            psi.ArgumentList.Add(BuiltDll("src", "net8.0-windows", Path.Combine("server", "RalriTiaMcp.dll")));
             using var relay = Process.Start(psi)!;
             relay.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{}}");
             relay.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}");
@@ -141,9 +152,7 @@ public class AiConnectionTests : IDisposable
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        string root = bin.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-        string dll = Path.Combine(root, "stubs", "LlmProvider", "bin", bin.Parent.Name, "net8.0", "LlmProvider.dll");
+        string dll = BuiltDll(Path.Combine("stubs", "LlmProvider"), "net8.0", "LlmProvider.dll");
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
         foreach (var a in new[] { dll, port.ToString() }.Concat(models)) psi.ArgumentList.Add(a);
         var p = Process.Start(psi)!;

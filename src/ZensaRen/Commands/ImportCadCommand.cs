@@ -66,7 +66,8 @@ public class ImportCadCommand : LicensedCommand
 
     /// <summary>
     /// Imports (or links) each file into the view at the project origin, in the caller's
-    /// transaction; into that view only, unless it is a 3D view, where Revit refuses view-only CAD. A file Revit refuses is named in <paramref name="errors"/> with the reason;
+    /// transaction; into that view only, unless it is a 3D view, where Revit refuses view-only CAD.
+    /// A file Revit refuses is named in <paramref name="errors"/> with the reason;
     /// <paramref name="step"/> is told of each file and stops the run by answering false.
     /// </summary>
     internal static List<ImportInstance> Place(Document doc, View view, List<string> paths, bool link, List<string> errors, Func<string, bool> step)
