@@ -49,6 +49,8 @@ namespace ZensaRen.Ai
             { UiStrings.nF(), UiStrings.OE(), UiStrings.Of(), UiStrings.Oi(), UiStrings.OL(), UiStrings.OM(), UiStrings.ON(), UiStrings.OP(), UiStrings.OR() };
         /// <summary>Set while a batch the user already approved runs, so its steps don't ask again.</summary>
         private static bool batchApproved;
+        /// <summary>The allowChanges value the batch tool was called with, passed on to each of its steps.</summary>
+        private static bool batchAllowChanges;
         /// <summary>Categories counted by the quantity takeoff when none are given.</summary>
         private static readonly BuiltInCategory[] TakeoffCategories =
         {
@@ -181,6 +183,7 @@ namespace ZensaRen.Ai
             if (WriteTools.Contains(name) && !allowChanges) return Error(UiStrings.nJ());
             // Handlers may assume args is never null.
             args = args ?? new Dictionary<string, object>();
+            if (name == UiStrings.Ov()) batchAllowChanges = allowChanges;
             try
             {
                 if (name == UiStrings.Nr()) return ProjectInfo(uidoc);
@@ -1187,10 +1190,10 @@ namespace ZensaRen.Ai
                 {
                     for (int i = 0; i < steps.Count; i++)
                     {
-                        // Steps run through Run with allowChanges true. Run turns any exception
-                        // into an error result, so a throwing step stops the batch just like a
-                        // step that reports an error.
-                        object result = Run(uiApp, steps[i].akd(), steps[i].a(), true);
+                        // Steps run through Run with the batch's own allowChanges. Run turns any
+                        // exception into an error result, so a throwing step stops the batch just
+                        // like a step that reports an error.
+                        object result = Run(uiApp, steps[i].akd(), steps[i].a(), batchAllowChanges);
                         results.Add(new Dictionary<string, object>
                         {
                             [UiStrings.PD()] = i + 1, [UiStrings.Lv()] = steps[i].akd(), [UiStrings.HG()] = result,
