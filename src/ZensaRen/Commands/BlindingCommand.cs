@@ -223,6 +223,7 @@ namespace ZensaRen.Commands
             }
 
             var exclude = new List<ElementId>();
+            var reused = new HashSet<Solid>();
             var existing = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().Where(IsSlabConcrete).ToList();
             BetaBusy.Phase(UiStrings.sE(), existing.Count, false);
             foreach (var fl in existing)
@@ -238,12 +239,14 @@ namespace ZensaRen.Commands
                     // for deletion, so the new blinding replaces it.
                     if (g is null || !AnyBoxOverlap(s, g.Solids)) continue;
                     g.Solids.Add(s);
+                    reused.Add(s);
                     if (!exclude.Contains(fl.Id)) exclude.Add(fl.Id);
                 }
             }
 
             int made = 0;
             double vol = 0;
+            bool lost = false;
             using (var tx = new Transaction(doc, UiStrings.se()))
             {
                 tx.Start();
@@ -291,10 +294,11 @@ namespace ZensaRen.Commands
                             vol += (Area(loops[0]) - loops.Skip(1).Sum(Area)) * thickFt;
                         }
                     }
-                    catch (Exception x) { log.Add(UiStrings.sf() + Math.Round(grp.Top / MmToFt) + UiStrings.sG() + x.Message); }
+                    catch (Exception x) { log.Add(UiStrings.sf() + Math.Round(grp.Top / MmToFt) + UiStrings.sG() + x.Message); if (piece.Item2.Any(reused.Contains)) lost = true; }
                 }
                 var swallow = WarningSwallower.Attach(tx);
-                tx.Commit();
+                if (lost) { tx.RollBack(); made = 0; vol = 0; exclude.Clear(); }
+                else tx.Commit();
                 // Messages are read after Commit, so warnings raised while committing end up in
                 // the report.
                 foreach (var w in swallow.Messages) log.Add(UiStrings.rl() + w);
