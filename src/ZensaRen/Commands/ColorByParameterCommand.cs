@@ -197,6 +197,8 @@ namespace ZensaRen.Commands
             }
 
             ColorParameter chosenParam = parameterBox.Selected<ColorParameter>();
+            if (chosenParam == null)
+                return Result.Cancelled;
             List<ColorRow> rows = colorField.Rows;
 
             var badManual = new List<string>();      // problems to report
