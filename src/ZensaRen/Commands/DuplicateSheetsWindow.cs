@@ -935,11 +935,13 @@ public class DuplicateSheetsWindow : Window
     private void OnAllSheetsChecked(object sender, RoutedEventArgs e)
     {
         RefreshList();
+        RefreshDuplicatePlan();
     }
 
     private void OnSelectionChecked(object sender, RoutedEventArgs e)
     {
         RefreshList();
+        RefreshDuplicatePlan();
     }
 
     private void OnTitleBlockChanged(object sender, SelectionChangedEventArgs e)
