@@ -411,12 +411,13 @@ public class ViewsAndSheetsTests
         VsCall(t, "Hide", doc, view, new[] { "OST_Walls" }, false);
         Assert.False(view.GetCategoryHidden(new ElementId(BuiltInCategory.OST_Walls)));
 
-        // The layout the command leaves: the upper level displaced, level-less elements hidden.
+        // The layout the command leaves: the upper level displaced, level-less elements and beam systems hidden.
         DisplacementElement.Create(doc, new[] { upper.Id }, new XYZ(0, 0, 20), view, null);
-        view.HideElements(new[] { loose.Id, lower.Id });
+        view.HideElements(new[] { loose.Id, lower.Id, system.Id });
         Assert.Equal(1, VsCall(t, "Restore", doc, view));
         Assert.Empty(doc.Elements.OfType<DisplacementElement>());
         Assert.False(loose.IsHidden(view));
+        Assert.False(system.IsHidden(view));
         Assert.True(lower.IsHidden(view));
         Assert.Equal(0, VsCall(t, "Restore", doc, view));
     }

@@ -359,7 +359,8 @@ namespace ZensaRen.Commands
         }
 
         // Deletes the displacements in the view, shows the hidden categories again and
-        // unhides the elements without a level; returns the number of deleted displacements.
+        // unhides the elements without a level and the beam systems; returns the number of
+        // deleted displacements.
         static int Restore(Document doc, View3D view)
         {
             var expected = new List<ElementId>(new FilteredElementCollector(doc, view.Id)
@@ -377,9 +378,9 @@ namespace ZensaRen.Commands
             // elements hidden in that view.
             foreach (Element element in new FilteredElementCollector(doc).WhereElementIsNotElementType())
             {
-                // Only model elements without a level are unhidden, matching what the explode step
-                // hides by element.
-                try { if (Ready(element) && element.IsHidden(view) && GetLevelKey(element) == null) shown.Add(element.Id); } catch { }
+                // Only model elements without a level and beam systems are unhidden, matching what
+                // the explode step hides by element.
+                try { if (Ready(element) && element.IsHidden(view) && (element is BeamSystem || GetLevelKey(element) == null)) shown.Add(element.Id); } catch { }
             }
             if (shown.Count > 0) { try { view.UnhideElements(shown); } catch { } }
             return removed;
