@@ -176,7 +176,7 @@ public class OverrideGraphicsCommand : LicensedCommand
         var reset = ColourModeCombo.SelectedText == UiStrings.Yj();
         var namedChoice = ColourSourceCombo.SelectedText;
         var randomEach = !reset && namedChoice == UiStrings.Yl();
-        var ExcludeLines = !ApplyLinesCheck.IsChecked.GetValueOrDefault();
+        var ExcludeLines = ApplyLinesCheck.IsChecked.GetValueOrDefault();
         // Uses the first solid fill pattern in the document. If there is none, the id is null and
         // only colours are set, with no fill pattern.
         var PatternId = new FilteredElementCollector(CurrentDocument).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>().FirstOrDefault(fp => fp.GetFillPattern().IsSolidFill)?.Id;
