@@ -90,8 +90,8 @@ public class RenumberGridsCommand : LicensedCommand
                 YStyleCombo.SelectedText == UiStrings.ZU(),
                 PerpStyleCombo.SelectedText == UiStrings.ZS(),
                 PerpOrderCombo.SelectedText == UiStrings.Zw(),
-                OwnSeriesCheck.IsChecked == true,
-                ExtraStyleCombo.SelectedText != UiStrings.Zy());
+                ExtraStyleCombo.SelectedText != UiStrings.Zy(),
+                OwnSeriesCheck.IsChecked == true);
         };
         // The preview rebuilds the whole plan from the current dialog state on every change, so
         // the hint always matches the controls.
