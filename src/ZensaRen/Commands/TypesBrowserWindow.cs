@@ -371,8 +371,8 @@ namespace ZensaRen.Commands
 
         private void PurgeUnused()
         {
-            // Works on the rows from the last load. A type that became used since then is still
-            // sent to delete.
+            // Works on the rows from the last load. A type that became used since then is skipped
+            // when the delete runs.
             var unused = allRows.Where(t => t.Unused).ToList();
             if (unused.Count == 0)
             {
@@ -391,9 +391,13 @@ namespace ZensaRen.Commands
                 return;
             }
 
+            var index = tabs.SelectedIndex;
             actionDispatcher.Enqueue(application =>
             {
                 var document = application.ActiveUIDocument.Document;
+                var used = new HashSet<ElementId>(new FilteredElementCollector(document)
+                    .OfCategory(TabCategories[index]).WhereElementIsNotElementType()
+                    .Select(e => e.GetTypeId()));
                 int removed = 0, skipped = 0;
                 using (var transaction = new Transaction(document, UiStrings.aBq()))
                 {
@@ -403,6 +407,12 @@ namespace ZensaRen.Commands
                     WarningSwallower.Attach(transaction);
                     foreach (var row in unused)
                     {
+                        if (used.Contains(row.Id))
+                        {
+                            skipped++;
+                            continue;
+                        }
+
                         var t = document.GetElement(row.Id) as FamilySymbol;
                         // The last remaining type of a loadable family is skipped and counted as
                         // skipped, not deleted.
