@@ -195,7 +195,7 @@ namespace ZensaRen.Commands
                         host.Add(curve, Math.Round(h.Item3 / MmToFeet) * MmToFeet, 0, fromM);
                         // The height passed here is replaced straight after. The top is tied to
                         // the ceiling level plus its offset, so the wall follows that level.
-                        Wall wall = Wall.Create(document, curve, wt.Id, topLevel.Id, ceilingLevel.Elevation - topLevel.Elevation, fromM, false, makeStructural);
+                        Wall wall = Wall.Create(document, curve, wt.Id, topLevel.Id, ceilingLevel.Elevation + toM - topLevel.Elevation - fromM, fromM, false, makeStructural);
                         // The parameters may be absent. The wall then keeps the unconnected
                         // height.
                         wall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE)?.Set(ceilingLevel.Id);
@@ -221,7 +221,7 @@ namespace ZensaRen.Commands
                         if (hit == Existing.Hit.Same) { repeated++; continue; }
                         if (hit == Existing.Hit.Different) { clashed++; continue; }
                         host.Add(curve, Math.Round(a.Item2 / MmToFeet) * MmToFeet, 0, fromM);
-                        Wall wall = Wall.Create(document, curve, wt.Id, topLevel.Id, ceilingLevel.Elevation - topLevel.Elevation, fromM, false, makeStructural);
+                        Wall wall = Wall.Create(document, curve, wt.Id, topLevel.Id, ceilingLevel.Elevation + toM - topLevel.Elevation - fromM, fromM, false, makeStructural);
                         wall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE)?.Set(ceilingLevel.Id);
                         wall.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET)?.Set(toM);
                         made++;
