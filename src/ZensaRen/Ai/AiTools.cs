@@ -1159,13 +1159,13 @@ namespace ZensaRen.Ai
             if (steps.Count == 0) return Error(UiStrings.oZ());
             // Every step name is checked against BatchTools before anything is shown or changed,
             // so a batch with one unknown step never starts.
-            List<string> unknown = steps.Select(s => s.akd()).Where(n => !BatchTools.Contains(n)).Distinct().ToList();
+            List<string> unknown = steps.Select(s => s.Key()).Where(n => !BatchTools.Contains(n)).Distinct().ToList();
             if (unknown.Count > 0)
                 return Error(UiStrings.oz() + string.Join(UiStrings.ct(), unknown) + UiStrings.PA() + string.Join(UiStrings.ct(), BatchTools));
             string title = string.IsNullOrWhiteSpace(MiniJson.Str(args, UiStrings.kY())) ? UiStrings.Pa() : MiniJson.Str(args, UiStrings.kY()).Trim();
             // Steps are numbered from 1, and the same number appears in the results and in the
             // failure message.
-            List<string> lines = steps.Select((s, i) => (i + 1).ToString() + UiStrings.aCd() + DescribeStep(doc, s.akd(), s.a())).ToList();
+            List<string> lines = steps.Select((s, i) => (i + 1).ToString() + UiStrings.aCd() + DescribeStep(doc, s.Key(), s.Value())).ToList();
             // The prompt lists at most 25 steps plus a count of the rest. The last argument is
             // true only when one of the steps deletes elements.
             if (!ConfirmPrompt.AskConfirm(
@@ -1173,7 +1173,7 @@ namespace ZensaRen.Ai
                     string.Join(UiStrings.bV(), lines.Take(25))
                         + (lines.Count > 25 ? UiStrings.Kv() + (lines.Count - 25).ToString() + UiStrings.dz() : UiStrings.Cb())
                         + UiStrings.PC() + title + UiStrings.Pc(),
-                    steps.Any(s => s.akd() == UiStrings.OL())))
+                    steps.Any(s => s.Key() == UiStrings.OL())))
                 return Declined();
             var results = new List<object>();
             string failure = null;
@@ -1193,17 +1193,17 @@ namespace ZensaRen.Ai
                         // Steps run through Run with the batch's own allowChanges. Run turns any
                         // exception into an error result, so a throwing step stops the batch just
                         // like a step that reports an error.
-                        object result = Run(uiApp, steps[i].akd(), steps[i].a(), batchAllowChanges);
+                        object result = Run(uiApp, steps[i].Key(), steps[i].Value(), batchAllowChanges);
                         results.Add(new Dictionary<string, object>
                         {
-                            [UiStrings.PD()] = i + 1, [UiStrings.Lv()] = steps[i].akd(), [UiStrings.HG()] = result,
+                            [UiStrings.PD()] = i + 1, [UiStrings.Lv()] = steps[i].Key(), [UiStrings.HG()] = result,
                         });
                         Dictionary<string, object> resultDict = result as Dictionary<string, object>;
                         // A step has failed when its result is a dictionary holding the error key
                         // that Error writes. Other result shapes count as success.
                         if (resultDict != null && resultDict.ContainsKey(UiStrings.gx()))
                         {
-                            failure = UiStrings.Pd() + (i + 1).ToString() + UiStrings.dU() + steps[i].akd() + UiStrings.PE()
+                            failure = UiStrings.Pd() + (i + 1).ToString() + UiStrings.dU() + steps[i].Key() + UiStrings.PE()
                                 + MiniJson.Str(resultDict, UiStrings.gx());
                             break;
                         }
@@ -1430,7 +1430,7 @@ namespace ZensaRen.Ai
         private readonly TKey key;
         private readonly TValue value;
         public NamedEntry(TKey key, TValue value) { this.key = key; this.value = value; }
-        public TKey akd() => key;
-        public TValue a() => value;
+        public TKey Key() => key;
+        public TValue Value() => value;
     }
 }
