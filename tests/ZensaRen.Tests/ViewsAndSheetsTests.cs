@@ -486,7 +486,7 @@ public class ViewsAndSheetsTests
         Assert.Contains(new[] { 1.0, 1.0 }, chains);
         Assert.Contains(new[] { 1.5, 0.5 }, chains);
         Assert.All(dims.Where(d => d.Segments.Size == 0), d => Assert.Equal(2, d.Value.Value, 6));
-        Assert.Equal(2, ((List<XYZ[]>)VsCallOn(t, "a", cmd)).Count);
+        Assert.Equal(2, ((List<XYZ[]>)VsCallOn(t, "OccupiedBands", cmd)).Count);
     }
 
     [Fact]
@@ -539,9 +539,9 @@ public class ViewsAndSheetsTests
         Assert.Equal(new[] { grids[1].Id, grids[0].Id, grids[3].Id }, kept.Select(k => VsGet<Reference>(k, "Reference").ElementId));
 
         var cmd = VsAutoDim(doc, plan);
-        var bands = (List<XYZ[]>)VsCallOn(t, "a", cmd);
+        var bands = (List<XYZ[]>)VsCallOn(t, "OccupiedBands", cmd);
         Assert.Empty(bands);
-        Assert.Same(bands, VsCallOn(t, "a", cmd));
+        Assert.Same(bands, VsCallOn(t, "OccupiedBands", cmd));
         var two = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(refType));
         two.Add(Activator.CreateInstance(refType, 0.0, new Reference(grids[0])));
         two.Add(Activator.CreateInstance(refType, 10.0, new Reference(grids[1])));

@@ -41,7 +41,6 @@ namespace ZensaRen.Commands
         /// tolerance in feet.
         /// </summary>
         private const double MmFeet = 1.0 / 304.8;
-        private const double FtMm = 1.0 / 304.8;
 
         private const double DefaultLineStep = 5000.0;
         private const double DefaultLineOffset = 300.0;
@@ -631,7 +630,7 @@ namespace ZensaRen.Commands
             double placed = basePos - offset;
             // The corners use the same along and across limits as the test above. IsBandFree
             // rebuilds its ranges from such corners by projecting them.
-            a().Add(new[]
+            OccupiedBands().Add(new[]
             {
                 direction * start + normal * (placed - overallGap - halfText),
                 direction * end + normal * (placed - overallGap - halfText),
@@ -641,12 +640,12 @@ namespace ZensaRen.Commands
         }
 
         /// <summary>The annotation bands taken in the current view, started empty when first asked for.</summary>
-        private List<XYZ[]> a() => _occupiedBands ??= new List<XYZ[]>();
+        private List<XYZ[]> OccupiedBands() => _occupiedBands ??= new List<XYZ[]>();
 
         private bool IsBandFree(XYZ along, XYZ across, double minAlong, double maxAlong, double minAcross, double maxAcross)
         {
             double tol = MmFeet;
-            foreach (XYZ[] band in a())
+            foreach (XYZ[] band in OccupiedBands())
             {
                 double lowAlong = double.MaxValue;
                 double highAlong = double.MinValue;
