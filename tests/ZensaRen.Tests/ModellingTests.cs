@@ -437,8 +437,8 @@ public class ModellingTests
         floor.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).Set(slabs[2].Top - level.ProjectElevation);
         Assert.Equal(2.5 * 3.5, floor.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED).AsDouble(), 9);
         Assert.Equal(-2 - thick, floor.get_BoundingBox(null).Min.Z, 9);
-        Assert.True(Existing.A(floor, level));
-        Assert.False(Existing.A(floor, lower));
+        Assert.True(Existing.StandsOn(floor, level));
+        Assert.False(Existing.StandsOn(floor, lower));
         var laid = Assert.Single(Call<List<Solid>>(typeof(BlindingCommand), "SolidsOf", floor));
         Assert.Equal(slabs[2].Top, Call<double>(typeof(BlindingCommand), "SolidTop", laid), 9);
         Assert.True(Call<bool>(typeof(BlindingCommand), "AnyBoxOverlap", laid, new List<Solid> { slabs[2].Slab }));

@@ -51,7 +51,7 @@ public static partial class Existing
     }
 
     /// <summary>Whether the element stands on that level.</summary>
-    internal static bool A(Element e, Level lvl) => LevelOf(e) == lvl.Id;
+    internal static bool StandsOn(Element e, Level lvl) => LevelOf(e) == lvl.Id;
 
     // An existing line may be generated in the opposite direction
     private static bool SameAxis(Curve first, Curve second)
@@ -191,7 +191,7 @@ public static partial class Existing
             {
                 try
                 {
-                    if (!Existing.A(a, lvl) || where != null && !where(a)) continue;
+                    if (!Existing.StandsOn(a, lvl) || where != null && !where(a)) continue;
                     var bb = a.get_BoundingBox(null);
                     if (bb == null) continue;
                     var c = (bb.Min + bb.Max) / 2;
