@@ -176,7 +176,7 @@ public class OverrideGraphicsCommand : LicensedCommand
         var reset = ColourModeCombo.SelectedText == UiStrings.Yj();
         var namedChoice = ColourSourceCombo.SelectedText;
         var randomEach = !reset && namedChoice == UiStrings.Yl();
-        var ExcludeLines = ApplyLinesCheck.IsChecked.GetValueOrDefault();
+        var ColourLines = ApplyLinesCheck.IsChecked.GetValueOrDefault();
         // Uses the first solid fill pattern in the document. If there is none, the id is null and
         // only colours are set, with no fill pattern.
         var PatternId = new FilteredElementCollector(CurrentDocument).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>().FirstOrDefault(fp => fp.GetFillPattern().IsSolidFill)?.Id;
@@ -193,7 +193,7 @@ public class OverrideGraphicsCommand : LicensedCommand
             var c = namedChoice == UiStrings.YM()
                 ? RandomColor(RandomSource)
                 : TryNamedColor(namedChoice, RedField, GreenField, BlueField) ?? Colors.Red;
-            OverrideSettings = BuildOverrides(c, PatternId, ExcludeLines);
+            OverrideSettings = BuildOverrides(c, PatternId, ColourLines);
         }
 
         var applied = 0;
@@ -209,7 +209,7 @@ public class OverrideGraphicsCommand : LicensedCommand
             t.Start();
             try
             {
-                ActiveView.SetElementOverrides(id, OverrideSettings ?? BuildOverrides(RandomColor(RandomSource), PatternId, ExcludeLines));
+                ActiveView.SetElementOverrides(id, OverrideSettings ?? BuildOverrides(RandomColor(RandomSource), PatternId, ColourLines));
                 t.Commit();
             }
             catch
