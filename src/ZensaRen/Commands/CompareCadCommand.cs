@@ -181,7 +181,7 @@ public partial class CompareCadCommand : LicensedCommand
                 double length = arc.IsBound ? arc.Length : 2 * Math.PI * arc.Radius;
                 // Arcs with the same flat centre and radius (within 1 mm) are merged and their
                 // lengths summed, so a circle drawn in pieces still counts as whole.
-                int index = circle.FindIndex(rec => Loops.Flat(rec.Key.Center).DistanceTo(Loops.Flat(arc.Center)) < 0.0032808398950131233 && Math.Abs(rec.Key.Radius - arc.Radius) < 0.0032808398950131233);
+                int index = circle.FindIndex(rec => Loops.Flat(rec.Key.Center).DistanceTo(Loops.Flat(arc.Center)) < MmToFt && Math.Abs(rec.Key.Radius - arc.Radius) < MmToFt);
                 if (index < 0) circle.Add(new KeyValuePair<Arc, double>(arc, length)); else circle[index] = new KeyValuePair<Arc, double>(circle[index].Key, circle[index].Value + length);
             }
             // A merged group counts as a circle once its total length reaches 98% of the
