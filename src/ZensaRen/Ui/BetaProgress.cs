@@ -14,7 +14,7 @@ using Localization;
 namespace ZensaRen.Ui;
 
 /// <summary>
-/// Indeterminate-ish progress window shown while a long Import/Export runs (#169). Uses the same banner chrome as
+/// Indeterminate-ish progress window shown while a long Import/Export runs. Uses the same banner chrome as
 /// the Dialogs/Presets. Two-phase, like <see cref="BetaBusy"/>: NOTHING is created until the operation has already
 /// taken longer than <c>delayMs</c> (so short runs / keyless test machines never spawn a window), and once shown the
 /// caller pumps <see cref="Report"/> ~20×/s from its own thread (throttled internally). Cooperative cancel via
@@ -153,7 +153,7 @@ public sealed class BetaProgress : IDisposable
 
 		var outer = new StackPanel { Margin = new Thickness(18, 14, 18, 14) };
 		var titleRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-		var icon = Licensing.WindowBranding.LoadImage(UiStrings.DN());            // #182: the favicon is the progress icon
+		var icon = Licensing.WindowBranding.LoadImage(UiStrings.DN());            // the favicon is the progress icon
 		if (icon != null)
 			titleRow.Children.Add(new Image { Source = icon, Width = 20, Height = 20, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center });
 		titleRow.Children.Add(new TextBlock

@@ -16,25 +16,25 @@ using Localization;
 
 namespace ZensaRen.Ui;
 
-/// <summary>A small non-blocking toast, anchored near the bottom-right of Revit's window, for green/amber/red result summaries. Success toasts fade after a few seconds (hover pauses them); amber/red stay until dismissed with ✕. Rendered as a native WPF Window owned by Revit's window; per-kind accent (#153); click-to-expand details list.</summary>
+/// <summary>A small non-blocking toast, anchored near the bottom-right of Revit's window, for green/amber/red result summaries. Success toasts fade after a few seconds (hover pauses them); amber/red stay until dismissed with ✕. Rendered as a native WPF Window owned by Revit's window; per-kind accent; click-to-expand details list.</summary>
 public class BetaToast : Window
 {
 	public enum Kind { Success, Warning, Error }
 
-	static readonly Brush SuccessAccent = Frozen(UiStrings.Ed());             // #153 accent palette
+	static readonly Brush SuccessAccent = Frozen(UiStrings.Ed());             // accent palette
 	static readonly Brush WarningAccent = Frozen(UiStrings.EE());
 	static readonly TimeSpan Life = TimeSpan.FromSeconds(4);
 
 	static BetaToast? _current;
 
-	/// <summary>#236: the exact text of the most recent toast — exposed so the automated tests can ASSERT the message
+	/// <summary>The exact text of the most recent toast — exposed so the automated tests can ASSERT the message
 	/// reached a toast.</summary>
 	public static string? Last;
 
 	/// <summary>Show a toast — replacing any existing one — anchored above the host window.</summary>
 	public static void Show(nint ownerHandle, string title, string summary, Kind kind = Kind.Success, IEnumerable<string>? details = null)
 	{
-		// #236: record the EXACT text; the test host probes it instead of painting.
+		// Record the EXACT text; the test host probes it instead of painting.
 		Last = summary + (details != null && details.Any() ? UiStrings.bV() + string.Join(UiStrings.bV(), details) : UiStrings.Cb());
 		// In test mode no window is created, but Last is already recorded above.
 		if (TestHooks.Active) { TestHooks.Toast(kind.ToString(), title, summary, details); return; }
