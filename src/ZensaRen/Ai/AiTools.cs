@@ -49,8 +49,6 @@ namespace ZensaRen.Ai
             { UiStrings.nF(), UiStrings.OE(), UiStrings.Of(), UiStrings.Oi(), UiStrings.OL(), UiStrings.OM(), UiStrings.ON(), UiStrings.OP(), UiStrings.OR() };
         /// <summary>Set while a batch the user already approved runs, so its steps don't ask again.</summary>
         private static bool batchApproved;
-        /// <summary>The allowChanges value the batch tool was called with, passed on to each of its steps.</summary>
-        private static bool batchAllowChanges;
         /// <summary>Categories counted by the quantity takeoff when none are given.</summary>
         private static readonly BuiltInCategory[] TakeoffCategories =
         {
@@ -183,7 +181,6 @@ namespace ZensaRen.Ai
             if (WriteTools.Contains(name) && !allowChanges) return Error(UiStrings.nJ());
             // Handlers may assume args is never null.
             args = args ?? new Dictionary<string, object>();
-            if (name == UiStrings.Ov()) batchAllowChanges = allowChanges;
             try
             {
                 if (name == UiStrings.Nr()) return ProjectInfo(uidoc);
@@ -198,7 +195,7 @@ namespace ZensaRen.Ai
                 if (name == UiStrings.nd()) return OverrideColor(uidoc.Document, args);
                 if (name == UiStrings.nF()) return SetParameters(uidoc.Document, args);
                 if (name == UiStrings.ng()) return WriteFile(args);
-                return RunFeature(uiApp, name, args);
+                return RunFeature(uiApp, name, args, allowChanges);
             }
             catch (Exception ex)
             {
@@ -795,7 +792,7 @@ namespace ZensaRen.Ai
         }
 
         /// <summary>Run a named agent feature by name.</summary>
-        private static object RunFeature(UIApplication uiApp, string name, Dictionary<string, object> args)
+        private static object RunFeature(UIApplication uiApp, string name, Dictionary<string, object> args, bool allowChanges)
         {
             UIDocument uidoc = uiApp.ActiveUIDocument;
             Document doc = uidoc.Document;
@@ -818,7 +815,7 @@ namespace ZensaRen.Ai
                 if (name == UiStrings.OR()) return CreateSchedule(uidoc, args);
                 if (name == UiStrings.Os()) return QuantityTakeoff(doc, args);
                 if (name == UiStrings.OZ()) return ExportTable(args);
-                if (name == UiStrings.Ov()) return RunBatch(uiApp, args);
+                if (name == UiStrings.Ov()) return RunBatch(uiApp, args, allowChanges);
                 if (name == UiStrings.LF()) return Screenshot(uidoc);
             }
             return Error(UiStrings.ob());
@@ -1141,7 +1138,7 @@ namespace ZensaRen.Ai
         }
 
         /// <summary>Run several features as one undo step after a single approval; the first failing step rolls the whole batch back.</summary>
-        private static object RunBatch(UIApplication uiApp, Dictionary<string, object> args)
+        private static object RunBatch(UIApplication uiApp, Dictionary<string, object> args, bool allowChanges)
         {
             Document doc = uiApp.ActiveUIDocument.Document;
             // Entries that are not JSON objects are dropped. A step with no argument object gets
@@ -1193,7 +1190,7 @@ namespace ZensaRen.Ai
                         // Steps run through Run with the batch's own allowChanges. Run turns any
                         // exception into an error result, so a throwing step stops the batch just
                         // like a step that reports an error.
-                        object result = Run(uiApp, steps[i].Key(), steps[i].Value(), batchAllowChanges);
+                        object result = Run(uiApp, steps[i].Key(), steps[i].Value(), allowChanges);
                         results.Add(new Dictionary<string, object>
                         {
                             [UiStrings.PD()] = i + 1, [UiStrings.Lv()] = steps[i].Key(), [UiStrings.HG()] = result,
