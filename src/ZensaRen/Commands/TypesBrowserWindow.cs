@@ -395,9 +395,8 @@ namespace ZensaRen.Commands
             actionDispatcher.Enqueue(application =>
             {
                 var document = application.ActiveUIDocument.Document;
-                var used = new HashSet<ElementId>(new FilteredElementCollector(document)
-                    .OfCategory(TabCategories[index]).WhereElementIsNotElementType()
-                    .Select(e => e.GetTypeId()));
+                var stillUnused = new HashSet<ElementId>(CollectRows(document, TabCategories[index])
+                    .Where(r => r.Unused).Select(r => r.Id));
                 int removed = 0, skipped = 0;
                 using (var transaction = new Transaction(document, UiStrings.aBq()))
                 {
@@ -407,7 +406,7 @@ namespace ZensaRen.Commands
                     WarningSwallower.Attach(transaction);
                     foreach (var row in unused)
                     {
-                        if (used.Contains(row.Id))
+                        if (!stillUnused.Contains(row.Id))
                         {
                             skipped++;
                             continue;
